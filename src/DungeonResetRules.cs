@@ -310,7 +310,7 @@ namespace CyriBex.Dungeons
             public string Format(string prefix, (DungeonCountdown kind, int count) countdown)
             {
                 // A None countdown returns the prefix as is and leaves the cache untouched.
-                if (countdown.kind == DungeonCountdown.None) return prefix;
+                if (countdown.kind == DungeonCountdown.Hidden) return prefix;
                 // A null _text, after construction or Clear, forces a rebuild even when prefix and
                 // countdown match.
                 if (_text != null && _prefix == prefix && _countdown == countdown) return _text;
