@@ -213,6 +213,7 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
         /// <summary>Copies the object tree; component fields are copied by value, as the engine's clone does.</summary>
         internal GameObject Clone(Vector3 position, Quaternion rotation)
         {
@@ -251,7 +252,7 @@ namespace UnityEngine
         internal virtual void Destroyed_() { }
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
         public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
-        public T GetComponentInParent<T>()
+        public T GetComponentInParent<T>(bool includeInactive = false)
         {
             for (var t = transform; t != null; t = t.parent) { var c = t.gameObject.GetComponent<T>(); if (c != null) return c; }
             return default;
@@ -278,7 +279,21 @@ namespace UnityEngine
     public class Collider : Component
     {
         public Bounds bounds;
+        public bool isTrigger;
+        /// <summary>Hits the collider's box from above along a downward ray.</summary>
+        public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
+        {
+            hit = default;
+            var p = ray.origin; var b = bounds;
+            if (p.x < b.min.x || p.x > b.max.x || p.z < b.min.z || p.z > b.max.z || p.y < b.max.y || p.y - b.max.y > maxDistance) return false;
+            hit.point = new Vector3(p.x, b.max.y, p.z); hit.normal = Vector3.up;
+            return true;
+        }
     }
+
+    public struct Ray { public Vector3 origin, direction; public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction; } }
+    public struct RaycastHit { public Vector3 point, normal; }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
     public class Transform : Component
     {
@@ -289,6 +304,14 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
         internal Transform(GameObject owner) { Attach(owner); }
         public Transform parent { get => _parent; set => SetParent(value); }
+        public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t._parent) if (t == parent) return true; return false; }
+        public void SetParent(Transform parent, bool worldPositionStays)
+        {
+            if (worldPositionStays) { SetParent(parent); return; }
+            _parent?.Children.Remove(this);
+            _parent = parent;
+            parent?.Children.Add(this);
+        }
         public void SetParent(Transform parent)
         {
             var world = position; var rot = rotation;
@@ -332,6 +355,7 @@ namespace UnityEngine
     {
         public static void SyncTransforms() { }
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask) => Array.Empty<Collider>();
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction query) => Array.Empty<Collider>();
     }
 }
 
