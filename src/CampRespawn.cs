@@ -221,7 +221,7 @@ public static class CampRespawn
 
     // First pass with every proximity input false; it only asks what the stamp, today and the day
     // count call for.
-    RespawnAct step = RespawnRules.Step(enabled: true, owner: true, candidate: true, alive, Stamp(s), today, days, playerNear: false, baseNear: false, free: false);
+    RespawnAct step = RespawnRules.Step(enabled: true, isOwner: true, candidate: true, alive, Stamp(s), today, days, playerNear: false, baseNear: false, dungeonOccupied: false);
 
     if (step == RespawnAct.ClearStamp)
     {
@@ -277,7 +277,7 @@ public static class CampRespawn
     bool free = !playerNear && !baseNear && DungeonGuard.Blocked(s.m_nview, () => { if (s != null) s.UpdateSpawner(); });
 
     // Second pass with the real proximity inputs; only a Release result goes on.
-    step = RespawnRules.Step(enabled: true, owner: true, candidate: true, alive, Stamp(s), today, days, playerNear, baseNear, free);
+    step = RespawnRules.Step(enabled: true, isOwner: true, candidate: true, alive, Stamp(s), today, days, playerNear, baseNear, dungeonOccupied: free);
 
     if (step != RespawnAct.Release) return state;
 

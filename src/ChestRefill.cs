@@ -252,7 +252,7 @@ public static class ChestRefill
     bool blocked = c.m_inventory.NrOfItems() == 0 && RefillRules.Decide(Stamp(c), today, windowDays) == RefillStep.Refill && DungeonGuard.Blocked(c.m_nview, () => { if (c != null) Check(c); });
     // Any step other than Nothing, ClearStamp or WriteStamp goes on to the fill below.
     OwnerAct ownerStep = RefillRules.OwnerStep(true, heldNow, c.m_inventory.NrOfItems(), Stamp(c), today, windowDays, blocked);
-    if (ownerStep == OwnerAct.Nothing) return false;
+    if (ownerStep == OwnerAct.None) return false;
 
     if (ownerStep == OwnerAct.ClearStamp) { SetStamp(c, -1); return false; }
     if (ownerStep == OwnerAct.WriteStamp) { SetStamp(c, today); return false; }

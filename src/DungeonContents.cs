@@ -32,7 +32,7 @@ namespace CyriBex.Dungeons
         /// Both flags are read only through IsLegacyCarryChest and decide, together with whether
         /// the chest was built, if a wooden chest counts as a legacy carry copy.
         /// </summary>
-        private static readonly int PlayerFilledKey = StringExtensionMethods.GetStableHashCode("cyribex.dungeons.reset.player_filled");
+        internal static readonly int PlayerFilledKey = StringExtensionMethods.GetStableHashCode("cyribex.dungeons.reset.player_filled");
         private static readonly int CarryFloorKey = StringExtensionMethods.GetStableHashCode("cyribex.dungeons.reset.carry_floor");
         /// <summary>
         /// These five keys are read only by HasChestCustody; a non-zero, true or non-empty value in
@@ -700,6 +700,7 @@ namespace CyriBex.Dungeons
             internal bool WaitingForDrop;
             internal bool WaitingForChestWrites;
             internal readonly List<ZDO> Retire = new List<ZDO>();
+            internal readonly List<(ZDO Zdo, byte[] Contents)> Carry = new();
         }
 
         private static class Patches

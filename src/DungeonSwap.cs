@@ -1276,7 +1276,7 @@ namespace CyriBex.Dungeons {
             if (best) { job.BestRooms = build.Rooms; job.BestSeed = job.CandidateSeed; }
             int floor = Math.Max(job.Baseline.Rooms, job.GrowthFloor);
             DungeonSwapRules.SeedStep step = DungeonSwapRules.AfterCandidate(build.Rooms, goal, job.Tried, best, job.Rebuilt, floor, job.BestRooms);
-            if (step == DungeonSwapRules.SeedStep.Accept) { job.Stage++; return; }
+            if (step == DungeonSwapRules.SeedStep.Keep) { job.Stage++; return; }
             job.Rebuilt = step == DungeonSwapRules.SeedStep.Best;
             job.CandidateSeed = job.Rebuilt ? job.BestSeed : job.Seed + job.Tried;
             build.Drop = true;

@@ -61,6 +61,79 @@ namespace CyriBex.Core
         public static void Subscription(string label, Action unsubscribe) => Ledger.Add(label, unsubscribe);
     }
 
+    public static class HarmonyPatchClass
+    {
+        /// <summary>Applies the patches of one annotated class.</summary>
+        public static void PatchAll(this Harmony harmony, Type patchClass) => harmony.CreateClassProcessor(patchClass).Patch();
+    }
+
+    /// <summary>Routed handler names that only run for senders the rules accept.</summary>
+    public static class RoutedRpcGuard
+    {
+        public static readonly HashSet<string> Guarded = new();
+        public static void Register(params string[] names) { foreach (var name in names) Guarded.Add(name); }
+    }
+
+    public static class RoutedSenderRules
+    {
+        /// <summary>A reply counts only when it comes from the server's peer id.</summary>
+        public static bool FromServer(long sender, long serverPeerID) => serverPeerID != 0 && sender == serverPeerID;
+    }
+
+    /// <summary>Loot tables as used for a refill: a refill always rolls at least one drop.</summary>
+    public static class ChestLootTableRules
+    {
+        public static DropTable ForFill(DropTable table, bool refill)
+        {
+            if (table == null || !refill || table.m_drops.Count == 0) return table;
+            var copy = table.Clone();
+            copy.m_dropChance = 1f;
+            copy.m_dropMin = Math.Max(1, copy.m_dropMin);
+            copy.m_dropMax = Math.Max(copy.m_dropMin, copy.m_dropMax);
+            return copy;
+        }
+    }
+
+    /// <summary>How inventories are stored: a stack limit hook and the empty-grave test.</summary>
+    public static class InventoryPersistence
+    {
+        public static Func<ItemDrop.ItemData, int> NativeMaximum;
+        public static bool GraveEmptyForReset(ZDO grave) => ContainerProjectionRules.ItemNames(grave.GetByteArray(ZDOVars.s_items), grave.GetString(ZDOVars.s_items))?.Count == 0;
+    }
+
+    /// <summary>A container whose items are held by a projection elsewhere in the world.</summary>
+    public static class ContainerWorldProjection
+    {
+        public static readonly int CustodyKey = "cyribex.container.custody".GetStableHashCode();
+        public static bool HasDetachedCustody(ZDO zdo) => zdo.GetLong(CustodyKey) != 0L;
+    }
+
+    /// <summary>Reads a container's stored items: an item count, then each item's prefab name and stack.</summary>
+    public static class ContainerProjectionRules
+    {
+        internal static List<string> ItemNames(byte[] data, string text)
+        {
+            try
+            {
+                if ((data == null || data.Length == 0) && !string.IsNullOrEmpty(text)) data = Convert.FromBase64String(text);
+                var names = new List<string>();
+                if (data == null || data.Length == 0) return names;
+                var pkg = new ZPackage(data);
+                for (int n = pkg.ReadInt(); n > 0; n--) { names.Add(pkg.ReadString()); pkg.ReadInt(); }
+                return names;
+            }
+            catch (Exception e) when (e is FormatException || e is System.IO.IOException) { return null; }
+        }
+        /// <summary>False when the items can't be read; otherwise sets found when an item matches.</summary>
+        public static bool TryFindItem(byte[] data, string text, Func<int, bool> match, ref bool found)
+        {
+            var names = ItemNames(data, text);
+            if (names == null) return false;
+            found |= names.Exists(name => match(name.GetStableHashCode()));
+            return true;
+        }
+    }
+
     public enum SettingPolicy { Local, Synchronized, ServerAdmin }
 
     public sealed class Setting<T>
@@ -180,6 +253,12 @@ namespace CyriBex.Core
 
 namespace CyriBex.UI
 {
+    /// <summary>True while a kit dialog is open and takes the input.</summary>
+    public static class WindowInput
+    {
+        public static bool Active => Kit.Current != null && Kit.Current.Open;
+    }
+
     public sealed class KitButton : UnityEngine.Behaviour
     {
         public string Label { get; set; }
