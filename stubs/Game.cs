@@ -204,7 +204,6 @@ public class ZDOMan
     public void ResetBeforeLoad() { m_objectsByID.Clear(); Array.Clear(m_objectsBySector); m_portalObjects.Clear(); }
     public void ShutDown() { }
     public void PrepareSave() { }
-    public void SendZDOs(ZNetPeer peer, bool flush) { }
     public void SendZDOs(ZDOPeer peer, bool flush) { foreach (var id in m_clientChangeQueue) if (GetZDO(id) is { } zdo) peer.m_zdos[id] = new ZDOPeer.PeerZDOInfo(zdo.DataRevision, zdo.OwnerRevision, Time.time); m_clientChangeQueue.Clear(); }
 }
 
@@ -287,6 +286,17 @@ public class ZNetView : MonoBehaviour
     public ZDO m_zdo;
     public bool m_persistent = true, m_ghost, m_distant;
     public ZDO.ObjectType m_type;
+    /// <summary>A new object gets its own record unless init is switched off (as for prefabs).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        m_zdo = null;
+        if (m_forceDisableInit || ZDOMan.instance == null) return;
+        m_ghost = m_ghostInit;
+        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+        m_zdo.Persistent = m_persistent; m_zdo.SetRotation(transform.rotation);
+        if (ZNetScene.instance != null) ZNetScene.instance.m_instances[m_zdo] = this;
+    }
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();

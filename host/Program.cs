@@ -1,0 +1,24 @@
+// Example host: the loader's part only. It builds the game stand-in's world, creates the plug-in
+// as BepInEx would (Awake runs Init), prints what Init registered, and calls Update each frame.
+using System;
+using System.Linq;
+using System.Reflection;
+using CyriBex.Core;
+using CyriBex.Dungeons;
+using HarmonyLib;
+using UnityEngine;
+
+BepInEx.Paths.ConfigPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dungeons-host-" + Environment.ProcessId);
+foreach (var type in new[] { typeof(ZNet), typeof(ZNetScene), typeof(ZoneSystem), typeof(EnvMan), typeof(Game), typeof(DungeonDB), typeof(ObjectDB), typeof(Hud) })
+    new GameObject(type.Name).AddComponent(type);
+new ZDOMan(); new ZRoutedRpc(); ZNet.World = new World();
+
+var plugin = new GameObject("BepInEx_Manager").AddComponent<DungeonsPlugin>();
+Console.WriteLine("started: " + ModuleLife.Running("dungeons"));
+foreach (var page in Settings.Pages.Values)
+    foreach (var entry in page.Entries) Console.WriteLine($"setting {page.Id}/{entry.Key}: {entry.Label}");
+foreach (var method in Harmony.GetAllPatchedMethods()) Console.WriteLine($"patched {method.DeclaringType}.{method.Name}");
+
+var update = typeof(DungeonsPlugin).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic);
+for (int frame = 0; frame < 3; frame++) { Time.Advance(1f); update.Invoke(plugin, null); }
+Console.WriteLine($"frames: {Time.frameCount}, routed handlers: {string.Join(", ", RoutedRpcGuard.Guarded)} ({ZRoutedRpc.instance.m_functions.Count} in the router)");

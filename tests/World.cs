@@ -1,0 +1,46 @@
+// One stand-in world with the plug-in started as the loader starts it; every test of the
+// plug-in's jobs shares it, since the plug-in keeps its state in statics.
+using System;
+using System.Reflection;
+using CyriBex.Dungeons;
+using UnityEngine;
+using Xunit;
+
+public sealed class TestWorld
+{
+    public readonly DungeonsPlugin Plugin;
+    static readonly MethodInfo UpdateMethod = typeof(DungeonsPlugin).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic);
+
+    public TestWorld()
+    {
+        BepInEx.Paths.ConfigPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dungeons-tests-" + Guid.NewGuid());
+        foreach (var type in new[] { typeof(ZNet), typeof(ZNetScene), typeof(ZoneSystem), typeof(EnvMan), typeof(Game), typeof(DungeonDB), typeof(ObjectDB), typeof(Hud) })
+            new GameObject(type.Name).AddComponent(type);
+        new ZDOMan(); new ZRoutedRpc(); ZNet.World = new World();
+        Plugin = new GameObject("BepInEx_Manager").AddComponent<DungeonsPlugin>();
+        Frame();
+    }
+
+
+    public void Frame(float seconds = 1f) { Time.Advance(seconds); UpdateMethod.Invoke(Plugin, null); }
+
+    /// <summary>Moves world time to the start of the given day.</summary>
+    public static void SetDay(int day) => ZNet.instance.m_netTime = day * (double)EnvMan.instance.m_dayLengthSec;
+
+    /// <summary>A prefab: an inactive-init object registered with the scene under its name.</summary>
+    public static GameObject Prefab(string name, params Type[] components)
+    {
+        ZNetView.m_forceDisableInit = true;
+        try
+        {
+            var go = new GameObject(name);
+            foreach (var type in components) go.AddComponent(type);
+            ZNetScene.instance.m_namedPrefabs[name.GetStableHashCode()] = go;
+            return go;
+        }
+        finally { ZNetView.m_forceDisableInit = false; }
+    }
+}
+
+[CollectionDefinition("world")]
+public sealed class WorldCollection : ICollectionFixture<TestWorld> { }
