@@ -12,6 +12,9 @@ BepInEx.Paths.ConfigPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), 
 foreach (var type in new[] { typeof(ZNet), typeof(ZNetScene), typeof(ZoneSystem), typeof(EnvMan), typeof(Game), typeof(DungeonDB), typeof(ObjectDB), typeof(Hud) })
     new GameObject(type.Name).AddComponent(type);
 new ZDOMan(); new ZRoutedRpc(); ZNet.World = new World();
+System.IO.Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
+// An older config with the shared respawn values, which Init migrates to the camp and dungeon ones.
+System.IO.File.WriteAllText(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, DungeonsPlugin.Guid + ".cfg"), "[Settings]\nrespawn = true\nrespawn_days = 5\n");
 
 var plugin = new GameObject("BepInEx_Manager").AddComponent<DungeonsPlugin>();
 Console.WriteLine("started: " + ModuleLife.Running("dungeons"));
@@ -22,3 +25,9 @@ foreach (var method in Harmony.GetAllPatchedMethods()) Console.WriteLine($"patch
 var update = typeof(DungeonsPlugin).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic);
 for (int frame = 0; frame < 3; frame++) { Time.Advance(1f); update.Invoke(plugin, null); }
 Console.WriteLine($"frames: {Time.frameCount}, routed handlers: {string.Join(", ", RoutedRpcGuard.Guarded)} ({ZRoutedRpc.instance.m_functions.Count} in the router)");
+
+var config = plugin.Config;
+Console.WriteLine($"respawn migration: camp days {config[new("Settings", "respawn_camp_days")].GetSerializedValue()}, dungeon days {config[new("Settings", "respawn_dungeon_days")].GetSerializedValue()}");
+Jobs.Reward();
+Jobs.ChestRefill();
+Jobs.CampRespawn(ZDOMan.instance);

@@ -570,7 +570,7 @@ public class Container : MonoBehaviour
         else m_inventory.RemoveAll();
     }
     public void CheckForChanges() { if (m_nview != null && m_nview.IsValid()) Load(); }
-    public void RPC_RequestOpen(long uid, long playerID) { if (m_nview.IsOwner()) m_inUse = true; }
+    public void RPC_RequestOpen(long uid, long playerID) { }
     public void RPC_RequestStack(long uid, long playerID) { }
     public void RPC_RequestTakeAll(long uid, long playerID) { if (!m_nview.IsOwner()) return; m_inventory.RemoveAll(); Save(); }
 }
