@@ -80,3 +80,62 @@ static class Jobs
         UnityEngine.Object.Destroy(player.gameObject);
     }
 }
+
+static class GuardJobs
+{
+    public static ZNetView Door(Vector3 at, long owner)
+    {
+        var view = new GameObject("dungeon_door").AddComponent<ZNetView>();
+        view.transform.position = at; view.GetZDO().SetPosition(at); view.GetZDO().SetOwner(owner);
+        return view;
+    }
+
+    /// <summary>Plays this process as client 2 or as server 1 of the routed calls.</summary>
+    public static void Role(bool server) { ZNet.instance.m_isServer = server; ZRoutedRpc.instance.m_id = server ? 1 : 2; ZRoutedRpc.instance.m_serverPeerID = 1; }
+
+    public static void Guard(Action frame)
+    {
+        var site = new GameObject("Crypt2").AddComponent<Location>();
+        site.m_hasInterior = true; site.transform.position = new Vector3(1280, 0, -1280);
+        var door = Door(new Vector3(1280, 5000, -1270), 2);
+        var player = new GameObject("Player").AddComponent<Player>();
+        player.transform.position = new Vector3(1285, 5000, -1280);
+        Role(server: true);
+        Console.WriteLine("guard: server, player inside, door blocked " + DungeonGuard.Blocked(door, () => { }));
+        player.transform.position = new Vector3(1285, 0, -1300);
+        Console.WriteLine("guard: server, player outside, door blocked " + DungeonGuard.Blocked(door, () => { }));
+        Role(server: false);
+        var rpc = ZRoutedRpc.instance; int sent = rpc.m_sent.Count; bool retried = false;
+        Console.WriteLine("guard: client asks, blocked meanwhile " + DungeonGuard.Blocked(door, () => retried = !DungeonGuard.Blocked(door, () => { })));
+        var query = rpc.m_sent[sent];
+        Role(server: true); rpc.Deliver(query, 2);
+        var reply = rpc.m_sent[^1];
+        Role(server: false); rpc.Deliver(reply, 1);
+        Console.WriteLine($"guard: {query.Method} answered by {reply.Method} clear={reply.Args[2]}, retried and passed {retried}");
+        retried = false;
+        DungeonGuard.Blocked(door, () => retried = true);
+        query = rpc.m_sent[^1];
+        frame(); UnityEngine.Time.Advance(6f); frame();
+        Role(server: true); rpc.Deliver(query, 2); reply = rpc.m_sent[^1];
+        Role(server: false); rpc.Deliver(reply, 1);
+        Console.WriteLine("guard: a reply after five seconds finds its query dropped, retried " + retried);
+        Role(server: true);
+        UnityEngine.Object.Destroy(player.gameObject);
+    }
+
+    public static void Routes()
+    {
+        var rpc = new ZRoutedRpc(); ZRoutedRpc.instance = rpc;
+        var routes = new DungeonRoutes();
+        var mine = new RoutedMethod<int, int>((_, _, _) => { });
+        routes.Add("Job_A", mine); routes.Add("Job_B", new RoutedMethod<int, int>((_, _, _) => { }));
+        rpc.m_functions["Job_B".GetStableHashCode()] = new RoutedMethod<int, int>((_, _, _) => { });
+        Console.WriteLine($"routes: with Job_B taken attach={routes.TryAttach(rpc)}, table holds {rpc.m_functions.Count}");
+        rpc.m_functions.Clear();
+        Console.WriteLine($"routes: free table attach={routes.TryAttach(rpc)}, table holds {rpc.m_functions.Count}");
+        var other = new RoutedMethod<int, int>((_, _, _) => { });
+        rpc.m_functions["Job_B".GetStableHashCode()] = other;
+        routes.Detach(rpc);
+        Console.WriteLine($"routes: after detach table holds {rpc.m_functions.Count}, the replaced Job_B kept {rpc.m_functions.ContainsValue(other)}");
+    }
+}

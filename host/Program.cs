@@ -31,3 +31,7 @@ Console.WriteLine($"respawn migration: camp days {config[new("Settings", "respaw
 Jobs.Reward();
 Jobs.ChestRefill();
 Jobs.CampRespawn(ZDOMan.instance);
+var router = ZRoutedRpc.instance;
+GuardJobs.Guard(() => update.Invoke(plugin, null));
+GuardJobs.Routes();
+ZRoutedRpc.instance = router;

@@ -395,6 +395,15 @@ public class ZRoutedRpc
         handler.Invoke(m_id, pkg);
     }
     public void InvokeRoutedRPC(string method, params object[] args) => InvokeRoutedRPC(Everybody, method, args);
+    /// <summary>Runs a call that another peer sent, as that peer would receive it here.</summary>
+    public void Deliver((long Target, string Method, object[] Args) call, long sender)
+    {
+        if (!m_functions.TryGetValue(call.Method.GetStableHashCode(), out var handler)) return;
+        var pkg = new ZPackage();
+        foreach (var arg in call.Args) RoutedArgs.Write(pkg, arg);
+        pkg.SetPos(0);
+        handler.Invoke(sender, pkg);
+    }
 }
 
 public interface RoutedMethodBase { void Invoke(long sender, ZPackage pkg); }

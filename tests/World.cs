@@ -9,6 +9,7 @@ using Xunit;
 public sealed class TestWorld
 {
     public readonly DungeonsPlugin Plugin;
+    public readonly ZRoutedRpc Router;
     static readonly MethodInfo UpdateMethod = typeof(DungeonsPlugin).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic);
 
     public TestWorld()
@@ -16,7 +17,7 @@ public sealed class TestWorld
         BepInEx.Paths.ConfigPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dungeons-tests-" + Guid.NewGuid());
         foreach (var type in new[] { typeof(ZNet), typeof(ZNetScene), typeof(ZoneSystem), typeof(EnvMan), typeof(Game), typeof(DungeonDB), typeof(ObjectDB), typeof(Hud) })
             new GameObject(type.Name).AddComponent(type);
-        new ZDOMan(); new ZRoutedRpc(); ZNet.World = new World();
+        new ZDOMan(); Router = new ZRoutedRpc(); ZNet.World = new World();
         Plugin = new GameObject("BepInEx_Manager").AddComponent<DungeonsPlugin>();
         Frame();
     }
