@@ -139,3 +139,19 @@ static class GuardJobs
         Console.WriteLine($"routes: after detach table holds {rpc.m_functions.Count}, the replaced Job_B kept {rpc.m_functions.ContainsValue(other)}");
     }
 }
+
+static class SiteJobs
+{
+    public static LocationProxy Reset()
+    {
+        var proxy = Site.Place(new Vector2s(5, 5), 1234);
+        var zdo = proxy.m_nview.GetZDO();
+        DungeonReset.TryRead(zdo, out var record);
+        Console.WriteLine($"reset: proxy {zdo.m_uid} enrolled, last day {record.LastDay}, due day {record.DueDay}, hold {record.Hold}");
+        var generator = DungeonReset.FindGenerator(proxy.transform.position + new Vector3(0, 5000, 0));
+        long generation = generator.GetLong("cyribex.dungeons.reset.generation".GetStableHashCode());
+        int stamped = ZDOMan.instance.m_objectsByID.Values.Count(z => z.GetLong("cyribex.dungeons.reset.origin".GetStableHashCode()) == generation);
+        Console.WriteLine($"contents: generator {generator.m_uid} generation {generation}, {stamped} objects carry it, rooms {generator.GetInt(ZDOVars.s_rooms)}");
+        return proxy;
+    }
+}

@@ -8,6 +8,7 @@ using CyriBex.Dungeons;
 using HarmonyLib;
 using UnityEngine;
 
+BepInEx.Logging.Logger.Listener = Console.WriteLine;
 BepInEx.Paths.ConfigPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dungeons-host-" + Environment.ProcessId);
 foreach (var type in new[] { typeof(ZNet), typeof(ZNetScene), typeof(ZoneSystem), typeof(EnvMan), typeof(Game), typeof(DungeonDB), typeof(ObjectDB), typeof(Hud) })
     new GameObject(type.Name).AddComponent(type);
@@ -35,3 +36,4 @@ var router = ZRoutedRpc.instance;
 GuardJobs.Guard(() => update.Invoke(plugin, null));
 GuardJobs.Routes();
 ZRoutedRpc.instance = router;
+SiteJobs.Reset();

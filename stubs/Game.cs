@@ -493,12 +493,27 @@ public class ZoneSystem : MonoBehaviour
         position = Vector3.zero;
         return false;
     }
-    /// <summary>Places the location's prefab at the position and gives its objects records.</summary>
+    /// <summary>
+    /// Places a location: in Full mode, as when its zone is first generated, a proxy is created and
+    /// assigned the location, and the objects get records; otherwise only the objects are placed.
+    /// </summary>
     public GameObject SpawnLocation(ZoneLocation location, int seed, Vector3 pos, Quaternion rot, SpawnMode mode)
     {
-        var root = Instantiate(location.m_prefab.Asset, pos, rot);
-        foreach (var generator in root.GetComponentsInChildren<DungeonGenerator>()) generator.Generate(seed, mode);
-        return root;
+        LocationProxy proxy = null;
+        if (mode == SpawnMode.Full)
+        {
+            proxy = Instantiate(m_locationProxyPrefab, pos, rot).GetComponent<LocationProxy>();
+            proxy.SetLocation(location.Hash, seed, false);
+        }
+        ZNetView.m_forceDisableInit = mode == SpawnMode.Client;
+        try
+        {
+            var root = Instantiate(location.m_prefab.Asset, pos, rot);
+            foreach (var generator in root.GetComponentsInChildren<DungeonGenerator>()) generator.Generate(seed, mode);
+            if (proxy != null) { root.transform.SetParent(proxy.transform); proxy.m_instance = root; }
+            return root;
+        }
+        finally { ZNetView.m_forceDisableInit = false; }
     }
     public class ZoneLocation
     {
@@ -766,7 +781,8 @@ public class DungeonGenerator : MonoBehaviour
     {
         var start = m_availableRooms.Find(r => r.RoomInPrefab.m_entrance);
         if (start == null) return false;
-        PlaceRoom(start, transform.position, transform.rotation, null, mode);
+        var entrance = start.RoomInPrefab.GetEntrance();
+        PlaceRoom(start, transform.position - transform.rotation * entrance.transform.localPosition, transform.rotation, null, mode);
         return true;
     }
     /// <summary>Joins a random fitting room to a random open connection.</summary>
@@ -789,7 +805,7 @@ public class DungeonGenerator : MonoBehaviour
     {
         var room = data.RoomInPrefab;
         var joint = Array.Find(room.GetConnections(), c => c.m_type == open.m_type);
-        var rot = open.transform.rotation * Quaternion.Inverse(joint.transform.localRotation) * Quaternion.Euler(0, 180, 0);
+        var rot = open.transform.rotation * Quaternion.Euler(0, 180, 0) * Quaternion.Inverse(joint.transform.localRotation);
         var pos = open.transform.position - rot * joint.transform.localPosition;
         if (TestCollision(room, pos, rot)) return false;
         var placed = PlaceRoom(data, pos, rot, open, mode);
@@ -815,10 +831,12 @@ public class DungeonGenerator : MonoBehaviour
             if (door?.m_prefab != null) Instantiate(door.m_prefab, connection.transform.position, connection.transform.rotation).transform.SetParent(transform);
         }
     }
-    /// <summary>True when the room's box at the pose overlaps a placed room's box.</summary>
+    /// <summary>True when the room's box at the pose leaves the zone or overlaps a placed room's box.</summary>
     public bool TestCollision(Room room, Vector3 pos, Quaternion rot)
     {
         var box = new Bounds(pos, Extent(room, rot) - Vector3.one * 0.2f);
+        var zone = new Bounds(m_zoneCenter, m_zoneSize);
+        if (!zone.Contains(box.min) || !zone.Contains(box.max)) return true;
         foreach (var placed in m_placedRooms)
         {
             var other = new Bounds(placed.transform.position, Extent(placed, placed.transform.rotation));
@@ -1028,7 +1046,7 @@ public class Location : MonoBehaviour
 public class LocationProxy : MonoBehaviour
 {
     public ZNetView m_nview;
-    GameObject m_instance;
+    public GameObject m_instance;
     public void Awake() => m_nview = GetComponent<ZNetView>();
     public void SetLocation(int location, int seed, bool spawnNow)
     {
