@@ -155,3 +155,32 @@ static class SiteJobs
         return proxy;
     }
 }
+
+static class SwapJobs
+{
+    static readonly System.Reflection.FieldInfo Job = typeof(DungeonSwap).GetField("_job", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+    /// <summary>Runs the server's daily pass on the given day, then frames until no reset job is left.</summary>
+    public static int RunDay(int day, int frames = 2000)
+    {
+        ZNet.instance.m_netTime = day * (double)EnvMan.instance.m_dayLengthSec;
+        ZNet.instance.SendNetTime();
+        int ran = 0;
+        do { Time.Advance(1f / 60f); ZNet.instance.Update(); ran++; } while (Job.GetValue(null) != null && ran < frames);
+        return ran;
+    }
+
+    public static void Swap(LocationProxy proxy)
+    {
+        var player = new GameObject("Player").AddComponent<Player>();
+        player.transform.position = new Vector3(-3000, 0, -3000);
+        Player.m_localPlayer = player;
+        var inside = proxy.transform.position + new Vector3(0, 5000, 0);
+        var before = DungeonReset.FindGenerator(inside);
+        int frames = RunDay(39);
+        Console.WriteLine($"swap: day 39 not due, generator {before.m_uid} kept ({frames} frames)");
+        frames = RunDay(40);
+        var after = DungeonReset.FindGenerator(inside);
+        DungeonReset.TryRead(proxy.m_nview.GetZDO(), out var record);
+        Console.WriteLine($"swap: day 40 due, generator {before.m_uid} -> {after?.m_uid} with {after?.GetInt(ZDOVars.s_rooms)} rooms in {frames} frames, old record gone {ZDOMan.instance.GetZDO(before.m_uid) == null}, next due day {record.DueDay}");
+    }
+}

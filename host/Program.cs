@@ -36,4 +36,4 @@ var router = ZRoutedRpc.instance;
 GuardJobs.Guard(() => update.Invoke(plugin, null));
 GuardJobs.Routes();
 ZRoutedRpc.instance = router;
-SiteJobs.Reset();
+SwapJobs.Swap(SiteJobs.Reset());

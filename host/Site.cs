@@ -24,6 +24,8 @@ public static class Site
         go.transform.localPosition = local; go.transform.localRotation = Quaternion.Euler(0, yaw, 0);
         foreach (var type in components) go.AddComponent(type);
         ZNetView.m_forceDisableInit = false;
+        // A networked part is also known to the scene as a prefab of its own name.
+        if (go.GetComponent<ZNetView>() != null) ZNetScene.instance.m_namedPrefabs[name.GetStableHashCode()] = go;
         return go;
     }
 
@@ -68,13 +70,15 @@ public static class Site
         return zoneLocation;
     }
 
-    /// <summary>Generates a Crypt2 site in the zone as the zone system does when the zone is first made.</summary>
+    /// <summary>Generates a Crypt2 site in the zone as the zone system does when the zone is first made, then loads it.</summary>
     public static LocationProxy Place(Vector2s zone, int seed)
     {
         var location = Crypt();
         var at = ZoneSystem.GetZonePos(zone);
         ZoneSystem.instance.m_loadedZones.Add(zone);
         ZoneSystem.instance.m_locationInstances[zone] = new ZoneSystem.LocationInstance { m_location = location, m_position = at, m_placed = true };
-        return ZoneSystem.instance.SpawnLocation(location, seed, at, Quaternion.identity, ZoneSystem.SpawnMode.Full).GetComponentInParent<LocationProxy>();
+        var proxy = ZoneSystem.instance.SpawnLocation(location, seed, at, Quaternion.identity, ZoneSystem.SpawnMode.Full).GetComponentInParent<LocationProxy>();
+        proxy.SpawnLocation();
+        return proxy;
     }
 }

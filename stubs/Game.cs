@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
+[assembly: System.Diagnostics.Debuggable(System.Diagnostics.DebuggableAttribute.DebuggingModes.Default | System.Diagnostics.DebuggableAttribute.DebuggingModes.DisableOptimizations)]
+
 /// <summary>A world object's synced record: values stored under stable name hashes.</summary>
 public class ZDO
 {
@@ -816,12 +818,18 @@ public class DungeonGenerator : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void PlaceEndCaps(ZoneSystem.SpawnMode mode)
     {
-        for (int i = 0; i < m_openConnections.Count; i++) PlaceEndCap(m_openConnections[i], mode);
-    }
-    void PlaceEndCap(RoomConnection open, ZoneSystem.SpawnMode mode)
-    {
-        var cap = m_availableRooms.Find(r => r.RoomInPrefab.m_endCap && Array.Exists(r.RoomInPrefab.GetConnections(), c => c.m_type == open.m_type));
-        if (cap != null) PlaceRoom(cap, open.transform.position, open.transform.rotation, open, mode);
+        for (int i = 0; i < m_openConnections.Count; i++)
+        {
+            RoomConnection open = m_openConnections[i];
+            foreach (DungeonDB.RoomData data in m_availableRooms)
+            {
+                Room cap = data.RoomInPrefab;
+                if (!cap.m_endCap || !cap.HaveConnection(open)) continue;
+                if (TestCollision(cap, open.transform.position, open.transform.rotation)) continue;
+                PlaceRoom(data, open.transform.position, open.transform.rotation, open, mode);
+                break;
+            }
+        }
     }
     public void PlaceDoors(ZoneSystem.SpawnMode mode)
     {
@@ -1054,12 +1062,14 @@ public class LocationProxy : MonoBehaviour
         m_nview.GetZDO().Set(ZDOVars.s_seed, seed);
         if (spawnNow) SpawnLocation();
     }
+    /// <summary>Makes the location stand (placing it when the zone was not generated here); true when it stands.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool SpawnLocation()
     {
         var zdo = m_nview.GetZDO();
         var location = ZoneSystem.instance.GetLocation(zdo.GetInt(ZDOVars.s_location));
-        if (location == null || m_instance != null) return false;
+        if (location == null) return false;
+        if (m_instance != null) return true;
         m_instance = ZoneSystem.instance.SpawnLocation(location, zdo.GetInt(ZDOVars.s_seed), transform.position, transform.rotation, ZoneSystem.SpawnMode.Client);
         m_instance.transform.SetParent(transform);
         return true;

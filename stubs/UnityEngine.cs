@@ -162,7 +162,7 @@ namespace UnityEngine
     public class Object
     {
         public string name { get; set; } = "";
-        static readonly HashSet<Object> Destroyed = new();
+        static readonly HashSet<Object> Destroyed = new(ReferenceEqualityComparer.Instance);
         protected bool IsDestroyed => Destroyed.Contains(this);
         public static bool operator ==(Object a, Object b)
         {
