@@ -184,3 +184,29 @@ static class SwapJobs
         Console.WriteLine($"swap: day 40 due, generator {before.m_uid} -> {after?.m_uid} with {after?.GetInt(ZDOVars.s_rooms)} rooms in {frames} frames, old record gone {ZDOMan.instance.GetZDO(before.m_uid) == null}, next due day {record.DueDay}");
     }
 }
+
+static class ReturnJobs
+{
+    static string Spawn(Vector3 at, GameObject prefab = null)
+    {
+        Game.instance.m_playerPrefab = prefab;
+        var player = Game.instance.SpawnPlayer(at);
+        var line = $"at {player.transform.position}, cooldown {player.m_teleportCooldown}";
+        UnityEngine.Object.Destroy(player.gameObject);
+        return line;
+    }
+
+    public static void Return(LocationProxy proxy)
+    {
+        var site = proxy.transform.position;
+        Console.WriteLine("return: spawn inside, no room there -> " + Spawn(site + new Vector3(20, 5100, 20)));
+        Console.WriteLine("return: spawn inside the entrance room -> " + Spawn(site + new Vector3(0, 5000, 4)));
+        Console.WriteLine("return: spawn on the surface -> " + Spawn(site + new Vector3(40, 0, 40)));
+        // A player already teleporting refuses the move, and keeps its own cooldown.
+        var busy = new GameObject("Player").AddComponent<Player>();
+        busy.m_teleporting = true; busy.m_teleportCooldown = 0.5f;
+        Player.GetAllPlayers().Remove(busy);
+        Console.WriteLine("return: spawn inside while teleporting -> " + Spawn(site + new Vector3(20, 5100, 20), busy.gameObject));
+        Game.instance.m_playerPrefab = null;
+    }
+}

@@ -36,4 +36,6 @@ var router = ZRoutedRpc.instance;
 GuardJobs.Guard(() => update.Invoke(plugin, null));
 GuardJobs.Routes();
 ZRoutedRpc.instance = router;
-SwapJobs.Swap(SiteJobs.Reset());
+var proxy = SiteJobs.Reset();
+ReturnJobs.Return(proxy);
+SwapJobs.Swap(proxy);

@@ -1016,7 +1016,9 @@ public class Game : MonoBehaviour
     /// <summary>Creates the local player at the spawn point.</summary>
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
-        var player = Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity).GetComponent<Player>();
+        Player player;
+        if (m_playerPrefab != null) player = Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity).GetComponent<Player>();
+        else { player = new GameObject("Player").AddComponent<Player>(); player.transform.position = spawnPoint; }
         Player.m_localPlayer = player;
         return player;
     }

@@ -225,15 +225,23 @@ namespace UnityEngine
         /// <summary>Copies the object tree; component fields are copied by value, as the engine's clone does.</summary>
         internal GameObject Clone(Vector3 position, Quaternion rotation)
         {
-            var copy = CloneTree(null);
+            var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+            var copy = CloneTree(null, map);
+            // As the engine does, references into the copied tree point at the copies.
+            foreach (var c in copy.GetComponentsInChildren<Component>(true))
+                for (var type = c.GetType(); type != typeof(Component); type = type.BaseType)
+                    foreach (var field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                        if (typeof(Object).IsAssignableFrom(field.FieldType) && field.GetValue(c) is Object target && map.TryGetValue(target, out var remapped))
+                            field.SetValue(c, remapped);
             copy.transform.position = position;
             copy.transform.rotation = rotation;
             foreach (var c in copy.GetComponentsInChildren<Component>(true)) c.Created_();
             return copy;
         }
-        GameObject CloneTree(Transform parent)
+        GameObject CloneTree(Transform parent, Dictionary<Object, Object> map)
         {
             var copy = new GameObject(parent == null ? name + "(Clone)" : name) { _active = _active, layer = layer };
+            map[this] = copy; map[transform] = copy.transform;
             copy.transform.SetParent(parent);
             copy.transform.localPosition = transform.localPosition;
             copy.transform.localRotation = transform.localRotation;
@@ -241,10 +249,11 @@ namespace UnityEngine
             foreach (var c in Components)
             {
                 var clone = (Component)c.Copy();
+                map[c] = clone;
                 clone.Attach(copy);
                 copy.Components.Add(clone);
             }
-            foreach (var child in transform.Children) child.gameObject.CloneTree(copy.transform);
+            foreach (var child in transform.Children) child.gameObject.CloneTree(copy.transform, map);
             return copy;
         }
     }

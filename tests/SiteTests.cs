@@ -1,0 +1,76 @@
+using System.Linq;
+using System.Reflection;
+using CyriBex.Dungeons;
+using UnityEngine;
+using Xunit;
+
+[Collection("world")]
+public class SiteTests
+{
+    static readonly FieldInfo Job = typeof(DungeonSwap).GetField("_job", BindingFlags.NonPublic | BindingFlags.Static);
+    static readonly int Generation = "cyribex.dungeons.reset.generation".GetStableHashCode(), Origin = "cyribex.dungeons.reset.origin".GetStableHashCode();
+    readonly TestWorld _world;
+    public SiteTests(TestWorld world) { _world = world; }
+
+    static void RunDay(int day)
+    {
+        TestWorld.SetDay(day);
+        ZNet.instance.SendNetTime();
+        for (int frame = 0; frame == 0 || Job.GetValue(null) != null && frame < 2000; frame++) { Time.Advance(1f / 60f); ZNet.instance.Update(); }
+    }
+
+    [Fact]
+    public void GeneratedSiteIsEnrolledStampedGrownAndRenewedWhenDue()
+    {
+        TestWorld.SetDay(200);
+        var player = new GameObject("Player").AddComponent<Player>();
+        player.transform.position = new Vector3(3000, 0, 3000);
+        Player.m_localPlayer = player;
+        try
+        {
+            var proxy = Site.Place(new Vector2s(-6, 7), 99);
+            Assert.True(DungeonReset.TryRead(proxy.m_nview.GetZDO(), out var record));
+            Assert.Equal(210, record.DueDay);
+            var inside = proxy.transform.position + new Vector3(0, 5000, 0);
+            var generator = DungeonReset.FindGenerator(inside);
+            long generation = generator.GetLong(Generation);
+            Assert.NotEqual(0L, generation);
+            Assert.True(ZDOMan.instance.m_objectsByID.Values.Count(z => z.GetLong(Origin) == generation) >= 36);
+            RunDay(209);
+            Assert.Same(generator, DungeonReset.FindGenerator(inside));
+            RunDay(210);
+            var renewed = DungeonReset.FindGenerator(inside);
+            Assert.NotSame(generator, renewed);
+            Assert.Null(ZDOMan.instance.GetZDO(generator.m_uid));
+            Assert.True(DungeonReset.TryRead(proxy.m_nview.GetZDO(), out record));
+            Assert.Equal(220, record.DueDay);
+        }
+        finally { Object.Destroy(player.gameObject); }
+    }
+
+    static Player Spawn(Vector3 at, GameObject prefab = null)
+    {
+        Game.instance.m_playerPrefab = prefab;
+        try { return Game.instance.SpawnPlayer(at); } finally { Game.instance.m_playerPrefab = null; }
+    }
+
+    [Fact]
+    public void PlayerSpawningInsideOutsideAnyRoomIsMovedToTheEntrancePortal()
+    {
+        TestWorld.SetDay(300);
+        var site = Site.Place(new Vector2s(-8, -8), 5).transform.position;
+        var moved = Spawn(site + new Vector3(20, 5100, 20));
+        Assert.Equal(site + new Vector3(0, 0, 7), moved.transform.position);
+        Object.Destroy(moved.gameObject);
+        var inRoom = Spawn(site + new Vector3(0, 5000, 4));
+        Assert.Equal(site + new Vector3(0, 5000, 4), inRoom.transform.position);
+        Object.Destroy(inRoom.gameObject);
+        var busy = new GameObject("Player").AddComponent<Player>();
+        busy.m_teleporting = true; busy.m_teleportCooldown = 0.5f;
+        Player.GetAllPlayers().Remove(busy);
+        var refused = Spawn(site + new Vector3(20, 5100, 20), busy.gameObject);
+        Assert.Equal(0.5f, refused.m_teleportCooldown);
+        Assert.True(Character.InInterior(refused.transform.position));
+        Object.Destroy(refused.gameObject);
+    }
+}
