@@ -210,3 +210,94 @@ static class ReturnJobs
         Game.instance.m_playerPrefab = null;
     }
 }
+
+static class OccupancyJobs
+{
+    static readonly int AwayKey = "cyribex.dungeons.reset.away".GetStableHashCode();
+    static string Away(ZDO proxy) => string.Join(",", DungeonOccupancyRules.ReadAway(proxy.GetByteArray(AwayKey)));
+
+    /// <summary>A remote player: its peer and its character record, both at the position.</summary>
+    public static ZNetPeer Peer(long uid, long playerID, Vector3 at)
+    {
+        if (Game.instance.m_playerPrefab == null) Game.instance.m_playerPrefab = new GameObject("Player");
+        var character = ZDOMan.instance.CreateNewZDO(at, "Player".GetStableHashCode());
+        character.SetOwner(uid); character.Set(ZDOVars.s_playerID, playerID);
+        var peer = new ZNetPeer { m_uid = uid, m_playerID = playerID, m_refPos = at, m_characterID = character.m_uid };
+        ZNet.instance.m_peers.Add(peer);
+        return peer;
+    }
+
+    public static void Occupancy(LocationProxy site)
+    {
+        var proxy = site.m_nview.GetZDO();
+        var inside = site.transform.position + new Vector3(0, 5000, 4);
+        var peer = Peer(77, 7007, inside);
+        ZNet.instance.Disconnect(peer);
+        Console.WriteLine($"occupancy: peer 77 disconnected inside, away on the proxy [{Away(proxy)}], reset held {DungeonOccupancy.HasAway(proxy)}");
+        var back = Peer(78, 7007, inside);
+        ZNet.instance.RPC_ServerSyncedPlayerData(back.m_rpc, new ZPackage());
+        Console.WriteLine($"occupancy: back inside [{Away(proxy)}]");
+        back.m_refPos = site.transform.position + new Vector3(30, 0, 30);
+        ZDOMan.instance.GetZDO(back.m_characterID).SetPosition(back.m_refPos);
+        ZNet.instance.RPC_ServerSyncedPlayerData(back.m_rpc, new ZPackage());
+        Console.WriteLine($"occupancy: character and reference outside [{Away(proxy)}]");
+        ZNet.instance.m_peers.Remove(back);
+        var local = new GameObject("Player").AddComponent<Player>();
+        local.m_playerID = 8008; local.transform.position = inside; Player.m_localPlayer = local;
+        Game.instance.m_shuttingDown = true;
+        Game.instance.SavePlayerProfile(true);
+        Game.instance.m_shuttingDown = false;
+        Console.WriteLine($"occupancy: host logged out inside [{Away(proxy)}]");
+        local.transform.position = site.transform.position + new Vector3(30, 0, 30);
+        ZNet.instance.SendNetTime();
+        Console.WriteLine($"occupancy: host back outside, net time tick [{Away(proxy)}]");
+        UnityEngine.Object.Destroy(local.gameObject);
+    }
+}
+
+static class AdmissionJobs
+{
+    public static void Admission(LocationProxy site)
+    {
+        var door = site.GetComponentsInChildren<Teleport>().First(t => !Character.InInterior(t.transform.position));
+        var player = new GameObject("Player").AddComponent<Player>();
+        Player.m_localPlayer = player;
+        void Stand() { player.transform.position = door.transform.position + new Vector3(1, 0, 0); player.m_teleportCooldown = 10f; }
+        Stand();
+        GuardJobs.Role(server: true);
+        bool used = door.Interact(player, false, false);
+        Console.WriteLine($"admission: host uses the entrance -> used {used}, inside {Character.InInterior(player.transform.position)}");
+        Stand();
+        GuardJobs.Role(server: false);
+        var rpc = ZRoutedRpc.instance;
+        used = door.Interact(player, false, false);
+        var request = rpc.m_sent[^1];
+        Console.WriteLine($"admission: client uses it -> used {used}, sent {request.Method} token {request.Args[1]}");
+        GuardJobs.Role(server: true);
+        OccupancyJobs.Peer(2, 2002, player.transform.position);
+        rpc.Deliver(request, 2);
+        var reply = rpc.m_sent[^1];
+        GuardJobs.Role(server: false);
+        rpc.Deliver(reply, 1);
+        Console.WriteLine($"admission: server answers {reply.Method} granted {reply.Args[2]}; replayed, inside {Character.InInterior(player.transform.position)}");
+        Stand(); UnityEngine.Time.Advance(5f);
+        door.Interact(player, false, false);
+        request = rpc.m_sent[^1];
+        GuardJobs.Role(server: true);
+        OccupancyJobs.Peer(3, 3003, site.transform.position + new Vector3(200, 0, 200));
+        rpc.Deliver(request, 3);
+        reply = rpc.m_sent[^1];
+        GuardJobs.Role(server: false);
+        rpc.Deliver(reply, 1);
+        Console.WriteLine($"admission: a request from a peer far from the entrance is granted {reply.Args[2]}; inside {Character.InInterior(player.transform.position)}");
+        GuardJobs.Role(server: true);
+        var id = site.m_nview.GetZDO().m_uid;
+        Console.WriteLine($"admission: reservations hold the site {DungeonAdmission.Blocks(id)}");
+        foreach (var peer in ZNet.instance.m_peers.ToArray()) ZNet.instance.Disconnect(peer);
+        player.transform.position = site.transform.position + new Vector3(40, 0, 40);
+        UnityEngine.Time.Advance(13f);
+        ZNet.instance.SendNetTime();
+        Console.WriteLine($"admission: peers departed and the host's lease ended outside, site held {DungeonAdmission.Blocks(id)}, departed holder recorded away {DungeonOccupancy.HasAway(site.m_nview.GetZDO())}");
+        UnityEngine.Object.Destroy(player.gameObject);
+    }
+}

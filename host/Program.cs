@@ -39,3 +39,5 @@ ZRoutedRpc.instance = router;
 var proxy = SiteJobs.Reset();
 ReturnJobs.Return(proxy);
 SwapJobs.Swap(proxy);
+OccupancyJobs.Occupancy(proxy);
+AdmissionJobs.Admission(proxy);
