@@ -301,3 +301,60 @@ static class AdmissionJobs
         UnityEngine.Object.Destroy(player.gameObject);
     }
 }
+
+static class SweepJobs
+{
+    sealed class Connected : ISocket { public bool IsConnected() => true; }
+
+    /// <summary>Frames until the sweep ends, printing each new status line of the dialog.</summary>
+    static void Run(CyriBex.UI.KitDialog dialog)
+    {
+        string last = null;
+        for (int frame = 0; frame < 20000 && (DungeonSweep.Active || last == null); frame++)
+        {
+            if (dialog.Texts[0].text != last) Console.WriteLine("sweep: dialog line '" + (last = dialog.Texts[0].text) + "'");
+            Time.Advance(1f / 60f); ZNet.instance.Update();
+        }
+        if (dialog.Texts[0].text != last) Console.WriteLine("sweep: dialog line '" + dialog.Texts[0].text + "'");
+    }
+
+    public static void Sweep()
+    {
+        GuardJobs.Role(server: true);
+        var button = CyriBex.Core.Settings.Pages.Values.SelectMany(p => p.Buttons).First(b => b.Key == "reset_all");
+        Player.m_localPlayer = null;
+        Console.WriteLine($"sweep: button shown without a local player {button.Visible}");
+        var player = new GameObject("Player").AddComponent<Player>(); Player.m_localPlayer = player;
+        player.transform.position = new Vector3(-3000, 0, -3000);
+        Console.WriteLine($"sweep: button shown to the host {button.Visible}");
+        button.Click();
+        var dialog = CyriBex.UI.Kit.Current;
+        Console.WriteLine($"sweep: dialog '{dialog.Title}' buttons [{string.Join(", ", dialog.Buttons.Select(b => b.Label))}]");
+        dialog.Buttons.First(b => b.Primary).Click();
+        Run(dialog);
+        Console.WriteLine($"sweep: button now labelled {dialog.Buttons[0].Label}");
+        dialog.Buttons[0].Click();
+        button.Click(); dialog = CyriBex.UI.Kit.Current;
+        dialog.Buttons.First(b => b.Primary).Click();
+        dialog.Buttons[0].Click();
+        Console.WriteLine("sweep: cancelled at once");
+        Run(dialog);
+        dialog.Buttons[0].Click();
+        var rpc = ZRoutedRpc.instance;
+        var peer = OccupancyJobs.Peer(4, 4004, new Vector3(-2900, 0, -2900));
+        peer.m_socket = new Connected(); peer.m_rpc.m_hostName = "guest";
+        int sent = rpc.m_sent.Count;
+        rpc.Deliver((1, "MW_Dungeons_ResetAll", new object[] { 7, false }), 4);
+        Console.WriteLine($"sweep: request from non-admin peer 4 -> running {DungeonSweep.Active}, replies {rpc.m_sent.Count - sent}");
+        ZNet.instance.m_adminList.Add("guest");
+        rpc.Deliver((1, "MW_Dungeons_ResetAll", new object[] { 7, false }), 4);
+        var status = rpc.m_sent[^1];
+        Console.WriteLine($"sweep: request from admin peer 4 -> running {DungeonSweep.Active}, {status.Method} to {status.Target} [{string.Join(", ", status.Args)}]");
+        rpc.Deliver((1, "MW_Dungeons_ResetAll", new object[] { 7, true }), 4);
+        for (int frame = 0; frame < 20000 && DungeonSweep.Active; frame++) { Time.Advance(1f / 60f); ZNet.instance.Update(); }
+        status = rpc.m_sent[^1];
+        Console.WriteLine($"sweep: peer 4 cancels -> running {DungeonSweep.Active}, last {status.Method} [{string.Join(", ", status.Args)}]");
+        ZNet.instance.m_peers.Remove(peer);
+        UnityEngine.Object.Destroy(player.gameObject);
+    }
+}

@@ -39,5 +39,6 @@ ZRoutedRpc.instance = router;
 var proxy = SiteJobs.Reset();
 ReturnJobs.Return(proxy);
 SwapJobs.Swap(proxy);
+SweepJobs.Sweep();
 OccupancyJobs.Occupancy(proxy);
 AdmissionJobs.Admission(proxy);
