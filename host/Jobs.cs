@@ -358,3 +358,31 @@ static class SweepJobs
         UnityEngine.Object.Destroy(player.gameObject);
     }
 }
+
+static class MapJobs
+{
+    public static void Notes(LocationProxy site)
+    {
+        var pin = site.transform.position + new Vector3(3, 0, 4);
+        GuardJobs.Role(server: true);
+        DungeonMapNotes.Forget();
+        var first = DungeonMapNotes.Note(pin.x, pin.z);
+        DungeonMapNotes.Send();
+        var note = DungeonMapNotes.Note(pin.x, pin.z);
+        Console.WriteLine($"map notes: server, first look '{first.Line}', after Send '{note.Line}' for proxy {note.UserId}:{note.LocalId}");
+        Console.WriteLine($"map notes: server, a pin 30 units off '{DungeonMapNotes.Note(pin.x + 30, pin.z).Line}'");
+        var server = new ZNetPeer { m_uid = 1, m_server = true }; var client = new ZNetPeer { m_uid = 2 };
+        ZNet.instance.m_peers.AddRange(new[] { server, client });
+        var rpc = ZRoutedRpc.instance;
+        GuardJobs.Role(server: false);
+        DungeonMapNotes.Forget(); Time.Advance(3f);
+        DungeonMapNotes.Note(pin.x, pin.z); DungeonMapNotes.Send();
+        var ask = rpc.m_sent[^1];
+        GuardJobs.Role(server: true); rpc.Deliver(ask, 2);
+        var answer = rpc.m_sent[^1];
+        GuardJobs.Role(server: false); rpc.Deliver(answer, 1);
+        Console.WriteLine($"map notes: client asks {ask.Method}, server answers {answer.Method}, line '{DungeonMapNotes.Note(pin.x, pin.z).Line}'");
+        GuardJobs.Role(server: true);
+        ZNet.instance.m_peers.Remove(server); ZNet.instance.m_peers.Remove(client);
+    }
+}

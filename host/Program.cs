@@ -39,6 +39,7 @@ ZRoutedRpc.instance = router;
 var proxy = SiteJobs.Reset();
 ReturnJobs.Return(proxy);
 SwapJobs.Swap(proxy);
+MapJobs.Notes(proxy);
 SweepJobs.Sweep();
 OccupancyJobs.Occupancy(proxy);
 AdmissionJobs.Admission(proxy);
