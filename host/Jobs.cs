@@ -386,3 +386,55 @@ static class MapJobs
         ZNet.instance.m_peers.Remove(server); ZNet.instance.m_peers.Remove(client);
     }
 }
+
+static class HoldJobs
+{
+    static string Hover(Teleport door) => door.GetHoverText().Replace('\n', '|');
+    static void SetDay(double day) => ZNet.instance.m_netTime = day * EnvMan.instance.m_dayLengthSec;
+
+    static Teleport Door(LocationProxy site) => site.GetComponentsInChildren<Teleport>().First(t => !Character.InInterior(t.transform.position));
+
+    public static void Countdown(LocationProxy site)
+    {
+        foreach (var day in new[] { 40.0, 48.25, 49.5 }) { SetDay(day); Console.WriteLine($"hover: day {day} '{Hover(Door(site))}'"); }
+    }
+
+    public static void Hold(LocationProxy site)
+    {
+        var door = Door(site);
+        var zdo = site.m_nview.GetZDO();
+        var inside = site.transform.position + new Vector3(0, 5000, 0);
+        var player = new GameObject("Player").AddComponent<Player>();
+        player.transform.position = new Vector3(-3000, 0, -3000); Player.m_localPlayer = player;
+        var before = DungeonReset.FindGenerator(inside);
+        SwapJobs.RunDay(50);
+        DungeonReset.TryRead(zdo, out var record);
+        Console.WriteLine($"reset: day 50 due, a departed player away -> hold {record.Hold}, generator kept {DungeonReset.FindGenerator(inside) == before}, hover '{Hover(door)}'");
+        var peer = OccupancyJobs.Peer(5, 2002, site.transform.position + new Vector3(300, 0, 300));
+        ZNet.instance.RPC_ServerSyncedPlayerData(peer.m_rpc, new ZPackage());
+        SwapJobs.RunDay(50);
+        DungeonReset.TryRead(zdo, out record);
+        Console.WriteLine($"reset: the player came back outside, recheck -> hold {record.Hold}, generator renewed {DungeonReset.FindGenerator(inside) != before}, next due day {record.DueDay}");
+        ZNet.instance.m_peers.Remove(peer);
+        DungeonReset.Write(zdo, new DungeonRecord(record.LastDay, record.DueDay, DungeonHold.Paused, record.Layout));
+        Console.WriteLine($"hover: paused '{Hover(door)}'");
+        DungeonReset.Write(zdo, new DungeonRecord(record.LastDay, 50, DungeonHold.Occupied, record.Layout));
+        Console.WriteLine($"hover: past due and occupied '{Hover(door)}'");
+        DungeonReset.Write(zdo, new DungeonRecord(record.LastDay, 50, DungeonHold.None, record.Layout));
+        Console.WriteLine($"hover: past due '{Hover(door)}'");
+        DungeonReset.Write(zdo, record);
+        zdo.SetOwner(2);
+        Console.WriteLine($"reset: toggle on, a client takes the proxy -> owner {zdo.GetOwner()}");
+        var toggle = (CyriBex.Core.Setting<bool>)CyriBex.Core.Settings.Pages["dungeons"].Entries.First(e => e.Key == "reset_layouts").Setting;
+        toggle.Value = false;
+        zdo.SetOwner(2);
+        var other = Site.Place(new Vector2s(-6, 4), 99);
+        before = DungeonReset.FindGenerator(inside);
+        SwapJobs.RunDay(80);
+        Console.WriteLine($"reset: toggle off, owner {zdo.GetOwner()}, new site enrolled {DungeonReset.TryRead(other.m_nview.GetZDO(), out _)}, day 80 generator kept {DungeonReset.FindGenerator(inside) == before}, hover '{Hover(door)}'");
+        toggle.Value = true;
+        SetDay(80); DungeonReset.Visit(site.transform.position);
+        Console.WriteLine($"reset: toggle on again, visited proxy owner {zdo.GetOwner()}");
+        UnityEngine.Object.Destroy(player.gameObject);
+    }
+}

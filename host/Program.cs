@@ -40,6 +40,8 @@ var proxy = SiteJobs.Reset();
 ReturnJobs.Return(proxy);
 SwapJobs.Swap(proxy);
 MapJobs.Notes(proxy);
+HoldJobs.Countdown(proxy);
 SweepJobs.Sweep();
 OccupancyJobs.Occupancy(proxy);
 AdmissionJobs.Admission(proxy);
+HoldJobs.Hold(proxy);
