@@ -8,7 +8,7 @@ using UnityEngine;
 
 static class Jobs
 {
-    static GameObject Prefab(string name, params Type[] components)
+    internal static GameObject Prefab(string name, params Type[] components)
     {
         ZNetView.m_forceDisableInit = true;
         var go = new GameObject(name);
@@ -399,7 +399,7 @@ static class HoldJobs
         foreach (var day in new[] { 40.0, 48.25, 49.5 }) { SetDay(day); Console.WriteLine($"hover: day {day} '{Hover(Door(site))}'"); }
     }
 
-    public static void Hold(LocationProxy site)
+    public static LocationProxy Hold(LocationProxy site)
     {
         var door = Door(site);
         var zdo = site.m_nview.GetZDO();
@@ -436,5 +436,61 @@ static class HoldJobs
         SetDay(80); DungeonReset.Visit(site.transform.position);
         Console.WriteLine($"reset: toggle on again, visited proxy owner {zdo.GetOwner()}");
         UnityEngine.Object.Destroy(player.gameObject);
+        return other;
+    }
+}
+
+static class ContentsJobs
+{
+    static readonly int GenerationKey = "cyribex.dungeons.reset.generation".GetStableHashCode();
+    static string Holds(DungeonContents.Plan plan) => $"interior {plan.InteriorContents}, property {plan.PlayerProperty}, loose {plan.LooseItem}, open chest {plan.OpenChest}, retire {plan.Retire.Count}";
+
+    static ZDO Placed(Vector3 at, string prefab, Action<ZDO> set)
+    {
+        var zdo = ZDOMan.instance.CreateNewZDO(at, prefab.GetStableHashCode());
+        set(zdo);
+        return zdo;
+    }
+
+    public static void Inspect(LocationProxy site, LocationProxy other)
+    {
+        var proxy = site.m_nview.GetZDO();
+        var generator = DungeonReset.FindGenerator(site.transform.position + new Vector3(0, 5000, 0));
+        Console.WriteLine("contents: interior plan " + Holds(DungeonContents.InspectLayout(generator)));
+        var piece = Placed(site.transform.position + new Vector3(0, 5000, 4), "wood_wall", z => z.Set(ZDOVars.s_creator, 42L));
+        var wolf = Placed(site.transform.position + new Vector3(2, 5000, 4), "Wolf", z => z.Set(ZDOVars.s_tamed, true));
+        Console.WriteLine("contents: with a built wall and a tamed wolf inside, plan " + Holds(DungeonContents.InspectLayout(generator)));
+        ZDOMan.instance.DestroyZDO(piece);
+        Console.WriteLine("contents: the wolf alone, site plan " + Holds(DungeonContents.InspectSite(proxy, false)));
+        ZDOMan.instance.DestroyZDO(wolf);
+        Jobs.Prefab("chest_hildir2", typeof(ItemDrop));
+        var reward = Placed(site.transform.position + new Vector3(6, 0, 6), "chest_hildir2", _ => { });
+        var wall = Placed(site.transform.position + new Vector3(-6, 0, 6), "wood_wall", z => z.Set(ZDOVars.s_creator, 42L));
+        Console.WriteLine("contents: surface plan with a reward chest and a built wall " + Holds(DungeonContents.InspectSite(proxy, true)));
+        ZDOMan.instance.DestroyZDO(reward); ZDOMan.instance.DestroyZDO(wall);
+        long generation = generator.GetLong(GenerationKey);
+        generator.Set(GenerationKey, 0L);
+        Console.WriteLine("contents: the same generator without a generation (legacy fixtures) " + Holds(DungeonContents.InspectLayout(generator)));
+        generator.Set(GenerationKey, generation);
+
+        var rooms = DungeonLayout.Read(generator, out var reason);
+        Console.WriteLine($"layout: per-room keys read {rooms?.Count} rooms (reason '{reason}'), {DungeonLayout.Playable(rooms)} playable");
+        var packed = new System.IO.MemoryStream(); var writer = new System.IO.BinaryWriter(packed);
+        writer.Write(rooms.Count);
+        foreach (var room in rooms)
+        {
+            var angles = room.Rotation.eulerAngles;
+            writer.Write(room.Hash); writer.Write(room.Position.x); writer.Write(room.Position.y); writer.Write(room.Position.z);
+            writer.Write(angles.x); writer.Write(angles.y); writer.Write(angles.z);
+        }
+        var copy = ZDOMan.instance.CreateNewZDO(generator.GetPosition(), generator.GetPrefab());
+        copy.Set(ZDOVars.s_roomData, packed.ToArray());
+        var unpacked = DungeonLayout.Read(copy, out reason);
+        Console.WriteLine($"layout: packed room data read {unpacked?.Count} rooms, same as the keys {DungeonLayout.Same(rooms, unpacked)}");
+        copy.Set(ZDOVars.s_roomData, packed.ToArray()[..^3]);
+        Console.WriteLine($"layout: truncated packed data -> {DungeonLayout.Read(copy, out reason)?.Count.ToString() ?? "refused"} ({reason})");
+        ZDOMan.instance.DestroyZDO(copy);
+        var otherRooms = DungeonLayout.Read(DungeonReset.FindGenerator(other.transform.position + new Vector3(0, 5000, 0)));
+        Console.WriteLine($"layout: the other site's {otherRooms?.Count} rooms same as this one's {DungeonLayout.Same(rooms, otherRooms ?? new())}");
     }
 }

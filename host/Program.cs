@@ -44,4 +44,4 @@ HoldJobs.Countdown(proxy);
 SweepJobs.Sweep();
 OccupancyJobs.Occupancy(proxy);
 AdmissionJobs.Admission(proxy);
-HoldJobs.Hold(proxy);
+ContentsJobs.Inspect(proxy, HoldJobs.Hold(proxy));
