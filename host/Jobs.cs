@@ -214,7 +214,7 @@ static class ReturnJobs
 static class OccupancyJobs
 {
     static readonly int AwayKey = "cyribex.dungeons.reset.away".GetStableHashCode();
-    static string Away(ZDO proxy) => string.Join(",", DungeonOccupancyRules.ReadAway(proxy.GetByteArray(AwayKey)));
+    public static string Away(ZDO proxy) => string.Join(",", DungeonOccupancyRules.ReadAway(proxy.GetByteArray(AwayKey)));
 
     /// <summary>A remote player: its peer and its character record, both at the position.</summary>
     public static ZNetPeer Peer(long uid, long playerID, Vector3 at)
@@ -252,6 +252,27 @@ static class OccupancyJobs
         ZNet.instance.SendNetTime();
         Console.WriteLine($"occupancy: host back outside, net time tick [{Away(proxy)}]");
         UnityEngine.Object.Destroy(local.gameObject);
+    }
+}
+
+static class UnknownJobs
+{
+    static readonly System.Reflection.FieldInfo Deadlines = typeof(DungeonOccupancy).GetField("UnknownDeadlines", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+    static int Tracked => ((System.Collections.ICollection)Deadlines.GetValue(null)).Count;
+
+    public static void Unknown(LocationProxy site)
+    {
+        var proxy = site.m_nview.GetZDO();
+        var inside = site.transform.position + new Vector3(0, 5000, 4);
+        ZNet.instance.Disconnect(new ZNetPeer { m_uid = 90, m_refPos = inside });
+        Console.WriteLine($"occupancy: an unidentified peer left inside, away on the proxy [{OccupancyJobs.Away(proxy)}], deadlines tracked {Tracked}, reset held {DungeonOccupancy.HasAway(proxy)}");
+        ZNet.instance.m_netTime += (DungeonReset.Interval + 1) * (double)EnvMan.instance.m_dayLengthSec;
+        ZNet.instance.SendNetTime();
+        Console.WriteLine($"occupancy: {DungeonReset.Interval + 1} days later, away [{OccupancyJobs.Away(proxy)}], deadlines tracked {Tracked}");
+        ZNet.instance.Disconnect(new ZNetPeer { m_uid = 91, m_refPos = inside });
+        int before = Tracked;
+        ZDOMan.instance.ShutDown();
+        Console.WriteLine($"occupancy: world shut down, deadlines tracked {before} -> {Tracked}");
     }
 }
 

@@ -45,3 +45,4 @@ SweepJobs.Sweep();
 OccupancyJobs.Occupancy(proxy);
 AdmissionJobs.Admission(proxy);
 ContentsJobs.Inspect(proxy, HoldJobs.Hold(proxy));
+UnknownJobs.Unknown(proxy);
