@@ -255,6 +255,33 @@ static class OccupancyJobs
     }
 }
 
+static class ExitJobs
+{
+    public static void Exit(LocationProxy site)
+    {
+        var exit = site.GetComponentsInChildren<Teleport>().First(t => Character.InInterior(t.transform.position));
+        var server = new ZNetPeer { m_uid = 1, m_server = true };
+        ZNet.instance.m_peers.Add(server);
+        ZDOMan.instance.m_peers.Add(new ZDOMan.ZDOPeer { m_peer = server });
+        var player = new GameObject("Player").AddComponent<Player>();
+        Player.m_localPlayer = player;
+        player.transform.position = exit.transform.position + new Vector3(1, 0, 0); player.m_teleportCooldown = 10f;
+        GuardJobs.Role(server: false);
+        for (int i = 0; i < 3; i++) ZDOMan.instance.m_clientChangeQueue.Add(ZDOMan.instance.CreateNewZDO(exit.transform.position + new Vector3(i, 0, 2), "Pickable_Item".GetStableHashCode()).m_uid);
+        bool used = exit.Interact(player, false, false);
+        Console.WriteLine($"admission: client leaves through the exit -> used {used}, on the surface {!Character.InInterior(player.transform.position)}, 3 interior changes queued");
+        for (int sync = 1; sync <= 4; sync++)
+        {
+            int sent = server.m_rpc.m_sent.Count;
+            ZNet.instance.SendServerSyncPlayerData(server);
+            Console.WriteLine($"admission: player-data sync {sync}: sent {server.m_rpc.m_sent.Count > sent}, changes still queued {ZDOMan.instance.m_clientChangeQueue.Count}");
+        }
+        GuardJobs.Role(server: true);
+        ZNet.instance.m_peers.Remove(server); ZDOMan.instance.m_peers.Clear();
+        UnityEngine.Object.Destroy(player.gameObject);
+    }
+}
+
 static class UnknownJobs
 {
     static readonly System.Reflection.FieldInfo Deadlines = typeof(DungeonOccupancy).GetField("UnknownDeadlines", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);

@@ -45,4 +45,5 @@ SweepJobs.Sweep();
 OccupancyJobs.Occupancy(proxy);
 AdmissionJobs.Admission(proxy);
 ContentsJobs.Inspect(proxy, HoldJobs.Hold(proxy));
+ExitJobs.Exit(proxy);
 UnknownJobs.Unknown(proxy);

@@ -2,6 +2,7 @@
 // containers, spawners and dungeon generation, with only the members the plug-in calls.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 [assembly: System.Diagnostics.Debuggable(System.Diagnostics.DebuggableAttribute.DebuggingModes.Default | System.Diagnostics.DebuggableAttribute.DebuggingModes.DisableOptimizations)]
@@ -206,7 +207,15 @@ public class ZDOMan
     public void ResetBeforeLoad() { m_objectsByID.Clear(); Array.Clear(m_objectsBySector); m_portalObjects.Clear(); }
     public void ShutDown() { }
     public void PrepareSave() { }
-    public void SendZDOs(ZDOPeer peer, bool flush) { foreach (var id in m_clientChangeQueue) if (GetZDO(id) is { } zdo) peer.m_zdos[id] = new ZDOPeer.PeerZDOInfo(zdo.DataRevision, zdo.OwnerRevision, Time.time); m_clientChangeQueue.Clear(); }
+    /// <summary>Sends one queued object per call, as one packet would.</summary>
+    public void SendZDOs(ZDOPeer peer, bool flush)
+    {
+        foreach (var id in m_clientChangeQueue.Take(1).ToList())
+        {
+            if (GetZDO(id) is { } zdo) peer.m_zdos[id] = new ZDOPeer.PeerZDOInfo(zdo.DataRevision, zdo.OwnerRevision, Time.time);
+            m_clientChangeQueue.Remove(id);
+        }
+    }
 }
 
 public static class ZDOPool { public static void Release(ZDO zdo) { } }
@@ -261,7 +270,7 @@ public class ZNet : MonoBehaviour
     public void SaveWorld(bool sync) { }
     public void StopAll() { }
     public void SendNetTime() { }
-    public void SendServerSyncPlayerData(ZNetPeer peer) { }
+    public void SendServerSyncPlayerData(ZNetPeer peer) => peer.m_rpc.Invoke("ServerSyncedPlayerData", new ZPackage());
     public void RPC_ServerSyncedPlayerData(ZRpc rpc, ZPackage data) { }
 }
 
