@@ -185,6 +185,28 @@ static class SwapJobs
     }
 }
 
+static class FenceJobs
+{
+    /// <summary>Holds the swap's save fence as a rebuild does, and calls the game's save and replication meanwhile.</summary>
+    public static void Fence()
+    {
+        var fence = (DungeonSaveFence)typeof(DungeonSwap).GetField("SaveFence", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+        var saves = ZNet.instance.m_saves; saves.Clear();
+        var peer = new ZDOMan.ZDOPeer { m_peer = new ZNetPeer { m_uid = 9 } };
+        var change = ZDOMan.instance.CreateNewZDO(new Vector3(2000, 0, 2000), "Pickable_Item".GetStableHashCode());
+        ZDOMan.instance.m_clientChangeQueue.Add(change.m_uid);
+        fence.Begin();
+        ZNet.instance.SaveWorld(false); ZNet.instance.SaveWorld(true); ZNet.instance.SaveWorld(false);
+        ZDOMan.instance.SendZDOs(peer, true);
+        string snapshot;
+        try { ZDOMan.instance.PrepareSave(); snapshot = "taken"; } catch (InvalidOperationException e) { snapshot = "refused: " + e.Message; }
+        Console.WriteLine($"swap: during a rebuild 3 saves asked, {saves.Count} ran; replication sent {peer.m_zdos.Count}; snapshot {snapshot}");
+        fence.Complete(() => { }, sync => ZNet.instance.SaveWorld(sync));
+        ZDOMan.instance.SendZDOs(peer, true);
+        Console.WriteLine($"swap: after it, saves replayed [{string.Join(", ", saves.Select(sync => sync ? "sync" : "async"))}], replication sent {peer.m_zdos.Count}, busy {DungeonSwap.Busy}");
+    }
+}
+
 static class ReturnJobs
 {
     static string Spawn(Vector3 at, GameObject prefab = null)

@@ -39,6 +39,7 @@ ZRoutedRpc.instance = router;
 var proxy = SiteJobs.Reset();
 ReturnJobs.Return(proxy);
 SwapJobs.Swap(proxy);
+FenceJobs.Fence();
 MapJobs.Notes(proxy);
 HoldJobs.Countdown(proxy);
 SweepJobs.Sweep();

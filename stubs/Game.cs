@@ -267,7 +267,8 @@ public class ZNet : MonoBehaviour
     public void Update() { m_netTime += Time.deltaTime; }
     public void Disconnect(ZNetPeer peer) { m_peers.Remove(peer); }
     public void Shutdown(bool save = true) { }
-    public void SaveWorld(bool sync) { }
+    public readonly List<bool> m_saves = new();
+    public void SaveWorld(bool sync) => m_saves.Add(sync);
     public void StopAll() { }
     public void SendNetTime() { }
     public void SendServerSyncPlayerData(ZNetPeer peer) => peer.m_rpc.Invoke("ServerSyncedPlayerData", new ZPackage());
