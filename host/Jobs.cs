@@ -81,6 +81,44 @@ static class Jobs
     }
 }
 
+static class RewardJobs
+{
+    static CharacterDrop _companion;
+    static List<KeyValuePair<GameObject, int>> _nested;
+    /// <summary>Another plug-in's postfix, generating a companion's list while the outer one is still open.</summary>
+    [HarmonyLib.HarmonyPostfix, HarmonyLib.HarmonyPriority(HarmonyLib.Priority.First)]
+    static void Companion() { var inner = _companion; _companion = null; if (inner != null) _nested = inner.GenerateDropList(); }
+    static readonly System.Reflection.FieldInfo Given = typeof(DungeonReward).GetField("Given", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+    static readonly System.Reflection.FieldInfo Depth = typeof(DungeonReward).GetField("_depth", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+
+    static CharacterDrop Drop(float health)
+    {
+        var go = new GameObject("Skeleton_Hildir");
+        go.transform.position = new Vector3(-2560, 0, 2560);
+        go.AddComponent<Character>().m_health = health;
+        var drop = go.AddComponent<CharacterDrop>();
+        drop.m_drops.Add(new KeyValuePair<GameObject, int>(Jobs.Prefab("chest_hildir3"), 1));
+        return drop;
+    }
+
+    public static void Nested()
+    {
+        new GameObject("Hildir_cave").AddComponent<Location>().transform.position = new Vector3(-2560, 0, 2560);
+        var harmony = new HarmonyLib.Harmony("example.companion");
+        harmony.Patch(typeof(CharacterDrop).GetMethod(nameof(CharacterDrop.GenerateDropList)), postfix: new HarmonyLib.HarmonyMethod(typeof(RewardJobs), nameof(Companion)));
+        _companion = Drop(10f);
+        var outer = Drop(10f).GenerateDropList();
+        Console.WriteLine($"reward: living boss keeps [{string.Join(", ", outer.Select(d => d.Key.name + " x" + d.Value))}], the companion list nested inside it keeps [{string.Join(", ", _nested.Select(d => d.Key.name))}], depth after {Depth.GetValue(null)}");
+        harmony.UnpatchAll(harmony.Id);
+        var given = (HashSet<string>)Given.GetValue(null);
+        int before = given.Count;
+        Drop(0f).GenerateDropList();
+        Console.WriteLine($"reward: zones granted in memory {before} -> {given.Count} after a kill in a new zone");
+        ZDOMan.instance.ShutDown();
+        Console.WriteLine($"reward: world shut down, zones granted in memory {given.Count}, depth {Depth.GetValue(null)}");
+    }
+}
+
 static class GuardJobs
 {
     public static ZNetView Door(Vector3 at, long owner)

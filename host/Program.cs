@@ -30,6 +30,7 @@ Console.WriteLine($"frames: {Time.frameCount}, routed handlers: {string.Join(", 
 var config = plugin.Config;
 Console.WriteLine($"respawn migration: camp days {config[new("Settings", "respawn_camp_days")].GetSerializedValue()}, dungeon days {config[new("Settings", "respawn_dungeon_days")].GetSerializedValue()}");
 Jobs.Reward();
+RewardJobs.Nested();
 Jobs.ChestRefill();
 Jobs.CampRespawn(ZDOMan.instance);
 var router = ZRoutedRpc.instance;
