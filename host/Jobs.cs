@@ -60,6 +60,63 @@ static class Jobs
         Console.WriteLine($"chest refill: opened on day 13, {chest.m_inventory.NrOfItems()} stacks, stamp {CyriBex.Dungeons.ChestRefill.Stamp(chest)}");
     }
 
+    static CyriBex.Core.Setting<bool> Toggle(string key) => (CyriBex.Core.Setting<bool>)CyriBex.Core.Settings.Pages["dungeons"].Entries.First(e => e.Key == key).Setting;
+
+    public static void ChestRules()
+    {
+        SetDay(100);
+        var chest = LootChest("TreasureChest_blackforest", new Vector3(-400, 0, 200));
+        chest.m_autoDestroyEmpty = true;
+        chest.RPC_RequestTakeAll(0, 0);
+        chest.CheckForChanges();
+        Console.WriteLine($"chest refill: emptied world chest set to destroy when empty, kept {ZDOMan.instance.GetZDO(chest.m_nview.GetZDO().m_uid) != null}, flag back {chest.m_autoDestroyEmpty}");
+        var placed = LootChest("piece_chest_wood", new Vector3(-420, 0, 200));
+        placed.m_nview.GetZDO().Set(ZDOVars.s_creator, 7L);
+        placed.RPC_RequestTakeAll(0, 0);
+        Toggle("chest_refill").Value = false;
+        SetDay(110); chest.RPC_RequestOpen(0, 0); placed.RPC_RequestOpen(0, 0);
+        Console.WriteLine($"chest refill: toggle off, day 110 world chest {chest.m_inventory.NrOfItems()} stacks");
+        Toggle("chest_refill").Value = true;
+        chest.RPC_RequestOpen(0, 0); placed.RPC_RequestOpen(0, 0);
+        Console.WriteLine($"chest refill: toggle on, world chest {chest.m_inventory.NrOfItems()} stacks, the chest a player placed {placed.m_inventory.NrOfItems()} stacks (stamp {CyriBex.Dungeons.ChestRefill.Stamp(placed)})");
+    }
+
+    static CreatureSpawner Spawner(string creature, Vector3 at, Action<GameObject> setup = null)
+    {
+        var prefab = Prefab(creature, typeof(ZNetView), typeof(Character));
+        setup?.Invoke(prefab);
+        var spawner = UnityEngine.Object.Instantiate(Prefab("Spawner_" + creature, typeof(ZNetView), typeof(CreatureSpawner)), at, Quaternion.identity).GetComponent<CreatureSpawner>();
+        spawner.m_creaturePrefab = prefab; spawner.m_respawnTimeMinuts = 0f;
+        spawner.UpdateSpawner();
+        var zdos = ZDOMan.instance;
+        zdos.DestroyZDO(zdos.GetZDO(spawner.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned)));
+        spawner.UpdateSpawner();
+        return spawner;
+    }
+    static bool Spawned(CreatureSpawner spawner) => ZDOMan.instance.GetZDO(spawner.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned)) != null;
+
+    public static void CampRules()
+    {
+        SetDay(200);
+        var player = new GameObject("Player").AddComponent<Player>();
+        player.transform.position = new Vector3(-900, 0, 900);
+        var based = Spawner("Goblin", new Vector3(-900, 0, 930));
+        var wall = new GameObject("wood_wall").AddComponent<Piece>();
+        wall.m_creator = 42; wall.transform.position = based.transform.position + new Vector3(10, 0, 0);
+        var boss = Spawner("Bonemass", new Vector3(-930, 0, 900), p => p.GetComponent<Character>().m_boss = true);
+        var plain = Spawner("Skeleton", new Vector3(-900, 0, 870));
+        Console.WriteLine($"camp respawn: day 200 cleared, stamps: beside a base {CyriBex.Dungeons.CampRespawn.Stamp(based)}, boss {CyriBex.Dungeons.CampRespawn.Stamp(boss)}, plain {CyriBex.Dungeons.CampRespawn.Stamp(plain)}");
+        Toggle("respawn_camps").Value = false;
+        SetDay(215); based.UpdateSpawner(); boss.UpdateSpawner(); plain.UpdateSpawner();
+        Console.WriteLine($"camp respawn: camps toggled off, day 215 spawned: beside a base {Spawned(based)}, boss {Spawned(boss)}, plain {Spawned(plain)}");
+        Toggle("respawn_camps").Value = true;
+        based.UpdateSpawner(); boss.UpdateSpawner(); plain.UpdateSpawner();
+        Console.WriteLine($"camp respawn: camps on again, spawned: beside a base {Spawned(based)}, boss {Spawned(boss)}, plain {Spawned(plain)}");
+        UnityEngine.Object.Destroy(wall.gameObject); based.UpdateSpawner();
+        Console.WriteLine($"camp respawn: the base piece removed, beside it spawned {Spawned(based)}");
+        UnityEngine.Object.Destroy(player.gameObject);
+    }
+
     public static void CampRespawn(ZDOMan zdos)
     {
         SetDay(20);

@@ -32,7 +32,9 @@ Console.WriteLine($"respawn migration: camp days {config[new("Settings", "respaw
 Jobs.Reward();
 RewardJobs.Nested();
 Jobs.ChestRefill();
+Jobs.ChestRules();
 Jobs.CampRespawn(ZDOMan.instance);
+Jobs.CampRules();
 var router = ZRoutedRpc.instance;
 GuardJobs.Guard(() => update.Invoke(plugin, null));
 GuardJobs.Routes();

@@ -605,7 +605,13 @@ public class Container : MonoBehaviour
         if (data.Length != 0) m_inventory.Load(new ZPackage(Convert.FromBase64String(data)));
         else m_inventory.RemoveAll();
     }
-    public void CheckForChanges() { if (m_nview != null && m_nview.IsValid()) Load(); }
+    public void CheckForChanges()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        Load();
+        // An empty chest set to destroy itself when empty is removed by its owner.
+        if (m_autoDestroyEmpty && m_nview.IsOwner() && m_inventory.NrOfItems() == 0) { ZDOMan.instance.DestroyZDO(m_nview.GetZDO()); UnityEngine.Object.Destroy(gameObject); }
+    }
     public void RPC_RequestOpen(long uid, long playerID) { }
     public void RPC_RequestStack(long uid, long playerID) { }
     public void RPC_RequestTakeAll(long uid, long playerID) { if (!m_nview.IsOwner()) return; m_inventory.RemoveAll(); Save(); }
