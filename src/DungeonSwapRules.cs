@@ -110,10 +110,10 @@ namespace CyriBex.Dungeons
             return !requiredPlaced && (rooms * 3 >= goal || freePorts <= 2);
         }
 
-        /// <summary>Good enough to keep: at least one room and at least four fifths of the goal.</summary>
         /// <summary>The pieces a stack of count splits into when each holds at most maximum.</summary>
         public static int SplitCount(int count, int maximum) => (count + maximum - 1) / maximum;
 
+        /// <summary>Good enough to keep: at least one room and at least four fifths of the goal.</summary>
         public static bool GoodSize(int rooms, int goal)
         {
             // 20 rooms for a goal of 24 gives 100 against 96 and passes; 19 gives 95 and fails.
