@@ -109,7 +109,7 @@ namespace BepInEx.Configuration
         public Type SettingType { get; }
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
-        public string GetSerializedValue() => Convert.ToString(BoxedValue, System.Globalization.CultureInfo.InvariantCulture);
+        public string GetSerializedValue() => BoxedValue is bool flag ? (flag ? "true" : "false") : Convert.ToString(BoxedValue, System.Globalization.CultureInfo.InvariantCulture);
         public void SetSerializedValue(string value)
         {
             try { BoxedValue = Convert.ChangeType(value, SettingType, System.Globalization.CultureInfo.InvariantCulture); }

@@ -8,7 +8,6 @@ public class GuardTests
     readonly TestWorld _world;
     public GuardTests(TestWorld world) { _world = world; }
 
-    static void Role(bool server) { ZNet.instance.m_isServer = server; ZRoutedRpc.instance.m_id = server ? 1 : 2; ZRoutedRpc.instance.m_serverPeerID = 1; }
 
     [Fact]
     public void DoorIsBlockedWhileAPlayerIsInsideAndAClientRetriesOnceCleared()
@@ -22,26 +21,26 @@ public class GuardTests
         var rpc = ZRoutedRpc.instance;
         try
         {
-            Role(server: true);
+            TestWorld.Role(server: true);
             Assert.True(DungeonGuard.Blocked(door, () => { }));
             player.transform.position = new Vector3(-630, 0, -1950);
             Assert.False(DungeonGuard.Blocked(door, () => { }));
-            Role(server: false);
+            TestWorld.Role(server: false);
             int retries = 0;
             Assert.True(DungeonGuard.Blocked(door, () => { if (!DungeonGuard.Blocked(door, () => { })) retries++; }));
             var query = rpc.m_sent[^1];
-            Role(server: true); rpc.Deliver(query, 2);
+            TestWorld.Role(server: true); rpc.Deliver(query, 2);
             var reply = rpc.m_sent[^1];
-            Role(server: false); rpc.Deliver(reply, 1); rpc.Deliver(reply, 1);
+            TestWorld.Role(server: false); rpc.Deliver(reply, 1); rpc.Deliver(reply, 1);
             Assert.Equal(1, retries);
             DungeonGuard.Blocked(door, () => retries++);
             query = rpc.m_sent[^1];
             Time.Advance(6f); _world.Frame();
-            Role(server: true); rpc.Deliver(query, 2); reply = rpc.m_sent[^1];
-            Role(server: false); rpc.Deliver(reply, 1);
+            TestWorld.Role(server: true); rpc.Deliver(query, 2); reply = rpc.m_sent[^1];
+            TestWorld.Role(server: false); rpc.Deliver(reply, 1);
             Assert.Equal(1, retries);
         }
-        finally { Role(server: true); Object.Destroy(player.gameObject); }
+        finally { TestWorld.Role(server: true); Object.Destroy(player.gameObject); }
     }
 
     [Fact]

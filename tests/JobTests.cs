@@ -91,4 +91,84 @@ public class JobTests
         }
         finally { Object.Destroy(player.gameObject); }
     }
+
+    static CyriBex.Core.Setting<bool> Toggle(string key) => (CyriBex.Core.Setting<bool>)CyriBex.Core.Settings.Pages["dungeons"].Entries.Find(e => e.Key == key).Setting;
+
+    [Fact]
+    public void EmptiedWorldChestIsKeptAndTheToggleStopsRefills()
+    {
+        TestWorld.SetDay(120);
+        var chest = Chest(new Vector3(2200, 0, 0));
+        chest.m_autoDestroyEmpty = true;
+        chest.RPC_RequestTakeAll(0, 0);
+        chest.CheckForChanges();
+        Assert.NotNull(ZDOMan.instance.GetZDO(chest.m_nview.GetZDO().m_uid));
+        Assert.True(chest.m_autoDestroyEmpty);
+        TestWorld.SetDay(130);
+        Toggle("chest_refill").Value = false;
+        try { chest.RPC_RequestOpen(0, 0); Assert.Equal(0, chest.m_inventory.NrOfItems()); }
+        finally { Toggle("chest_refill").Value = true; }
+        chest.RPC_RequestOpen(0, 0);
+        Assert.Equal(1, chest.m_inventory.NrOfItems());
+    }
+
+    static CreatureSpawner Cleared(string creature, Vector3 at, bool boss = false)
+    {
+        var prefab = TestWorld.Prefab(creature, typeof(ZNetView), typeof(Character));
+        prefab.GetComponent<Character>().m_boss = boss;
+        var spawner = Object.Instantiate(TestWorld.Prefab("Spawner_" + creature, typeof(ZNetView), typeof(CreatureSpawner)), at, Quaternion.identity).GetComponent<CreatureSpawner>();
+        spawner.m_creaturePrefab = prefab; spawner.m_respawnTimeMinuts = 0f;
+        spawner.UpdateSpawner();
+        ZDOMan.instance.DestroyZDO(ZDOMan.instance.GetZDO(spawner.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned)));
+        spawner.UpdateSpawner();
+        return spawner;
+    }
+    static bool Spawned(CreatureSpawner spawner) => ZDOMan.instance.GetZDO(spawner.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned)) != null;
+
+    [Fact]
+    public void SpawnerBesideABaseOrWithCampsOffWaitsAndBossesAreNeverStamped()
+    {
+        TestWorld.SetDay(140);
+        var player = new GameObject("Player").AddComponent<Player>();
+        player.transform.position = new Vector3(-2400, 0, 0);
+        var based = Cleared("Draugr", new Vector3(-2400, 0, 30));
+        var wall = new GameObject("wood_wall").AddComponent<Piece>();
+        wall.m_creator = 42; wall.transform.position = based.transform.position + new Vector3(10, 0, 0);
+        var boss = Cleared("Eikthyr", new Vector3(-2430, 0, 0), boss: true);
+        var plain = Cleared("Neck", new Vector3(-2400, 0, -30));
+        try
+        {
+            Assert.Equal((140, -1, 140), (CampRespawn.Stamp(based), CampRespawn.Stamp(boss), CampRespawn.Stamp(plain)));
+            TestWorld.SetDay(160);
+            Toggle("respawn_camps").Value = false;
+            plain.UpdateSpawner();
+            Assert.False(Spawned(plain));
+            Toggle("respawn_camps").Value = true;
+            based.UpdateSpawner(); boss.UpdateSpawner(); plain.UpdateSpawner();
+            Assert.Equal((false, false, true), (Spawned(based), Spawned(boss), Spawned(plain)));
+            Object.Destroy(wall.gameObject); based.UpdateSpawner();
+            Assert.True(Spawned(based));
+        }
+        finally { Toggle("respawn_camps").Value = true; Object.Destroy(player.gameObject); }
+    }
+
+    [Fact]
+    public void OldSharedRespawnValuesAreMigratedOnce()
+    {
+        var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dungeons-migrate-" + System.Guid.NewGuid() + ".cfg");
+        System.IO.File.WriteAllText(path, "[Settings]\nrespawn = false\nrespawn_days = 4\n");
+        void Bind(BepInEx.Configuration.ConfigFile config) => RespawnConfig.Bind(config, () =>
+        {
+            config.Bind("Settings", "respawn_camps", true); config.Bind("Settings", "respawn_camp_days", 10f);
+            config.Bind("Settings", "respawn_dungeons", true); config.Bind("Settings", "respawn_dungeon_days", 10f);
+        });
+        var first = new BepInEx.Configuration.ConfigFile(path, false);
+        Bind(first);
+        Assert.Equal(("false", "4"), (first[new("Settings", "respawn_camps")].GetSerializedValue(), first[new("Settings", "respawn_dungeon_days")].GetSerializedValue()));
+        first[new("Settings", "respawn_camp_days")].SetSerializedValue("12");
+        first.Save();
+        var second = new BepInEx.Configuration.ConfigFile(path, false);
+        Bind(second);
+        Assert.Equal("12", second[new("Settings", "respawn_camp_days")].GetSerializedValue());
+    }
 }

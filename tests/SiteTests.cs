@@ -7,17 +7,9 @@ using Xunit;
 [Collection("world")]
 public class SiteTests
 {
-    static readonly FieldInfo Job = typeof(DungeonSwap).GetField("_job", BindingFlags.NonPublic | BindingFlags.Static);
     static readonly int Generation = "cyribex.dungeons.reset.generation".GetStableHashCode(), Origin = "cyribex.dungeons.reset.origin".GetStableHashCode();
     readonly TestWorld _world;
     public SiteTests(TestWorld world) { _world = world; }
-
-    static void RunDay(int day)
-    {
-        TestWorld.SetDay(day);
-        ZNet.instance.SendNetTime();
-        for (int frame = 0; frame == 0 || Job.GetValue(null) != null && frame < 2000; frame++) { Time.Advance(1f / 60f); ZNet.instance.Update(); }
-    }
 
     [Fact]
     public void GeneratedSiteIsEnrolledStampedGrownAndRenewedWhenDue()
@@ -36,9 +28,9 @@ public class SiteTests
             long generation = generator.GetLong(Generation);
             Assert.NotEqual(0L, generation);
             Assert.True(ZDOMan.instance.m_objectsByID.Values.Count(z => z.GetLong(Origin) == generation) >= 36);
-            RunDay(209);
+            TestWorld.RunDay(209);
             Assert.Same(generator, DungeonReset.FindGenerator(inside));
-            RunDay(210);
+            TestWorld.RunDay(210);
             var renewed = DungeonReset.FindGenerator(inside);
             Assert.NotSame(generator, renewed);
             Assert.Null(ZDOMan.instance.GetZDO(generator.m_uid));

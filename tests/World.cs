@@ -28,6 +28,37 @@ public sealed class TestWorld
     /// <summary>Moves world time to the start of the given day.</summary>
     public static void SetDay(int day) => ZNet.instance.m_netTime = day * (double)EnvMan.instance.m_dayLengthSec;
 
+    /// <summary>Runs the server's daily pass on the day, then frames until no reset job is left.</summary>
+    public static void RunDay(int day)
+    {
+        SetDay(day);
+        ZNet.instance.SendNetTime();
+        for (int frame = 0; frame == 0 || Job.GetValue(null) != null && frame < 2000; frame++) { Time.Advance(1f / 60f); ZNet.instance.Update(); }
+    }
+    static readonly FieldInfo Job = typeof(DungeonSwap).GetField("_job", BindingFlags.NonPublic | BindingFlags.Static);
+
+    /// <summary>Plays this process as client 2 or as server 1 of the routed calls.</summary>
+    public static void Role(bool server) { ZNet.instance.m_isServer = server; ZRoutedRpc.instance.m_id = server ? 1 : 2; ZRoutedRpc.instance.m_serverPeerID = 1; }
+
+    /// <summary>A remote player: its peer and its character record, both at the position.</summary>
+    public static ZNetPeer Peer(long uid, long playerID, Vector3 at)
+    {
+        if (Game.instance.m_playerPrefab == null) Game.instance.m_playerPrefab = new GameObject("Player");
+        var character = ZDOMan.instance.CreateNewZDO(at, "Player".GetStableHashCode());
+        character.SetOwner(uid); character.Set(ZDOVars.s_playerID, playerID);
+        var peer = new ZNetPeer { m_uid = uid, m_playerID = playerID, m_refPos = at, m_characterID = character.m_uid };
+        ZNet.instance.m_peers.Add(peer);
+        return peer;
+    }
+
+    /// <summary>A local player standing at the position.</summary>
+    public static Player Local(Vector3 at)
+    {
+        var player = new GameObject("Player").AddComponent<Player>();
+        player.transform.position = at; Player.m_localPlayer = player;
+        return player;
+    }
+
     /// <summary>A prefab: an inactive-init object registered with the scene under its name.</summary>
     public static GameObject Prefab(string name, params Type[] components)
     {
