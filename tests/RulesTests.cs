@@ -181,4 +181,37 @@ public class RulesTests
         Assert.Equal(new List<bool> { true }, replays);
         Assert.False(fence.Busy);
     }
+
+    [Fact]
+    public void MixedLayoutRanksOffersAndFitsDoorsFaceToFace()
+    {
+        Assert.Equal(int.MaxValue, DungeonMixRules.Offer(true, false, true, false, true, false, 2));
+        Assert.Equal(2, DungeonMixRules.Offer(false, false, false, true, false, false, 0));
+        Assert.Equal(4, DungeonMixRules.Offer(false, false, true, true, false, false, 1));
+        var ranks = new List<int> { 3, 0, int.MaxValue, 3, 1 };
+        DungeonMixRules.OrderOffers(ranks, rank => rank);
+        Assert.Equal(new List<int> { 0, 1, 3, 3, int.MaxValue }, ranks);
+        Assert.False(DungeonMixRules.Hallway("CorridorRoom", 4, 12, false, false, false));
+        Assert.True(DungeonMixRules.Hallway("Bend_A", 4, 12, false, false, false));
+        Assert.True(DungeonMixRules.DeadEnd(1, false, DungeonMixRules.Terminal("hall", false)));
+        Assert.False(DungeonMixRules.DeadEnd(1, false, DungeonMixRules.Terminal("TreasureRoom", false)));
+        var port = new MixVec(0, 0, 4);
+        DungeonMixRules.Attach(port, MixQuat.Identity, new MixVec(0, 0, -4), MixQuat.HalfTurn, out var pos, out var rot);
+        var door = DungeonMixRules.PortPos(pos, rot, new MixVec(0, 0, -4));
+        Assert.True(DungeonMixRules.Meets(port, DungeonMixRules.Forward(MixQuat.Identity), "door", door,
+            DungeonMixRules.Forward(DungeonMixRules.PortRot(rot, MixQuat.HalfTurn)), "door"));
+        Assert.False(DungeonMixRules.Overlaps(pos, rot, 8, 4, 8, new MixVec(0, 0, 0), MixQuat.Identity, 8, 4, 8));
+        Assert.True(DungeonMixRules.Overlaps(new MixVec(0, 0, 6), rot, 8, 4, 8, new MixVec(0, 0, 0), MixQuat.Identity, 8, 4, 8));
+    }
+
+    [Fact]
+    public void FrostCavesGrowByTwoUpToTheGoalAndRetryFourTimes()
+    {
+        Assert.Equal((12, 25, 9), (FrostCaveRules.Need(10), FrostCaveRules.Need(30), FrostCaveRules.Need(3)));
+        Assert.False(FrostCaveRules.MeetsSize(10, 11));
+        Assert.True(FrostCaveRules.MeetsSize(10, 12));
+        Assert.Equal(FrostCaveDecision.Retry, FrostCaveRules.Decide(3, false));
+        Assert.Equal(FrostCaveDecision.KeepOld, FrostCaveRules.Decide(4, false));
+        Assert.Equal(new[] { "b" }, FrostCaveRules.MissingShrines(new[] { "A", "b" }, new[] { "a" }));
+    }
 }
