@@ -239,6 +239,7 @@ static class SiteJobs
 {
     public static LocationProxy Reset()
     {
+        ZNet.instance.m_netTime = 30 * (double)EnvMan.instance.m_dayLengthSec;
         var proxy = Site.Place(new Vector2s(5, 5), 1234);
         var zdo = proxy.m_nview.GetZDO();
         DungeonReset.TryRead(zdo, out var record);
@@ -562,6 +563,14 @@ static class HoldJobs
     public static void Countdown(LocationProxy site)
     {
         foreach (var day in new[] { 40.0, 48.25, 49.5 }) { SetDay(day); Console.WriteLine($"hover: day {day} '{Hover(Door(site))}'"); }
+        SetDay(40);
+        var fortress = Site.Surface(new Vector2s(-7, -7));
+        var player = new GameObject("Player").AddComponent<Player>();
+        player.transform.position = fortress.transform.position + new Vector3(5, 0, 5); Player.m_localPlayer = player;
+        var hud = new GameObject("Hud").AddComponent<Hud>();
+        hud.UpdateCrosshair(player, 0f);
+        Console.WriteLine($"hover: standing in a surface site, crosshair '{hud.m_hoverName.text}'");
+        UnityEngine.Object.Destroy(player.gameObject);
     }
 
     public static LocationProxy Hold(LocationProxy site)
@@ -577,7 +586,8 @@ static class HoldJobs
         Console.WriteLine($"reset: day 50 due, a departed player away -> hold {record.Hold}, generator kept {DungeonReset.FindGenerator(inside) == before}, hover '{Hover(door)}'");
         var peer = OccupancyJobs.Peer(5, 2002, site.transform.position + new Vector3(300, 0, 300));
         ZNet.instance.RPC_ServerSyncedPlayerData(peer.m_rpc, new ZPackage());
-        SwapJobs.RunDay(50);
+        // Each tick drains one due site; the surface site the sweep marked due may go first.
+        for (int tick = 0; tick < 10 && DungeonReset.FindGenerator(inside) == before; tick++) SwapJobs.RunDay(50);
         DungeonReset.TryRead(zdo, out record);
         Console.WriteLine($"reset: the player came back outside, recheck -> hold {record.Hold}, generator renewed {DungeonReset.FindGenerator(inside) != before}, next due day {record.DueDay}");
         ZNet.instance.m_peers.Remove(peer);

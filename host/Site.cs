@@ -81,4 +81,22 @@ public static class Site
         proxy.SpawnLocation();
         return proxy;
     }
+
+    /// <summary>Places a "CharredFortress" surface site, a location with no interior, in the zone and loads it.</summary>
+    public static LocationProxy Surface(Vector2s zone)
+    {
+        var hash = "CharredFortress".GetStableHashCode();
+        if (ZoneSystem.instance.GetLocation(hash) is not { } location)
+        {
+            Crypt();
+            location = new ZoneSystem.ZoneLocation { m_prefabName = "CharredFortress", m_prefab = new SoftReference<GameObject>(Prefab("CharredFortress", typeof(ZNetView), typeof(Location))), m_exteriorRadius = 32 };
+            ZoneSystem.instance.m_locationsByHash[hash] = location;
+        }
+        var at = ZoneSystem.GetZonePos(zone);
+        ZoneSystem.instance.m_loadedZones.Add(zone);
+        ZoneSystem.instance.m_locationInstances[zone] = new ZoneSystem.LocationInstance { m_location = location, m_position = at, m_placed = true };
+        var proxy = ZoneSystem.instance.SpawnLocation(location, 1, at, Quaternion.identity, ZoneSystem.SpawnMode.Full).GetComponentInParent<LocationProxy>();
+        proxy.SpawnLocation();
+        return proxy;
+    }
 }

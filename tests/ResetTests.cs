@@ -21,6 +21,12 @@ public class ResetTests
         var site = Site.Place(new Vector2s(9, -9), 7);
         var door = Entrance(site);
         Assert.Equal("Enter\nResets in 10 days", door.GetHoverText());
+        var fortress = Site.Surface(new Vector2s(19, 14));
+        var player = TestWorld.Local(fortress.transform.position + new Vector3(5, 0, 5));
+        var hud = new GameObject("Hud").AddComponent<Hud>();
+        hud.UpdateCrosshair(player, 0f);
+        Object.Destroy(player.gameObject);
+        Assert.Equal("Resets in 10 days", hud.m_hoverName.text);
         ZNet.instance.m_netTime = 408.25 * EnvMan.instance.m_dayLengthSec;
         Assert.Equal("Enter\nResets in 1 d 18 h", door.GetHoverText());
         DungeonReset.Write(site.m_nview.GetZDO(), new DungeonRecord(400, 410, DungeonHold.Paused, 0));
