@@ -617,6 +617,19 @@ static class HoldJobs
 
 static class ContentsJobs
 {
+    /// <summary>A site whose generator zone only fits a few rooms: its first layout stays below the goal.</summary>
+    public static void Small()
+    {
+        var generator = ((GameObject)Site.Crypt().m_prefab.Asset).GetComponentInChildren<DungeonGenerator>();
+        var size = generator.m_zoneSize;
+        generator.m_zoneSize = new Vector3(34, 64, 34);
+        var site = Site.Place(new Vector2s(8, -5), 77);
+        generator.m_zoneSize = size;
+        var placed = DungeonReset.FindGenerator(site.transform.position + new Vector3(0, 5000, 0));
+        DungeonReset.TryRead(site.m_nview.GetZDO(), out var record);
+        Console.WriteLine($"contents: a first layout in a small zone has {DungeonLayout.Playable(DungeonLayout.Read(placed))} playable rooms; marked for growth {placed.GetBool(DungeonContents.GrowKey)}, due day {record.DueDay} (manual {record.Manual})");
+    }
+
     static readonly int GenerationKey = "cyribex.dungeons.reset.generation".GetStableHashCode();
     static string Holds(DungeonContents.Plan plan) => $"interior {plan.InteriorContents}, property {plan.PlayerProperty}, loose {plan.LooseItem}, open chest {plan.OpenChest}, retire {plan.Retire.Count}";
 

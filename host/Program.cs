@@ -49,5 +49,6 @@ SweepJobs.Sweep();
 OccupancyJobs.Occupancy(proxy);
 AdmissionJobs.Admission(proxy);
 ContentsJobs.Inspect(proxy, HoldJobs.Hold(proxy));
+ContentsJobs.Small();
 ExitJobs.Exit(proxy);
 UnknownJobs.Unknown(proxy);

@@ -205,6 +205,22 @@ public class ResetTests
     }
 
     [Fact]
+    public void FirstLayoutTooSmallForItsGoalIsRerolledThenMarkedDueToGrow()
+    {
+        TestWorld.SetDay(1300);
+        var generator = ((GameObject)Site.Crypt().m_prefab.Asset).GetComponentInChildren<DungeonGenerator>();
+        var size = generator.m_zoneSize;
+        generator.m_zoneSize = new Vector3(34, 64, 34);
+        LocationProxy site;
+        try { site = Site.Place(new Vector2s(21, -15), 77); } finally { generator.m_zoneSize = size; }
+        var placed = DungeonReset.FindGenerator(Inside(site));
+        Assert.InRange(DungeonLayout.Playable(DungeonLayout.Read(placed)), 2, 35);
+        Assert.False(placed.GetBool(DungeonContents.GrowKey));
+        Assert.True(DungeonReset.TryRead(site.m_nview.GetZDO(), out var record));
+        Assert.True(record.Manual && record.GrowthOnly && record.DueDay == 1300);
+    }
+
+    [Fact]
     public void SavedRoomsReadTheSameFromKeysAndFromPackedData()
     {
         TestWorld.SetDay(1100);
