@@ -105,13 +105,19 @@ static class Jobs
         wall.m_creator = 42; wall.transform.position = based.transform.position + new Vector3(10, 0, 0);
         var boss = Spawner("Bonemass", new Vector3(-930, 0, 900), p => p.GetComponent<Character>().m_boss = true);
         var plain = Spawner("Skeleton", new Vector3(-900, 0, 870));
+        // The plain spawner shares a weighted spawn group with a partner whose creature lives.
+        var partner = UnityEngine.Object.Instantiate(Prefab("Spawner_Skeleton", typeof(ZNetView), typeof(CreatureSpawner)), new Vector3(-905, 0, 870), Quaternion.identity).GetComponent<CreatureSpawner>();
+        partner.m_creaturePrefab = plain.m_creaturePrefab; partner.m_respawnTimeMinuts = 0f; partner.UpdateSpawner();
+        var partnerLink = partner.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned);
+        plain.m_spawnGroup = partner.m_spawnGroup = new CreatureSpawner.Group();
+        plain.m_spawnGroup.m_members.AddRange(new[] { plain, partner });
         Console.WriteLine($"camp respawn: day 200 cleared, stamps: beside a base {CyriBex.Dungeons.CampRespawn.Stamp(based)}, boss {CyriBex.Dungeons.CampRespawn.Stamp(boss)}, plain {CyriBex.Dungeons.CampRespawn.Stamp(plain)}");
         Toggle("respawn_camps").Value = false;
         SetDay(215); based.UpdateSpawner(); boss.UpdateSpawner(); plain.UpdateSpawner();
         Console.WriteLine($"camp respawn: camps toggled off, day 215 spawned: beside a base {Spawned(based)}, boss {Spawned(boss)}, plain {Spawned(plain)}");
         Toggle("respawn_camps").Value = true;
         based.UpdateSpawner(); boss.UpdateSpawner(); plain.UpdateSpawner();
-        Console.WriteLine($"camp respawn: camps on again, spawned: beside a base {Spawned(based)}, boss {Spawned(boss)}, plain {Spawned(plain)}");
+        Console.WriteLine($"camp respawn: camps on again, spawned: beside a base {Spawned(based)}, boss {Spawned(boss)}, plain {Spawned(plain)} (its group partner kept its own creature {partner.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned) == partnerLink})");
         UnityEngine.Object.Destroy(wall.gameObject); based.UpdateSpawner();
         Console.WriteLine($"camp respawn: the base piece removed, beside it spawned {Spawned(based)}");
         UnityEngine.Object.Destroy(player.gameObject);
