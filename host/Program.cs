@@ -52,3 +52,8 @@ ContentsJobs.Inspect(proxy, HoldJobs.Hold(proxy));
 ContentsJobs.Small();
 ExitJobs.Exit(proxy);
 UnknownJobs.Unknown(proxy);
+
+// The loader disables and destroys the plug-in on exit; the module's ledger undoes what Init did.
+typeof(DungeonsPlugin).GetMethod("OnDisable", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(plugin, null);
+typeof(DungeonsPlugin).GetMethod("OnDestroy", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(plugin, null);
+Console.WriteLine($"ended: running {ModuleLife.Running("dungeons")}, patched methods left {Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Any(o => o.StartsWith("miteren.cyribex.dungeons")))}, routed handlers left {ZRoutedRpc.instance.m_functions.Count}");
