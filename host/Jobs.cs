@@ -111,6 +111,10 @@ static class Jobs
         var partnerLink = partner.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned);
         plain.m_spawnGroup = partner.m_spawnGroup = new CreatureSpawner.Group();
         plain.m_spawnGroup.m_members.AddRange(new[] { plain, partner });
+        // A spawner whose creature can't be made this time: its release is undone.
+        var broken = Spawner("Troll", new Vector3(-930, 0, 870));
+        var old = broken.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned);
+        broken.m_creaturePrefab = Prefab("Troll_unmade", typeof(Character));
         Console.WriteLine($"camp respawn: day 200 cleared, stamps: beside a base {CyriBex.Dungeons.CampRespawn.Stamp(based)}, boss {CyriBex.Dungeons.CampRespawn.Stamp(boss)}, plain {CyriBex.Dungeons.CampRespawn.Stamp(plain)}");
         Toggle("respawn_camps").Value = false;
         SetDay(215); based.UpdateSpawner(); boss.UpdateSpawner(); plain.UpdateSpawner();
@@ -118,6 +122,8 @@ static class Jobs
         Toggle("respawn_camps").Value = true;
         based.UpdateSpawner(); boss.UpdateSpawner(); plain.UpdateSpawner();
         Console.WriteLine($"camp respawn: camps on again, spawned: beside a base {Spawned(based)}, boss {Spawned(boss)}, plain {Spawned(plain)} (its group partner kept its own creature {partner.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned) == partnerLink})");
+        broken.UpdateSpawner();
+        Console.WriteLine($"camp respawn: a due spawner whose creature could not be made keeps its old link {broken.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned) == old} and its stamp {CyriBex.Dungeons.CampRespawn.Stamp(broken)}");
         UnityEngine.Object.Destroy(wall.gameObject); based.UpdateSpawner();
         Console.WriteLine($"camp respawn: the base piece removed, beside it spawned {Spawned(based)}");
         UnityEngine.Object.Destroy(player.gameObject);

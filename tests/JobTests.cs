@@ -136,6 +136,9 @@ public class JobTests
         wall.m_creator = 42; wall.transform.position = based.transform.position + new Vector3(10, 0, 0);
         var boss = Cleared("Eikthyr", new Vector3(-2430, 0, 0), boss: true);
         var plain = Cleared("Neck", new Vector3(-2400, 0, -30));
+        var broken = Cleared("Ulv", new Vector3(-2370, 0, -30));
+        var old = broken.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned);
+        broken.m_creaturePrefab = TestWorld.Prefab("Ulv_unmade", typeof(Character));
         try
         {
             Assert.Equal((140, -1, 140), (CampRespawn.Stamp(based), CampRespawn.Stamp(boss), CampRespawn.Stamp(plain)));
@@ -146,6 +149,8 @@ public class JobTests
             Toggle("respawn_camps").Value = true;
             based.UpdateSpawner(); boss.UpdateSpawner(); plain.UpdateSpawner();
             Assert.Equal((false, false, true), (Spawned(based), Spawned(boss), Spawned(plain)));
+            broken.UpdateSpawner();
+            Assert.Equal((old, 140), (broken.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned), CampRespawn.Stamp(broken)));
             Object.Destroy(wall.gameObject); based.UpdateSpawner();
             Assert.True(Spawned(based));
         }
