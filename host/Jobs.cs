@@ -8,15 +8,6 @@ using UnityEngine;
 
 static class Jobs
 {
-    internal static GameObject Prefab(string name, params Type[] components)
-    {
-        ZNetView.m_forceDisableInit = true;
-        var go = new GameObject(name);
-        foreach (var type in components) go.AddComponent(type);
-        ZNetScene.instance.m_namedPrefabs[name.GetStableHashCode()] = go;
-        ZNetView.m_forceDisableInit = false;
-        return go;
-    }
     static void SetDay(int day) => ZNet.instance.m_netTime = day * (double)EnvMan.instance.m_dayLengthSec;
     static string Names(List<KeyValuePair<GameObject, int>> drops) => string.Join(", ", drops.Select(d => d.Key.name + " x" + d.Value));
 
@@ -24,7 +15,7 @@ static class Jobs
     {
         var site = new GameObject("Hildir_crypt").AddComponent<Location>();
         site.transform.position = new Vector3(640, 0, 640);
-        var chest = Prefab("chest_hildir1"); var coins = Prefab("Coins");
+        var chest = Site.Prefab("chest_hildir1"); var coins = Site.Prefab("Coins");
         for (int kill = 1; kill <= 2; kill++)
         {
             var boss = new GameObject("Skeleton_Hildir");
@@ -39,10 +30,10 @@ static class Jobs
 
     public static Container LootChest(string name, Vector3 at)
     {
-        var gem = Prefab("Amber", typeof(ItemDrop));
+        var gem = Site.Prefab("Amber", typeof(ItemDrop));
         gem.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 20;
         if (!ObjectDB.instance.m_items.Contains(gem)) ObjectDB.instance.m_items.Add(gem);
-        var prefab = Prefab(name, typeof(ZNetView), typeof(Container));
+        var prefab = Site.Prefab(name, typeof(ZNetView), typeof(Container));
         prefab.GetComponent<Container>().m_defaultItems.m_drops.Add(new DropTable.DropData { m_item = gem, m_stackMin = 2 });
         return UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<Container>();
     }
@@ -83,9 +74,9 @@ static class Jobs
 
     static CreatureSpawner Spawner(string creature, Vector3 at, Action<GameObject> setup = null)
     {
-        var prefab = Prefab(creature, typeof(ZNetView), typeof(Character));
+        var prefab = Site.Prefab(creature, typeof(ZNetView), typeof(Character));
         setup?.Invoke(prefab);
-        var spawner = UnityEngine.Object.Instantiate(Prefab("Spawner_" + creature, typeof(ZNetView), typeof(CreatureSpawner)), at, Quaternion.identity).GetComponent<CreatureSpawner>();
+        var spawner = UnityEngine.Object.Instantiate(Site.Prefab("Spawner_" + creature, typeof(ZNetView), typeof(CreatureSpawner)), at, Quaternion.identity).GetComponent<CreatureSpawner>();
         spawner.m_creaturePrefab = prefab; spawner.m_respawnTimeMinuts = 0f;
         spawner.UpdateSpawner();
         var zdos = ZDOMan.instance;
@@ -106,7 +97,7 @@ static class Jobs
         var boss = Spawner("Bonemass", new Vector3(-930, 0, 900), p => p.GetComponent<Character>().m_boss = true);
         var plain = Spawner("Skeleton", new Vector3(-900, 0, 870));
         // The plain spawner shares a weighted spawn group with a partner whose creature lives.
-        var partner = UnityEngine.Object.Instantiate(Prefab("Spawner_Skeleton", typeof(ZNetView), typeof(CreatureSpawner)), new Vector3(-905, 0, 870), Quaternion.identity).GetComponent<CreatureSpawner>();
+        var partner = UnityEngine.Object.Instantiate(Site.Prefab("Spawner_Skeleton", typeof(ZNetView), typeof(CreatureSpawner)), new Vector3(-905, 0, 870), Quaternion.identity).GetComponent<CreatureSpawner>();
         partner.m_creaturePrefab = plain.m_creaturePrefab; partner.m_respawnTimeMinuts = 0f; partner.UpdateSpawner();
         var partnerLink = partner.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned);
         plain.m_spawnGroup = partner.m_spawnGroup = new CreatureSpawner.Group();
@@ -114,7 +105,7 @@ static class Jobs
         // A spawner whose creature can't be made this time: its release is undone.
         var broken = Spawner("Troll", new Vector3(-930, 0, 870));
         var old = broken.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned);
-        broken.m_creaturePrefab = Prefab("Troll_unmade", typeof(Character));
+        broken.m_creaturePrefab = Site.Prefab("Troll_unmade", typeof(Character));
         Console.WriteLine($"camp respawn: day 200 cleared, stamps: beside a base {CyriBex.Dungeons.CampRespawn.Stamp(based)}, boss {CyriBex.Dungeons.CampRespawn.Stamp(boss)}, plain {CyriBex.Dungeons.CampRespawn.Stamp(plain)}");
         Toggle("respawn_camps").Value = false;
         SetDay(215); based.UpdateSpawner(); boss.UpdateSpawner(); plain.UpdateSpawner();
@@ -132,8 +123,8 @@ static class Jobs
     public static void CampRespawn(ZDOMan zdos)
     {
         SetDay(20);
-        var creature = Prefab("Greydwarf", typeof(ZNetView), typeof(Character));
-        var spawner = UnityEngine.Object.Instantiate(Prefab("Spawner_Greydwarf", typeof(ZNetView), typeof(CreatureSpawner)), new Vector3(900, 0, -900), Quaternion.identity).GetComponent<CreatureSpawner>();
+        var creature = Site.Prefab("Greydwarf", typeof(ZNetView), typeof(Character));
+        var spawner = UnityEngine.Object.Instantiate(Site.Prefab("Spawner_Greydwarf", typeof(ZNetView), typeof(CreatureSpawner)), new Vector3(900, 0, -900), Quaternion.identity).GetComponent<CreatureSpawner>();
         spawner.m_creaturePrefab = creature; spawner.m_respawnTimeMinuts = 0f;
         var player = new GameObject("Player").AddComponent<Player>();
         player.transform.position = spawner.transform.position + new Vector3(30, 0, 0);
@@ -166,7 +157,7 @@ static class RewardJobs
         go.transform.position = new Vector3(-2560, 0, 2560);
         go.AddComponent<Character>().m_health = health;
         var drop = go.AddComponent<CharacterDrop>();
-        drop.m_drops.Add(new KeyValuePair<GameObject, int>(Jobs.Prefab("chest_hildir3"), 1));
+        drop.m_drops.Add(new KeyValuePair<GameObject, int>(Site.Prefab("chest_hildir3"), 1));
         return drop;
     }
 
@@ -346,25 +337,14 @@ static class OccupancyJobs
     static readonly int AwayKey = "cyribex.dungeons.reset.away".GetStableHashCode();
     public static string Away(ZDO proxy) => string.Join(",", DungeonOccupancyRules.ReadAway(proxy.GetByteArray(AwayKey)));
 
-    /// <summary>A remote player: its peer and its character record, both at the position.</summary>
-    public static ZNetPeer Peer(long uid, long playerID, Vector3 at)
-    {
-        if (Game.instance.m_playerPrefab == null) Game.instance.m_playerPrefab = new GameObject("Player");
-        var character = ZDOMan.instance.CreateNewZDO(at, "Player".GetStableHashCode());
-        character.SetOwner(uid); character.Set(ZDOVars.s_playerID, playerID);
-        var peer = new ZNetPeer { m_uid = uid, m_playerID = playerID, m_refPos = at, m_characterID = character.m_uid };
-        ZNet.instance.m_peers.Add(peer);
-        return peer;
-    }
-
     public static void Occupancy(LocationProxy site)
     {
         var proxy = site.m_nview.GetZDO();
         var inside = site.transform.position + new Vector3(0, 5000, 4);
-        var peer = Peer(77, 7007, inside);
+        var peer = Site.Peer(77, 7007, inside);
         ZNet.instance.Disconnect(peer);
         Console.WriteLine($"occupancy: peer 77 disconnected inside, away on the proxy [{Away(proxy)}], reset held {DungeonOccupancy.HasAway(proxy)}");
-        var back = Peer(78, 7007, inside);
+        var back = Site.Peer(78, 7007, inside);
         ZNet.instance.RPC_ServerSyncedPlayerData(back.m_rpc, new ZPackage());
         Console.WriteLine($"occupancy: back inside [{Away(proxy)}]");
         back.m_refPos = site.transform.position + new Vector3(30, 0, 30);
@@ -452,7 +432,7 @@ static class AdmissionJobs
         var request = rpc.m_sent[^1];
         Console.WriteLine($"admission: client uses it -> used {used}, sent {request.Method} token {request.Args[1]}");
         GuardJobs.Role(server: true);
-        OccupancyJobs.Peer(2, 2002, player.transform.position);
+        Site.Peer(2, 2002, player.transform.position);
         rpc.Deliver(request, 2);
         var reply = rpc.m_sent[^1];
         GuardJobs.Role(server: false);
@@ -462,7 +442,7 @@ static class AdmissionJobs
         door.Interact(player, false, false);
         request = rpc.m_sent[^1];
         GuardJobs.Role(server: true);
-        OccupancyJobs.Peer(3, 3003, site.transform.position + new Vector3(200, 0, 200));
+        Site.Peer(3, 3003, site.transform.position + new Vector3(200, 0, 200));
         rpc.Deliver(request, 3);
         reply = rpc.m_sent[^1];
         GuardJobs.Role(server: false);
@@ -519,7 +499,7 @@ static class SweepJobs
         Run(dialog);
         dialog.Buttons[0].Click();
         var rpc = ZRoutedRpc.instance;
-        var peer = OccupancyJobs.Peer(4, 4004, new Vector3(-2900, 0, -2900));
+        var peer = Site.Peer(4, 4004, new Vector3(-2900, 0, -2900));
         peer.m_socket = new Connected(); peer.m_rpc.m_hostName = "guest";
         int sent = rpc.m_sent.Count;
         rpc.Deliver((1, "MW_Dungeons_ResetAll", new object[] { 7, false }), 4);
@@ -596,7 +576,7 @@ static class HoldJobs
         SwapJobs.RunDay(50);
         DungeonReset.TryRead(zdo, out var record);
         Console.WriteLine($"reset: day 50 due, a departed player away -> hold {record.Hold}, generator kept {DungeonReset.FindGenerator(inside) == before}, hover '{Hover(door)}'");
-        var peer = OccupancyJobs.Peer(5, 2002, site.transform.position + new Vector3(300, 0, 300));
+        var peer = Site.Peer(5, 2002, site.transform.position + new Vector3(300, 0, 300));
         ZNet.instance.RPC_ServerSyncedPlayerData(peer.m_rpc, new ZPackage());
         // Each tick drains one due site; the surface site the sweep marked due may go first.
         for (int tick = 0; tick < 10 && DungeonReset.FindGenerator(inside) == before; tick++) SwapJobs.RunDay(50);
@@ -663,7 +643,7 @@ static class ContentsJobs
         ZDOMan.instance.DestroyZDO(piece);
         Console.WriteLine("contents: the wolf alone, site plan " + Holds(DungeonContents.InspectSite(proxy, false)));
         ZDOMan.instance.DestroyZDO(wolf);
-        Jobs.Prefab("chest_hildir2", typeof(ItemDrop));
+        Site.Prefab("chest_hildir2", typeof(ItemDrop));
         var reward = Placed(site.transform.position + new Vector3(6, 0, 6), "chest_hildir2", _ => { });
         var wall = Placed(site.transform.position + new Vector3(-6, 0, 6), "wood_wall", z => z.Set(ZDOVars.s_creator, 42L));
         Console.WriteLine("contents: surface plan with a reward chest and a built wall " + Holds(DungeonContents.InspectSite(proxy, true)));

@@ -1,5 +1,5 @@
 // Builds a layout dungeon in the stand-in world: room prefabs, a generator high above the
-// location, portals in and out, the location proxy, all registered as the game would hold them.
+// location, all registered as the game would hold them; also a surface site and a remote player.
 using System;
 using UnityEngine;
 using SoftReferenceableAssets;
@@ -98,5 +98,16 @@ public static class Site
         var proxy = ZoneSystem.instance.SpawnLocation(location, 1, at, Quaternion.identity, ZoneSystem.SpawnMode.Full).GetComponentInParent<LocationProxy>();
         proxy.SpawnLocation();
         return proxy;
+    }
+
+    /// <summary>A remote player: its peer and its character record, both at the position.</summary>
+    public static ZNetPeer Peer(long uid, long playerID, Vector3 at)
+    {
+        if (Game.instance.m_playerPrefab == null) Game.instance.m_playerPrefab = new GameObject("Player");
+        var character = ZDOMan.instance.CreateNewZDO(at, "Player".GetStableHashCode());
+        character.SetOwner(uid); character.Set(ZDOVars.s_playerID, playerID);
+        var peer = new ZNetPeer { m_uid = uid, m_playerID = playerID, m_refPos = at, m_characterID = character.m_uid };
+        ZNet.instance.m_peers.Add(peer);
+        return peer;
     }
 }

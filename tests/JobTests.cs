@@ -14,7 +14,7 @@ public class JobTests
     {
         var site = new GameObject("crypt").AddComponent<Location>();
         site.transform.position = new Vector3(-1280, 0, 64);
-        var chest = TestWorld.Prefab("chest_hildir2"); var coins = TestWorld.Prefab("Coins");
+        var chest = Site.Prefab("chest_hildir2"); var coins = Site.Prefab("Coins");
         List<KeyValuePair<GameObject, int>> Kill()
         {
             var boss = new GameObject("boss");
@@ -31,9 +31,9 @@ public class JobTests
 
     static Container Chest(Vector3 at)
     {
-        var gem = TestWorld.Prefab("Ruby", typeof(ItemDrop));
+        var gem = Site.Prefab("Ruby", typeof(ItemDrop));
         if (!ObjectDB.instance.m_items.Contains(gem)) ObjectDB.instance.m_items.Add(gem);
-        var prefab = TestWorld.Prefab("TreasureChest_forest", typeof(ZNetView), typeof(Container));
+        var prefab = Site.Prefab("TreasureChest_forest", typeof(ZNetView), typeof(Container));
         prefab.GetComponent<Container>().m_defaultItems.m_drops.Add(new DropTable.DropData { m_item = gem, m_stackMin = 1 });
         return Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<Container>();
     }
@@ -69,8 +69,8 @@ public class JobTests
     public void ClearedCampSpawnerRespawnsAfterTheSetDays()
     {
         TestWorld.SetDay(100);
-        var creature = TestWorld.Prefab("Boar", typeof(ZNetView), typeof(Character));
-        var spawner = Object.Instantiate(TestWorld.Prefab("Spawner_Boar", typeof(ZNetView), typeof(CreatureSpawner)), new Vector3(-2000, 0, 0), Quaternion.identity).GetComponent<CreatureSpawner>();
+        var creature = Site.Prefab("Boar", typeof(ZNetView), typeof(Character));
+        var spawner = Object.Instantiate(Site.Prefab("Spawner_Boar", typeof(ZNetView), typeof(CreatureSpawner)), new Vector3(-2000, 0, 0), Quaternion.identity).GetComponent<CreatureSpawner>();
         spawner.m_creaturePrefab = creature; spawner.m_respawnTimeMinuts = 0f;
         var player = new GameObject("Player").AddComponent<Player>();
         player.transform.position = spawner.transform.position + new Vector3(40, 0, 0);
@@ -114,9 +114,9 @@ public class JobTests
 
     static CreatureSpawner Cleared(string creature, Vector3 at, bool boss = false)
     {
-        var prefab = TestWorld.Prefab(creature, typeof(ZNetView), typeof(Character));
+        var prefab = Site.Prefab(creature, typeof(ZNetView), typeof(Character));
         prefab.GetComponent<Character>().m_boss = boss;
-        var spawner = Object.Instantiate(TestWorld.Prefab("Spawner_" + creature, typeof(ZNetView), typeof(CreatureSpawner)), at, Quaternion.identity).GetComponent<CreatureSpawner>();
+        var spawner = Object.Instantiate(Site.Prefab("Spawner_" + creature, typeof(ZNetView), typeof(CreatureSpawner)), at, Quaternion.identity).GetComponent<CreatureSpawner>();
         spawner.m_creaturePrefab = prefab; spawner.m_respawnTimeMinuts = 0f;
         spawner.UpdateSpawner();
         ZDOMan.instance.DestroyZDO(ZDOMan.instance.GetZDO(spawner.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned)));
@@ -138,7 +138,7 @@ public class JobTests
         var plain = Cleared("Neck", new Vector3(-2400, 0, -30));
         var broken = Cleared("Ulv", new Vector3(-2370, 0, -30));
         var old = broken.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned);
-        broken.m_creaturePrefab = TestWorld.Prefab("Ulv_unmade", typeof(Character));
+        broken.m_creaturePrefab = Site.Prefab("Ulv_unmade", typeof(Character));
         try
         {
             Assert.Equal((140, -1, 140), (CampRespawn.Stamp(based), CampRespawn.Stamp(boss), CampRespawn.Stamp(plain)));

@@ -42,14 +42,14 @@ public class ResetTests
         var proxy = site.m_nview.GetZDO();
         try
         {
-            ZNet.instance.Disconnect(TestWorld.Peer(60, 6006, Inside(site)));
+            ZNet.instance.Disconnect(Site.Peer(60, 6006, Inside(site)));
             Assert.Equal(new[] { 6006L }, DungeonOccupancyRules.ReadAway(proxy.GetByteArray(AwayKey)));
             var generator = DungeonReset.FindGenerator(Inside(site));
             TestWorld.RunDay(510);
             Assert.True(DungeonReset.TryRead(proxy, out var record));
             Assert.Equal(DungeonHold.Away, record.Hold);
             Assert.Same(generator, DungeonReset.FindGenerator(Inside(site)));
-            var back = TestWorld.Peer(61, 6006, site.transform.position + new Vector3(300, 0, 300));
+            var back = Site.Peer(61, 6006, site.transform.position + new Vector3(300, 0, 300));
             ZNet.instance.RPC_ServerSyncedPlayerData(back.m_rpc, new ZPackage());
             ZNet.instance.m_peers.Remove(back);
             Assert.False(DungeonOccupancy.HasAway(proxy));
@@ -91,7 +91,7 @@ public class ResetTests
             Assert.False(door.Interact(player, false, false));
             var request = rpc.m_sent[^1];
             TestWorld.Role(server: true);
-            var near = TestWorld.Peer(2, 2002, player.transform.position);
+            var near = Site.Peer(2, 2002, player.transform.position);
             rpc.Deliver(request, 2);
             TestWorld.Role(server: false);
             rpc.Deliver(rpc.m_sent[^1], 1);
@@ -101,7 +101,7 @@ public class ResetTests
             door.Interact(player, false, false);
             request = rpc.m_sent[^1];
             TestWorld.Role(server: true);
-            var far = TestWorld.Peer(3, 3003, site.transform.position + new Vector3(200, 0, 200));
+            var far = Site.Peer(3, 3003, site.transform.position + new Vector3(200, 0, 200));
             rpc.Deliver(request, 3);
             Assert.False((bool)rpc.m_sent[^1].Args[2]);
             ZNet.instance.m_peers.Remove(near); ZNet.instance.m_peers.Remove(far);
@@ -166,7 +166,7 @@ public class ResetTests
     [Fact]
     public void ResetAllIsRefusedToNonAdminsAndReportedToAdmins()
     {
-        var peer = TestWorld.Peer(4, 4004, new Vector3(-2900, 0, -2900));
+        var peer = Site.Peer(4, 4004, new Vector3(-2900, 0, -2900));
         peer.m_socket = new Connected(); peer.m_rpc.m_hostName = "guest";
         var rpc = ZRoutedRpc.instance;
         try

@@ -40,37 +40,12 @@ public sealed class TestWorld
     /// <summary>Plays this process as client 2 or as server 1 of the routed calls.</summary>
     public static void Role(bool server) { ZNet.instance.m_isServer = server; ZRoutedRpc.instance.m_id = server ? 1 : 2; ZRoutedRpc.instance.m_serverPeerID = 1; }
 
-    /// <summary>A remote player: its peer and its character record, both at the position.</summary>
-    public static ZNetPeer Peer(long uid, long playerID, Vector3 at)
-    {
-        if (Game.instance.m_playerPrefab == null) Game.instance.m_playerPrefab = new GameObject("Player");
-        var character = ZDOMan.instance.CreateNewZDO(at, "Player".GetStableHashCode());
-        character.SetOwner(uid); character.Set(ZDOVars.s_playerID, playerID);
-        var peer = new ZNetPeer { m_uid = uid, m_playerID = playerID, m_refPos = at, m_characterID = character.m_uid };
-        ZNet.instance.m_peers.Add(peer);
-        return peer;
-    }
-
     /// <summary>A local player standing at the position.</summary>
     public static Player Local(Vector3 at)
     {
         var player = new GameObject("Player").AddComponent<Player>();
         player.transform.position = at; Player.m_localPlayer = player;
         return player;
-    }
-
-    /// <summary>A prefab: an inactive-init object registered with the scene under its name.</summary>
-    public static GameObject Prefab(string name, params Type[] components)
-    {
-        ZNetView.m_forceDisableInit = true;
-        try
-        {
-            var go = new GameObject(name);
-            foreach (var type in components) go.AddComponent(type);
-            ZNetScene.instance.m_namedPrefabs[name.GetStableHashCode()] = go;
-            return go;
-        }
-        finally { ZNetView.m_forceDisableInit = false; }
     }
 }
 
