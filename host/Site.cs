@@ -1,5 +1,6 @@
 // Builds a layout dungeon in the stand-in world: room prefabs, a generator high above the
-// location, all registered as the game would hold them; also a surface site and a remote player.
+// location, portals in and out, the location proxy, all registered as the game would hold them;
+// also a surface site and a remote player.
 using System;
 using UnityEngine;
 using SoftReferenceableAssets;
