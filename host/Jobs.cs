@@ -8,7 +8,8 @@ using UnityEngine;
 
 static class Jobs
 {
-    static void SetDay(int day) => ZNet.instance.m_netTime = day * (double)EnvMan.instance.m_dayLengthSec;
+    /// <summary>Moves world time to the given (fractional) day.</summary>
+    internal static void SetDay(double day) => ZNet.instance.m_netTime = day * EnvMan.instance.m_dayLengthSec;
     static string Names(List<KeyValuePair<GameObject, int>> drops) => string.Join(", ", drops.Select(d => d.Key.name + " x" + d.Value));
 
     public static void Reward()
@@ -51,7 +52,7 @@ static class Jobs
         Console.WriteLine($"chest refill: opened on day 13, {chest.m_inventory.NrOfItems()} stacks, stamp {CyriBex.Dungeons.ChestRefill.Stamp(chest)}");
     }
 
-    static CyriBex.Core.Setting<bool> Toggle(string key) => (CyriBex.Core.Setting<bool>)CyriBex.Core.Settings.Pages["dungeons"].Entries.First(e => e.Key == key).Setting;
+    internal static CyriBex.Core.Setting<bool> Toggle(string key) => (CyriBex.Core.Setting<bool>)CyriBex.Core.Settings.Pages["dungeons"].Entries.First(e => e.Key == key).Setting;
 
     public static void ChestRules()
     {
@@ -242,7 +243,7 @@ static class SiteJobs
 {
     public static LocationProxy Reset()
     {
-        ZNet.instance.m_netTime = 30 * (double)EnvMan.instance.m_dayLengthSec;
+        Jobs.SetDay(30);
         var proxy = Site.Place(new Vector2s(5, 5), 1234);
         var zdo = proxy.m_nview.GetZDO();
         DungeonReset.TryRead(zdo, out var record);
@@ -261,7 +262,7 @@ static class SwapJobs
     /// <summary>Runs the server's daily pass on the given day, then frames until no reset job is left.</summary>
     public static int RunDay(int day, int frames = 2000)
     {
-        ZNet.instance.m_netTime = day * (double)EnvMan.instance.m_dayLengthSec;
+        Jobs.SetDay(day);
         ZNet.instance.SendNetTime();
         int ran = 0;
         do { Time.Advance(1f / 60f); ZNet.instance.Update(); ran++; } while (Job.GetValue(null) != null && ran < frames);
@@ -548,14 +549,13 @@ static class MapJobs
 static class HoldJobs
 {
     static string Hover(Teleport door) => door.GetHoverText().Replace('\n', '|');
-    static void SetDay(double day) => ZNet.instance.m_netTime = day * EnvMan.instance.m_dayLengthSec;
 
     static Teleport Door(LocationProxy site) => site.GetComponentsInChildren<Teleport>().First(t => !Character.InInterior(t.transform.position));
 
     public static void Countdown(LocationProxy site)
     {
-        foreach (var day in new[] { 40.0, 48.25, 49.5 }) { SetDay(day); Console.WriteLine($"hover: day {day} '{Hover(Door(site))}'"); }
-        SetDay(40);
+        foreach (var day in new[] { 40.0, 48.25, 49.5 }) { Jobs.SetDay(day); Console.WriteLine($"hover: day {day} '{Hover(Door(site))}'"); }
+        Jobs.SetDay(40);
         var fortress = Site.Surface(new Vector2s(-7, -7));
         var player = new GameObject("Player").AddComponent<Player>();
         player.transform.position = fortress.transform.position + new Vector3(5, 0, 5); Player.m_localPlayer = player;
@@ -592,7 +592,7 @@ static class HoldJobs
         DungeonReset.Write(zdo, record);
         zdo.SetOwner(2);
         Console.WriteLine($"reset: toggle on, a client takes the proxy -> owner {zdo.GetOwner()}");
-        var toggle = (CyriBex.Core.Setting<bool>)CyriBex.Core.Settings.Pages["dungeons"].Entries.First(e => e.Key == "reset_layouts").Setting;
+        var toggle = Jobs.Toggle("reset_layouts");
         toggle.Value = false;
         zdo.SetOwner(2);
         var other = Site.Place(new Vector2s(-6, 4), 99);
@@ -600,7 +600,7 @@ static class HoldJobs
         SwapJobs.RunDay(80);
         Console.WriteLine($"reset: toggle off, owner {zdo.GetOwner()}, new site enrolled {DungeonReset.TryRead(other.m_nview.GetZDO(), out _)}, day 80 generator kept {DungeonReset.FindGenerator(inside) == before}, hover '{Hover(door)}'");
         toggle.Value = true;
-        SetDay(80); DungeonReset.Visit(site.transform.position);
+        Jobs.SetDay(80); DungeonReset.Visit(site.transform.position);
         Console.WriteLine($"reset: toggle on again, visited proxy owner {zdo.GetOwner()}");
         UnityEngine.Object.Destroy(player.gameObject);
         return other;

@@ -21,26 +21,26 @@ public class GuardTests
         var rpc = ZRoutedRpc.instance;
         try
         {
-            TestWorld.Role(server: true);
+            GuardJobs.Role(server: true);
             Assert.True(DungeonGuard.Blocked(door, () => { }));
             player.transform.position = new Vector3(-630, 0, -1950);
             Assert.False(DungeonGuard.Blocked(door, () => { }));
-            TestWorld.Role(server: false);
+            GuardJobs.Role(server: false);
             int retries = 0;
             Assert.True(DungeonGuard.Blocked(door, () => { if (!DungeonGuard.Blocked(door, () => { })) retries++; }));
             var query = rpc.m_sent[^1];
-            TestWorld.Role(server: true); rpc.Deliver(query, 2);
+            GuardJobs.Role(server: true); rpc.Deliver(query, 2);
             var reply = rpc.m_sent[^1];
-            TestWorld.Role(server: false); rpc.Deliver(reply, 1); rpc.Deliver(reply, 1);
+            GuardJobs.Role(server: false); rpc.Deliver(reply, 1); rpc.Deliver(reply, 1);
             Assert.Equal(1, retries);
             DungeonGuard.Blocked(door, () => retries++);
             query = rpc.m_sent[^1];
             Time.Advance(6f); _world.Frame();
-            TestWorld.Role(server: true); rpc.Deliver(query, 2); reply = rpc.m_sent[^1];
-            TestWorld.Role(server: false); rpc.Deliver(reply, 1);
+            GuardJobs.Role(server: true); rpc.Deliver(query, 2); reply = rpc.m_sent[^1];
+            GuardJobs.Role(server: false); rpc.Deliver(reply, 1);
             Assert.Equal(1, retries);
         }
-        finally { TestWorld.Role(server: true); Object.Destroy(player.gameObject); }
+        finally { GuardJobs.Role(server: true); Object.Destroy(player.gameObject); }
     }
 
     [Fact]

@@ -92,8 +92,6 @@ public class JobTests
         finally { Object.Destroy(player.gameObject); }
     }
 
-    static CyriBex.Core.Setting<bool> Toggle(string key) => (CyriBex.Core.Setting<bool>)CyriBex.Core.Settings.Pages["dungeons"].Entries.Find(e => e.Key == key).Setting;
-
     [Fact]
     public void EmptiedWorldChestIsKeptAndTheToggleStopsRefills()
     {
@@ -105,9 +103,9 @@ public class JobTests
         Assert.NotNull(ZDOMan.instance.GetZDO(chest.m_nview.GetZDO().m_uid));
         Assert.True(chest.m_autoDestroyEmpty);
         TestWorld.SetDay(130);
-        Toggle("chest_refill").Value = false;
+        Jobs.Toggle("chest_refill").Value = false;
         try { chest.RPC_RequestOpen(0, 0); Assert.Equal(0, chest.m_inventory.NrOfItems()); }
-        finally { Toggle("chest_refill").Value = true; }
+        finally { Jobs.Toggle("chest_refill").Value = true; }
         chest.RPC_RequestOpen(0, 0);
         Assert.Equal(1, chest.m_inventory.NrOfItems());
     }
@@ -143,10 +141,10 @@ public class JobTests
         {
             Assert.Equal((140, -1, 140), (CampRespawn.Stamp(based), CampRespawn.Stamp(boss), CampRespawn.Stamp(plain)));
             TestWorld.SetDay(160);
-            Toggle("respawn_camps").Value = false;
+            Jobs.Toggle("respawn_camps").Value = false;
             plain.UpdateSpawner();
             Assert.False(Spawned(plain));
-            Toggle("respawn_camps").Value = true;
+            Jobs.Toggle("respawn_camps").Value = true;
             based.UpdateSpawner(); boss.UpdateSpawner(); plain.UpdateSpawner();
             Assert.Equal((false, false, true), (Spawned(based), Spawned(boss), Spawned(plain)));
             broken.UpdateSpawner();
@@ -154,7 +152,7 @@ public class JobTests
             Object.Destroy(wall.gameObject); based.UpdateSpawner();
             Assert.True(Spawned(based));
         }
-        finally { Toggle("respawn_camps").Value = true; Object.Destroy(player.gameObject); }
+        finally { Jobs.Toggle("respawn_camps").Value = true; Object.Destroy(player.gameObject); }
     }
 
     [Fact]

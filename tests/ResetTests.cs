@@ -45,7 +45,7 @@ public class ResetTests
             ZNet.instance.Disconnect(Site.Peer(60, 6006, Inside(site)));
             Assert.Equal(new[] { 6006L }, DungeonOccupancyRules.ReadAway(proxy.GetByteArray(AwayKey)));
             var generator = DungeonReset.FindGenerator(Inside(site));
-            TestWorld.RunDay(510);
+            SwapJobs.RunDay(510);
             Assert.True(DungeonReset.TryRead(proxy, out var record));
             Assert.Equal(DungeonHold.Away, record.Hold);
             Assert.Same(generator, DungeonReset.FindGenerator(Inside(site)));
@@ -54,7 +54,7 @@ public class ResetTests
             ZNet.instance.m_peers.Remove(back);
             Assert.False(DungeonOccupancy.HasAway(proxy));
             // Each tick drains one due site, and other tests may have left theirs due.
-            for (int tick = 0; tick < 20 && DungeonReset.FindGenerator(Inside(site)) == generator; tick++) TestWorld.RunDay(510);
+            for (int tick = 0; tick < 20 && DungeonReset.FindGenerator(Inside(site)) == generator; tick++) SwapJobs.RunDay(510);
             Assert.NotSame(generator, DungeonReset.FindGenerator(Inside(site)));
             Assert.True(DungeonReset.TryRead(proxy, out record));
             Assert.Equal(520, record.DueDay);
@@ -87,26 +87,26 @@ public class ResetTests
         try
         {
             player.m_teleportCooldown = 10f;
-            TestWorld.Role(server: false);
+            GuardJobs.Role(server: false);
             Assert.False(door.Interact(player, false, false));
             var request = rpc.m_sent[^1];
-            TestWorld.Role(server: true);
+            GuardJobs.Role(server: true);
             var near = Site.Peer(2, 2002, player.transform.position);
             rpc.Deliver(request, 2);
-            TestWorld.Role(server: false);
+            GuardJobs.Role(server: false);
             rpc.Deliver(rpc.m_sent[^1], 1);
             Assert.True(Character.InInterior(player.transform.position));
             player.transform.position = door.transform.position + new Vector3(1, 0, 0); player.m_teleportCooldown = 10f;
             Time.Advance(5f);
             door.Interact(player, false, false);
             request = rpc.m_sent[^1];
-            TestWorld.Role(server: true);
+            GuardJobs.Role(server: true);
             var far = Site.Peer(3, 3003, site.transform.position + new Vector3(200, 0, 200));
             rpc.Deliver(request, 3);
             Assert.False((bool)rpc.m_sent[^1].Args[2]);
             ZNet.instance.m_peers.Remove(near); ZNet.instance.m_peers.Remove(far);
         }
-        finally { TestWorld.Role(server: true); Object.Destroy(player.gameObject); }
+        finally { GuardJobs.Role(server: true); Object.Destroy(player.gameObject); }
     }
 
     [Fact]
@@ -122,7 +122,7 @@ public class ResetTests
         player.m_teleportCooldown = 10f;
         try
         {
-            TestWorld.Role(server: false);
+            GuardJobs.Role(server: false);
             for (int i = 0; i < 2; i++) ZDOMan.instance.m_clientChangeQueue.Add(ZDOMan.instance.CreateNewZDO(exit.transform.position + new Vector3(i, 0, 2), 5).m_uid);
             Assert.True(exit.Interact(player, false, false));
             ZNet.instance.SendServerSyncPlayerData(server);
@@ -132,7 +132,7 @@ public class ResetTests
         }
         finally
         {
-            TestWorld.Role(server: true);
+            GuardJobs.Role(server: true);
             ZNet.instance.m_peers.Remove(server); ZDOMan.instance.m_peers.Clear();
             Object.Destroy(player.gameObject);
         }
@@ -152,15 +152,15 @@ public class ResetTests
         var rpc = ZRoutedRpc.instance;
         try
         {
-            TestWorld.Role(server: false);
+            GuardJobs.Role(server: false);
             DungeonMapNotes.Forget(); Time.Advance(3f);
             DungeonMapNotes.Note(pin.x, pin.z); DungeonMapNotes.Send();
             var ask = rpc.m_sent[^1];
-            TestWorld.Role(server: true); rpc.Deliver(ask, 2);
-            TestWorld.Role(server: false); rpc.Deliver(rpc.m_sent[^1], 1);
+            GuardJobs.Role(server: true); rpc.Deliver(ask, 2);
+            GuardJobs.Role(server: false); rpc.Deliver(rpc.m_sent[^1], 1);
             Assert.Equal("10 d", DungeonMapNotes.Note(pin.x, pin.z).Line);
         }
-        finally { TestWorld.Role(server: true); ZNet.instance.m_peers.Remove(server); ZNet.instance.m_peers.Remove(client); }
+        finally { GuardJobs.Role(server: true); ZNet.instance.m_peers.Remove(server); ZNet.instance.m_peers.Remove(client); }
     }
 
     [Fact]
@@ -250,7 +250,7 @@ public class ResetTests
         var proxy = site.m_nview.GetZDO();
         proxy.SetOwner(2);
         Assert.Equal(ZDOMan.GetSessionID(), proxy.GetOwner());
-        var toggle = (CyriBex.Core.Setting<bool>)CyriBex.Core.Settings.Pages["dungeons"].Entries.Find(e => e.Key == "reset_layouts").Setting;
+        var toggle = Jobs.Toggle("reset_layouts");
         toggle.Value = false;
         try
         {

@@ -28,9 +28,9 @@ public class SiteTests
             long generation = generator.GetLong(Generation);
             Assert.NotEqual(0L, generation);
             Assert.True(ZDOMan.instance.m_objectsByID.Values.Count(z => z.GetLong(Origin) == generation) >= 36);
-            TestWorld.RunDay(209);
+            SwapJobs.RunDay(209);
             Assert.Same(generator, DungeonReset.FindGenerator(inside));
-            TestWorld.RunDay(210);
+            SwapJobs.RunDay(210);
             var renewed = DungeonReset.FindGenerator(inside);
             Assert.NotSame(generator, renewed);
             Assert.Null(ZDOMan.instance.GetZDO(generator.m_uid));

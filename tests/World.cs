@@ -28,18 +28,6 @@ public sealed class TestWorld
     /// <summary>Moves world time to the start of the given day.</summary>
     public static void SetDay(int day) => ZNet.instance.m_netTime = day * (double)EnvMan.instance.m_dayLengthSec;
 
-    /// <summary>Runs the server's daily pass on the day, then frames until no reset job is left.</summary>
-    public static void RunDay(int day)
-    {
-        SetDay(day);
-        ZNet.instance.SendNetTime();
-        for (int frame = 0; frame == 0 || Job.GetValue(null) != null && frame < 2000; frame++) { Time.Advance(1f / 60f); ZNet.instance.Update(); }
-    }
-    static readonly FieldInfo Job = typeof(DungeonSwap).GetField("_job", BindingFlags.NonPublic | BindingFlags.Static);
-
-    /// <summary>Plays this process as client 2 or as server 1 of the routed calls.</summary>
-    public static void Role(bool server) { ZNet.instance.m_isServer = server; ZRoutedRpc.instance.m_id = server ? 1 : 2; ZRoutedRpc.instance.m_serverPeerID = 1; }
-
     /// <summary>A local player standing at the position.</summary>
     public static Player Local(Vector3 at)
     {
