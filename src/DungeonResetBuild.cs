@@ -1,8 +1,9 @@
 /*
- * Additions staged into a renewed layout. Begin records the generator of the build;
- * Stage places a coffer lurker in the entrance room when the scene has its prefab, and the lurker
- * records in BackfillSource the position of the generator it was staged for.
+ * Additions staged into a renewed layout. Begin records the generator of the build; Stage places
+ * a coffer lurker in the entrance room of the build's saved layout when the scene has its prefab,
+ * and the lurker records in BackfillSource the position of the generator it was staged for.
  */
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace CyriBex.Dungeons
@@ -18,10 +19,11 @@ namespace CyriBex.Dungeons
         internal static void Stage(DungeonGenerator native)
         {
             GameObject prefab = ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(LurkerHash);
-            if (prefab == null || native != _native || DungeonGenerator.m_placedRooms.Count == 0) return;
-            Transform entrance = DungeonGenerator.m_placedRooms[0].transform;
-            ZNetView view = Object.Instantiate(prefab, entrance.position, entrance.rotation).GetComponent<ZNetView>();
-            view?.GetZDO()?.Set(BackfillSource, native.m_nview.GetZDO().GetPosition());
+            ZDO generator = native.m_nview.GetZDO();
+            List<DungeonLayout.Placement> rooms = prefab == null || native != _native ? null : DungeonLayout.Read(generator);
+            if (rooms == null || rooms.Count == 0) return;
+            ZNetView view = Object.Instantiate(prefab, rooms[0].Position, rooms[0].Rotation).GetComponent<ZNetView>();
+            view?.GetZDO()?.Set(BackfillSource, generator.GetPosition());
         }
     }
 }

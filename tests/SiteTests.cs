@@ -40,6 +40,30 @@ public class SiteTests
         finally { Object.Destroy(player.gameObject); }
     }
 
+    [Fact]
+    public void LurkerIsStagedInTheRenewedSiteAfterAnotherSiteWasGenerated()
+    {
+        TestWorld.SetDay(700);
+        var player = TestWorld.Local(new Vector3(3000, 0, -3000));
+        int lurker = "MW_CofferLurker".GetStableHashCode();
+        Site.Prefab("MW_CofferLurker", typeof(ZNetView));
+        try
+        {
+            var proxy = Site.Place(new Vector2s(13, -4), 11);
+            Site.Place(new Vector2s(-13, 4), 12);
+            var inside = proxy.transform.position + new Vector3(0, 5000, 0);
+            var generator = DungeonReset.FindGenerator(inside);
+            // Each tick drains one due site, and other tests may have left theirs due.
+            for (int tick = 0; tick < 20 && DungeonReset.FindGenerator(inside) == generator; tick++) SwapJobs.RunDay(710);
+            var renewed = DungeonReset.FindGenerator(inside);
+            Assert.NotSame(generator, renewed);
+            var staged = ZDOMan.instance.m_objectsByID.Values.Single(z => z.GetPrefab() == lurker);
+            Assert.Equal(ZoneSystem.GetZone(inside), ZoneSystem.GetZone(staged.GetPosition()));
+            Assert.Contains(staged, DungeonContents.InspectLayout(renewed).Retire);
+        }
+        finally { ZNetScene.instance.m_namedPrefabs.Remove(lurker); Object.Destroy(player.gameObject); }
+    }
+
     static Player Spawn(Vector3 at, GameObject prefab = null)
     {
         Game.instance.m_playerPrefab = prefab;
