@@ -575,6 +575,7 @@ public class Container : MonoBehaviour
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        m_inventory = new Inventory();
         if (m_nview == null || !m_nview.IsValid()) return;
         if (m_nview.IsOwner() && !m_nview.GetZDO().GetBool(ZDOVars.s_addedDefaultItems)) { AddDefaultItems(); m_nview.GetZDO().Set(ZDOVars.s_addedDefaultItems, true); }
         Load();

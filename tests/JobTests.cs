@@ -43,7 +43,9 @@ public class JobTests
     {
         TestWorld.SetDay(40);
         var chest = Chest(new Vector3(2000, 0, 0));
+        var other = Object.Instantiate(ZNetScene.instance.GetPrefab("TreasureChest_forest".GetStableHashCode()), new Vector3(2010, 0, 0), Quaternion.identity).GetComponent<Container>();
         chest.RPC_RequestTakeAll(0, 0);
+        Assert.Equal(1, other.m_inventory.NrOfItems());
         Assert.Equal(40, ChestRefill.Stamp(chest));
         Assert.Contains("Refills in", chest.GetHoverText());
         TestWorld.SetDay(49); chest.RPC_RequestOpen(0, 0);
