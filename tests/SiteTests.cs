@@ -57,8 +57,8 @@ public class SiteTests
             for (int tick = 0; tick < 20 && DungeonReset.FindGenerator(inside) == generator; tick++) SwapJobs.RunDay(710);
             var renewed = DungeonReset.FindGenerator(inside);
             Assert.NotSame(generator, renewed);
-            var staged = ZDOMan.instance.m_objectsByID.Values.Single(z => z.GetPrefab() == lurker);
-            Assert.Equal(ZoneSystem.GetZone(inside), ZoneSystem.GetZone(staged.GetPosition()));
+            // Other due sites renewed meanwhile get their own lurker; this site's stands in its zone.
+            var staged = ZDOMan.instance.m_objectsByID.Values.Single(z => z.GetPrefab() == lurker && ZoneSystem.GetZone(z.GetPosition()) == ZoneSystem.GetZone(inside));
             Assert.Contains(staged, DungeonContents.InspectLayout(renewed).Retire);
         }
         finally { ZNetScene.instance.m_namedPrefabs.Remove(lurker); Object.Destroy(player.gameObject); }
