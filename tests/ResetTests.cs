@@ -53,11 +53,10 @@ public class ResetTests
             ZNet.instance.RPC_ServerSyncedPlayerData(back.m_rpc, new ZPackage());
             ZNet.instance.m_peers.Remove(back);
             Assert.False(DungeonOccupancy.HasAway(proxy));
-            // Each tick drains one due site, and other tests may have left theirs due.
-            for (int tick = 0; tick < 20 && DungeonReset.FindGenerator(Inside(site)) == generator; tick++) SwapJobs.RunDay(510);
+            int day = TestWorld.RenewedOn(Inside(site), 510);
             Assert.NotSame(generator, DungeonReset.FindGenerator(Inside(site)));
             Assert.True(DungeonReset.TryRead(proxy, out record));
-            Assert.Equal(520, record.DueDay);
+            Assert.Equal(day + 10, record.DueDay);
         }
         finally { Object.Destroy(local.gameObject); }
     }

@@ -30,12 +30,12 @@ public class SiteTests
             Assert.True(ZDOMan.instance.m_objectsByID.Values.Count(z => z.GetLong(Origin) == generation) >= 36);
             SwapJobs.RunDay(209);
             Assert.Same(generator, DungeonReset.FindGenerator(inside));
-            SwapJobs.RunDay(210);
+            int day = TestWorld.RenewedOn(inside, 210);
             var renewed = DungeonReset.FindGenerator(inside);
             Assert.NotSame(generator, renewed);
             Assert.Null(ZDOMan.instance.GetZDO(generator.m_uid));
             Assert.True(DungeonReset.TryRead(proxy.m_nview.GetZDO(), out record));
-            Assert.Equal(220, record.DueDay);
+            Assert.Equal(day + 10, record.DueDay);
         }
         finally { Object.Destroy(player.gameObject); }
     }
@@ -53,8 +53,7 @@ public class SiteTests
             Site.Place(new Vector2s(-13, 4), 12);
             var inside = proxy.transform.position + new Vector3(0, 5000, 0);
             var generator = DungeonReset.FindGenerator(inside);
-            // Each tick drains one due site, and other tests may have left theirs due.
-            for (int tick = 0; tick < 20 && DungeonReset.FindGenerator(inside) == generator; tick++) SwapJobs.RunDay(710);
+            TestWorld.RenewedOn(inside, 710);
             var renewed = DungeonReset.FindGenerator(inside);
             Assert.NotSame(generator, renewed);
             // Other due sites renewed meanwhile get their own lurker; this site's stands in its zone.
