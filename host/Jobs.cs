@@ -269,6 +269,23 @@ static class SwapJobs
         return ran;
     }
 
+    /// <summary>
+    /// Runs daily ticks from the given day until the site's generator is replaced (at most 60
+    /// ticks), and returns the day it was. A tick renews one due site, so ticks repeat on a day; a
+    /// renewal whose candidates do not beat the game's own layout waits for the next day.
+    /// </summary>
+    public static int RenewedOn(LocationProxy site, int day)
+    {
+        var inside = site.transform.position + new Vector3(0, 5000, 0);
+        var generator = DungeonReset.FindGenerator(inside);
+        for (int tick = 0; tick < 60 && DungeonReset.FindGenerator(inside) == generator; tick++)
+        {
+            if (DungeonSwap.RetryPending(site.m_nview.GetZDO(), day)) day++;
+            RunDay(day);
+        }
+        return day;
+    }
+
     public static void Swap(LocationProxy proxy)
     {
         var player = new GameObject("Player").AddComponent<Player>();
@@ -579,7 +596,7 @@ static class HoldJobs
         var peer = Site.Peer(5, 2002, site.transform.position + new Vector3(300, 0, 300));
         ZNet.instance.RPC_ServerSyncedPlayerData(peer.m_rpc, new ZPackage());
         // Each tick drains one due site; the surface site the sweep marked due may go first.
-        for (int tick = 0; tick < 10 && DungeonReset.FindGenerator(inside) == before; tick++) SwapJobs.RunDay(50);
+        SwapJobs.RenewedOn(site, 50);
         DungeonReset.TryRead(zdo, out record);
         Console.WriteLine($"reset: the player came back outside, recheck -> hold {record.Hold}, generator renewed {DungeonReset.FindGenerator(inside) != before}, next due day {record.DueDay}");
         ZNet.instance.m_peers.Remove(peer);

@@ -53,7 +53,7 @@ public class ResetTests
             ZNet.instance.RPC_ServerSyncedPlayerData(back.m_rpc, new ZPackage());
             ZNet.instance.m_peers.Remove(back);
             Assert.False(DungeonOccupancy.HasAway(proxy));
-            int day = TestWorld.RenewedOn(Inside(site), 510);
+            int day = SwapJobs.RenewedOn(site, 510);
             Assert.NotSame(generator, DungeonReset.FindGenerator(Inside(site)));
             Assert.True(DungeonReset.TryRead(proxy, out record));
             Assert.Equal(day + 10, record.DueDay);

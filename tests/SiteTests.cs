@@ -30,7 +30,7 @@ public class SiteTests
             Assert.True(ZDOMan.instance.m_objectsByID.Values.Count(z => z.GetLong(Origin) == generation) >= 36);
             SwapJobs.RunDay(209);
             Assert.Same(generator, DungeonReset.FindGenerator(inside));
-            int day = TestWorld.RenewedOn(inside, 210);
+            int day = SwapJobs.RenewedOn(proxy, 210);
             var renewed = DungeonReset.FindGenerator(inside);
             Assert.NotSame(generator, renewed);
             Assert.Null(ZDOMan.instance.GetZDO(generator.m_uid));
@@ -53,7 +53,7 @@ public class SiteTests
             Site.Place(new Vector2s(-13, 4), 12);
             var inside = proxy.transform.position + new Vector3(0, 5000, 0);
             var generator = DungeonReset.FindGenerator(inside);
-            TestWorld.RenewedOn(inside, 710);
+            SwapJobs.RenewedOn(proxy, 710);
             var renewed = DungeonReset.FindGenerator(inside);
             Assert.NotSame(generator, renewed);
             // Other due sites renewed meanwhile get their own lurker; this site's stands in its zone.

@@ -28,18 +28,6 @@ public sealed class TestWorld
     /// <summary>Moves world time to the start of the given day.</summary>
     public static void SetDay(int day) => ZNet.instance.m_netTime = day * (double)EnvMan.instance.m_dayLengthSec;
 
-    /// <summary>
-    /// Runs the daily tick from the given day on, one a day, until the generator at the point is
-    /// replaced (at most 30 days), and returns the day it was. A tick renews one due site, and a
-    /// renewal whose candidates do not beat the game's own layout is retried the next day.
-    /// </summary>
-    public static int RenewedOn(Vector3 inside, int day)
-    {
-        var generator = DungeonReset.FindGenerator(inside);
-        for (int last = day + 30; day < last; day++) { SwapJobs.RunDay(day); if (DungeonReset.FindGenerator(inside) != generator) break; }
-        return day;
-    }
-
     /// <summary>A local player standing at the position.</summary>
     public static Player Local(Vector3 at)
     {
