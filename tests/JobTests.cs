@@ -41,16 +41,16 @@ public class JobTests
     [Fact]
     public void EmptiedWorldChestRefillsAfterTheSetDays()
     {
-        TestWorld.SetDay(40);
+        Jobs.SetDay(40);
         var chest = Chest(new Vector3(2000, 0, 0));
         var other = Object.Instantiate(ZNetScene.instance.GetPrefab("TreasureChest_forest".GetStableHashCode()), new Vector3(2010, 0, 0), Quaternion.identity).GetComponent<Container>();
         chest.RPC_RequestTakeAll(0, 0);
         Assert.Equal(1, other.m_inventory.NrOfItems());
         Assert.Equal(40, ChestRefill.Stamp(chest));
         Assert.Contains("Refills in", chest.GetHoverText());
-        TestWorld.SetDay(49); chest.RPC_RequestOpen(0, 0);
+        Jobs.SetDay(49); chest.RPC_RequestOpen(0, 0);
         Assert.Equal(0, chest.m_inventory.NrOfItems());
-        TestWorld.SetDay(50); chest.RPC_RequestOpen(0, 0);
+        Jobs.SetDay(50); chest.RPC_RequestOpen(0, 0);
         Assert.Equal(1, chest.m_inventory.NrOfItems());
         Assert.Equal(-1, ChestRefill.Stamp(chest));
     }
@@ -58,11 +58,11 @@ public class JobTests
     [Fact]
     public void PlayerPlacedChestIsNeverRefilled()
     {
-        TestWorld.SetDay(60);
+        Jobs.SetDay(60);
         var chest = Chest(new Vector3(2100, 0, 0));
         chest.m_nview.GetZDO().Set(ZDOVars.s_creator, 7L);
         chest.RPC_RequestTakeAll(0, 0);
-        TestWorld.SetDay(90); chest.RPC_RequestOpen(0, 0);
+        Jobs.SetDay(90); chest.RPC_RequestOpen(0, 0);
         Assert.Equal(-1, ChestRefill.Stamp(chest));
         Assert.Equal(0, chest.m_inventory.NrOfItems());
     }
@@ -70,7 +70,7 @@ public class JobTests
     [Fact]
     public void ClearedCampSpawnerRespawnsAfterTheSetDays()
     {
-        TestWorld.SetDay(100);
+        Jobs.SetDay(100);
         var creature = Site.Prefab("Boar", typeof(ZNetView), typeof(Character));
         var spawner = Object.Instantiate(Site.Prefab("Spawner_Boar", typeof(ZNetView), typeof(CreatureSpawner)), new Vector3(-2000, 0, 0), Quaternion.identity).GetComponent<CreatureSpawner>();
         spawner.m_creaturePrefab = creature; spawner.m_respawnTimeMinuts = 0f;
@@ -83,9 +83,9 @@ public class JobTests
             ZDOMan.instance.DestroyZDO(ZDOMan.instance.GetZDO(first));
             spawner.UpdateSpawner();
             Assert.Equal(100, CampRespawn.Stamp(spawner));
-            TestWorld.SetDay(109); spawner.UpdateSpawner();
+            Jobs.SetDay(109); spawner.UpdateSpawner();
             Assert.Equal(first, spawner.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned));
-            TestWorld.SetDay(110); spawner.UpdateSpawner();
+            Jobs.SetDay(110); spawner.UpdateSpawner();
             var second = spawner.m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned);
             Assert.NotEqual(first, second);
             Assert.NotNull(ZDOMan.instance.GetZDO(second));
@@ -97,14 +97,14 @@ public class JobTests
     [Fact]
     public void EmptiedWorldChestIsKeptAndTheToggleStopsRefills()
     {
-        TestWorld.SetDay(120);
+        Jobs.SetDay(120);
         var chest = Chest(new Vector3(2200, 0, 0));
         chest.m_autoDestroyEmpty = true;
         chest.RPC_RequestTakeAll(0, 0);
         chest.CheckForChanges();
         Assert.NotNull(ZDOMan.instance.GetZDO(chest.m_nview.GetZDO().m_uid));
         Assert.True(chest.m_autoDestroyEmpty);
-        TestWorld.SetDay(130);
+        Jobs.SetDay(130);
         Jobs.Toggle("chest_refill").Value = false;
         try { chest.RPC_RequestOpen(0, 0); Assert.Equal(0, chest.m_inventory.NrOfItems()); }
         finally { Jobs.Toggle("chest_refill").Value = true; }
@@ -128,7 +128,7 @@ public class JobTests
     [Fact]
     public void SpawnerBesideABaseOrWithCampsOffWaitsAndBossesAreNeverStamped()
     {
-        TestWorld.SetDay(140);
+        Jobs.SetDay(140);
         var player = new GameObject("Player").AddComponent<Player>();
         player.transform.position = new Vector3(-2400, 0, 0);
         var based = Cleared("Draugr", new Vector3(-2400, 0, 30));
@@ -142,7 +142,7 @@ public class JobTests
         try
         {
             Assert.Equal((140, -1, 140), (CampRespawn.Stamp(based), CampRespawn.Stamp(boss), CampRespawn.Stamp(plain)));
-            TestWorld.SetDay(160);
+            Jobs.SetDay(160);
             Jobs.Toggle("respawn_camps").Value = false;
             plain.UpdateSpawner();
             Assert.False(Spawned(plain));

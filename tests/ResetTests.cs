@@ -17,7 +17,7 @@ public class ResetTests
     [Fact]
     public void EntranceHoverCountsDownAndShowsHolds()
     {
-        TestWorld.SetDay(400);
+        Jobs.SetDay(400);
         var site = Site.Place(new Vector2s(9, -9), 7);
         var door = Entrance(site);
         Assert.Equal("Enter\nResets in 10 days", door.GetHoverText());
@@ -27,7 +27,7 @@ public class ResetTests
         hud.UpdateCrosshair(player, 0f);
         Object.Destroy(player.gameObject);
         Assert.Equal("Resets in 10 days", hud.m_hoverName.text);
-        ZNet.instance.m_netTime = 408.25 * EnvMan.instance.m_dayLengthSec;
+        Jobs.SetDay(408.25);
         Assert.Equal("Enter\nResets in 1 d 18 h", door.GetHoverText());
         DungeonReset.Write(site.m_nview.GetZDO(), new DungeonRecord(400, 410, DungeonHold.Paused, 0));
         Assert.Equal("Enter\nReset paused", door.GetHoverText());
@@ -36,7 +36,7 @@ public class ResetTests
     [Fact]
     public void DueSiteIsHeldWhileAPlayerIsAwayAndRenewedOnceTheyLeave()
     {
-        TestWorld.SetDay(500);
+        Jobs.SetDay(500);
         var local = TestWorld.Local(new Vector3(-3000, 0, 3000));
         var site = Site.Place(new Vector2s(11, 3), 8);
         var proxy = site.m_nview.GetZDO();
@@ -64,7 +64,7 @@ public class ResetTests
     [Fact]
     public void UnidentifiedDepartureHoldsUntilItsDeadline()
     {
-        TestWorld.SetDay(600);
+        Jobs.SetDay(600);
         var site = Site.Place(new Vector2s(-12, 5), 9);
         var proxy = site.m_nview.GetZDO();
         ZNet.instance.Disconnect(new ZNetPeer { m_uid = 62, m_refPos = Inside(site) });
@@ -78,7 +78,7 @@ public class ResetTests
     [Fact]
     public void ClientEntranceUseIsGrantedAndReplayedAndAFarPeerIsRefused()
     {
-        TestWorld.SetDay(700);
+        Jobs.SetDay(700);
         var site = Site.Place(new Vector2s(13, -2), 10);
         var door = Entrance(site);
         var player = TestWorld.Local(door.transform.position + new Vector3(1, 0, 0));
@@ -111,7 +111,7 @@ public class ResetTests
     [Fact]
     public void ClientLeavingWithholdsPlayerSyncsUntilQueuedChangesAreSent()
     {
-        TestWorld.SetDay(800);
+        Jobs.SetDay(800);
         var site = Site.Place(new Vector2s(-14, -3), 11);
         var exit = site.GetComponentsInChildren<Teleport>().First(t => Character.InInterior(t.transform.position));
         var server = new ZNetPeer { m_uid = 1, m_server = true };
@@ -140,7 +140,7 @@ public class ResetTests
     [Fact]
     public void MapPinNearAnEntranceGetsItsCountdownOnServerAndClient()
     {
-        TestWorld.SetDay(900);
+        Jobs.SetDay(900);
         var site = Site.Place(new Vector2s(15, 8), 12);
         var pin = site.transform.position + new Vector3(3, 0, 4);
         DungeonMapNotes.Forget();
@@ -191,7 +191,7 @@ public class ResetTests
     [Fact]
     public void TamedCreatureInsideHoldsTheInteriorPlan()
     {
-        TestWorld.SetDay(1000);
+        Jobs.SetDay(1000);
         var site = Site.Place(new Vector2s(-16, 9), 13);
         var generator = DungeonReset.FindGenerator(Inside(site));
         var plan = DungeonContents.InspectLayout(generator);
@@ -206,7 +206,7 @@ public class ResetTests
     [Fact]
     public void FirstLayoutTooSmallForItsGoalIsRerolledThenMarkedDueToGrow()
     {
-        TestWorld.SetDay(1300);
+        Jobs.SetDay(1300);
         var generator = ((GameObject)Site.Crypt().m_prefab.Asset).GetComponentInChildren<DungeonGenerator>();
         var size = generator.m_zoneSize;
         generator.m_zoneSize = new Vector3(34, 64, 34);
@@ -222,7 +222,7 @@ public class ResetTests
     [Fact]
     public void SavedRoomsReadTheSameFromKeysAndFromPackedData()
     {
-        TestWorld.SetDay(1100);
+        Jobs.SetDay(1100);
         var generator = DungeonReset.FindGenerator(Inside(Site.Place(new Vector2s(17, -11), 14)));
         var rooms = DungeonLayout.Read(generator);
         var packed = new System.IO.MemoryStream(); var writer = new System.IO.BinaryWriter(packed);
@@ -244,7 +244,7 @@ public class ResetTests
     [Fact]
     public void ToggleOffStopsEnrolmentAndTheServerTakesItsProxiesBack()
     {
-        TestWorld.SetDay(1200);
+        Jobs.SetDay(1200);
         var site = Site.Place(new Vector2s(-18, -12), 15);
         var proxy = site.m_nview.GetZDO();
         proxy.SetOwner(2);

@@ -14,7 +14,7 @@ public class SiteTests
     [Fact]
     public void GeneratedSiteIsEnrolledStampedGrownAndRenewedWhenDue()
     {
-        TestWorld.SetDay(200);
+        Jobs.SetDay(200);
         var player = new GameObject("Player").AddComponent<Player>();
         player.transform.position = new Vector3(3000, 0, 3000);
         Player.m_localPlayer = player;
@@ -43,7 +43,7 @@ public class SiteTests
     [Fact]
     public void LurkerIsStagedInTheRenewedSiteAfterAnotherSiteWasGenerated()
     {
-        TestWorld.SetDay(700);
+        Jobs.SetDay(700);
         var player = TestWorld.Local(new Vector3(3000, 0, -3000));
         int lurker = "MW_CofferLurker".GetStableHashCode();
         Site.Prefab("MW_CofferLurker", typeof(ZNetView));
@@ -72,7 +72,7 @@ public class SiteTests
     [Fact]
     public void PlayerSpawningInsideOutsideAnyRoomIsMovedToTheEntrancePortal()
     {
-        TestWorld.SetDay(300);
+        Jobs.SetDay(300);
         var site = Site.Place(new Vector2s(-8, -8), 5).transform.position;
         var moved = Spawn(site + new Vector3(20, 5100, 20));
         Assert.Equal(site + new Vector3(0, 0, 7), moved.transform.position);

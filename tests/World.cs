@@ -25,9 +25,6 @@ public sealed class TestWorld
 
     public void Frame(float seconds = 1f) { Time.Advance(seconds); UpdateMethod.Invoke(Plugin, null); }
 
-    /// <summary>Moves world time to the start of the given day.</summary>
-    public static void SetDay(int day) => ZNet.instance.m_netTime = day * (double)EnvMan.instance.m_dayLengthSec;
-
     /// <summary>A local player standing at the position.</summary>
     public static Player Local(Vector3 at)
     {
