@@ -1964,9 +1964,10 @@ namespace CyriBex.Dungeons {
             native.SetupColliders();
             native.SetupAvailableRooms();
             if (build.Available.Any(delegate(DungeonDB.RoomData room) { return room.m_prefab.Asset == null; })) throw new InvalidOperationException("room prefab missing");
-            // Frost steering is installed right away, since BuildFrame set _steer before Setup
-            // created it.
-            if (build.StrictFrostCave) { SetupShrines(build); _steer = build.Steer; }
+            // Steering is installed right away, since BuildFrame set _steer before Setup created
+            // it.
+            if (build.StrictFrostCave) SetupShrines(build);
+            _steer = build.Steer;
         }
 
         /// <summary>

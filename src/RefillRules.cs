@@ -85,7 +85,9 @@ namespace CyriBex.Dungeons
         /// <summary>Whether the owner still has to tick this container.</summary>
         public static bool OwnerTick(int stamp, int today, int days, bool worldChest, int itemCount, bool addedDefaults)
         {
-            if (Decide(stamp, today, days) == RefillStep.Refill) return true;
+            // A stamp later than a known today (a rolled-back day counter) needs a tick to be
+            // written afresh.
+            if (Decide(stamp, today, days) == RefillStep.Refill || (today >= 0 && stamp > today)) return true;
             // An emptied world chest that was never stamped still needs a tick so it gets its
             // first stamp.
             return stamp == NoStamp && worldChest && itemCount == 0 && addedDefaults;

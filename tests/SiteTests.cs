@@ -34,6 +34,7 @@ public class SiteTests
             var renewed = DungeonReset.FindGenerator(inside);
             Assert.NotSame(generator, renewed);
             Assert.Null(ZDOMan.instance.GetZDO(generator.m_uid));
+            Assert.Equal(DungeonReset.Targets(proxy.m_nview.GetZDO()).Minimum + 1, Rooms(renewed));
             Assert.True(DungeonReset.TryRead(proxy.m_nview.GetZDO(), out record));
             Assert.Equal(day + 10, record.DueDay);
         }
@@ -59,9 +60,13 @@ public class SiteTests
             // Other due sites renewed meanwhile get their own lurker; this site's stands in its zone.
             var staged = ZDOMan.instance.m_objectsByID.Values.Single(z => z.GetPrefab() == lurker && ZoneSystem.GetZone(z.GetPosition()) == ZoneSystem.GetZone(inside));
             Assert.Contains(staged, DungeonContents.InspectLayout(renewed).Retire);
+            Assert.Equal(DungeonReset.Targets(proxy.m_nview.GetZDO()).Minimum + 1, Rooms(renewed));
         }
         finally { ZNetScene.instance.m_namedPrefabs.Remove(lurker); Object.Destroy(player.gameObject); }
     }
+
+    /// <summary>Rooms of a saved layout without its end caps: a steered renewal stops one past its goal, counting the entrance.</summary>
+    static int Rooms(ZDO generator) => DungeonLayout.Rooms(generator, out _).Count(r => r.Hash != "crypt_cap".GetStableHashCode());
 
     static Player Spawn(Vector3 at, GameObject prefab = null)
     {
