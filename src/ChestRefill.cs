@@ -8,10 +8,8 @@
  * allows. Other patches keep emptied world chests from being auto-destroyed, switch to the fill
  * table during dungeon loot renewal, and add the remaining time to hover text.
  */
-using BepInEx.Configuration;
 using HarmonyLib;
 using CyriBex.Core;
-using UnityEngine;
 
 namespace CyriBex.Dungeons;
 

@@ -1,8 +1,6 @@
 /*
  * Timing, range and decision rules for dungeon admission, expressed over plain bools and numbers.
  */
-using CyriBex.Core;
-
 namespace CyriBex.Dungeons;
 
 public static class DungeonAdmissionRules

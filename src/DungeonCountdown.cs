@@ -1,10 +1,6 @@
 /*
  * Names every state a dungeon hover countdown can show, including each hold reason.
  */
-using HarmonyLib;
-using CyriBex.Core;
-using UnityEngine;
-
 namespace CyriBex.Dungeons
 {
     public enum DungeonCountdown

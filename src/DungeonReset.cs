@@ -8,12 +8,10 @@
  * patches add countdown text to entrance and site hovers, and keep enrolled proxies owned by the
  * server.
  */
-using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using CyriBex.Core;
 using CyriBex.UI;
-using TMPro;
 using UnityEngine;
 
 namespace CyriBex.Dungeons;

@@ -7,7 +7,6 @@
  * arguments. HoverCache alone keeps state between calls.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using CyriBex.Core;

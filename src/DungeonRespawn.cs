@@ -4,11 +4,6 @@
  * the day-stamp logic from RefillRules, then AheadStep for arming ahead of players, and End once a
  * release is over; the rest are small predicates for kind, distance and one-time creatures.
  */
-using System.Runtime.CompilerServices;
-using HarmonyLib;
-using CyriBex.Core;
-using UnityEngine;
-
 namespace CyriBex.Dungeons
 {
     /// <summary>Respawn thresholds — same vocabulary for camps and dungeons, separate numbers.</summary>

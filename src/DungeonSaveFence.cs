@@ -3,12 +3,6 @@
  * whether any wanted a synchronous save, and Complete replays a single save afterwards.
  */
 using System;
-using System.Collections.Concurrent;
-using System.Security.Cryptography;
-using BepInEx.Logging;
-using HarmonyLib;
-using CyriBex.Core;
-using UnityEngine;
 
 namespace CyriBex.Dungeons
 {

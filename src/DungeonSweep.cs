@@ -6,18 +6,12 @@
  * changed. Progress and the final result travel back as status messages that the client matches by
  * ticket; a negative done value ends the run.
  */
-using System;
-using System.Collections;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
-using BepInEx.Logging;
-using HarmonyLib;
 using CyriBex.Core;
 using CyriBex.UI;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace CyriBex.Dungeons
 {

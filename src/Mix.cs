@@ -2,8 +2,6 @@
  * Plain data holders: a piece carries grid sizes, order, weight and typed doors, a port records a
  * typed pose with order, run and blocked flag.
  */
-using System;
-
 namespace CyriBex.Dungeons {
   public sealed class MixDoor {
     public string Type; public MixVec Pos; public MixQuat Rot; public object Tag;

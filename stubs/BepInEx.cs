@@ -48,14 +48,6 @@ namespace BepInEx
     }
 }
 
-namespace BepInEx.Bootstrap
-{
-    public static class Chainloader
-    {
-        public static Dictionary<string, object> PluginInfos { get; } = new();
-    }
-}
-
 namespace BepInEx.Logging
 {
     public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }

@@ -376,8 +376,6 @@ namespace UnityEngine
     }
 }
 
-namespace UnityEngine.Rendering { public enum ShadowCastingMode { Off, On } }
-
 namespace TMPro
 {
     // Stand-in for TextMeshPro (not rebuilt): a text label holding its string.
