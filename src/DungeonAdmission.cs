@@ -427,7 +427,7 @@ internal static class DungeonAdmission
                     var sent = owner.m_zdos.TryGetValue(write.Key, out var info);
                     // An entry counts as delivered when the object is gone, is no longer queued,
                     // or was sent at the snapshotted revision or later.
-                    if (DungeonAdmissionRules.ExitWriteDelivered((object)manager.GetZDO(write.Key) != null,
+                    if (DungeonAdmissionRules.ExitWriteDelivered(manager.GetZDO(write.Key) != null,
                             queued.Contains(write.Key), sent, info.m_dataRevision, write.Value))
                     {
                         delivered.Add(write.Key);

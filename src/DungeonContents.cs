@@ -855,7 +855,7 @@ namespace CyriBex.Dungeons
                     return;
                 }
                 _firstChecked = true;
-                string fault = null;
+                string fault;
                 int bestRooms = 0;
                 int bestSeed = 0;
                 _firstSeeds = 1;

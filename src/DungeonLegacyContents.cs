@@ -36,8 +36,7 @@ namespace CyriBex.Dungeons {
       var prefab = ZNetScene.instance.GetPrefab(generator.GetPrefab());
       var template = prefab == null ? null : prefab.GetComponent<DungeonGenerator>();
       if (template == null || template.m_algorithm != DungeonGenerator.Algorithm.Dungeon || DungeonDB.instance == null) return null;
-      string reason;
-      List<DungeonLayout.Placement> rooms = DungeonLayout.Rooms(generator, out reason);
+      List<DungeonLayout.Placement> rooms = DungeonLayout.Rooms(generator, out _);
       if (rooms == null) return null;
       var result = new DungeonLegacyContents();
       foreach (var placement in rooms) {
@@ -47,7 +46,7 @@ namespace CyriBex.Dungeons {
         DungeonDB.RoomData room = DungeonDB.instance.GetRoom(hash);
         // A single room with a foreign theme, outside the interior, or in a different zone from
         // the generator invalidates the whole set.
-        if (room == null || (room.m_theme & template.m_themes) == (Room.Theme)0
+        if (room == null || (room.m_theme & template.m_themes) == 0
             || !Character.InInterior(position)
             || ZoneSystem.GetZone(position) != ZoneSystem.GetZone(generator.GetPosition())) return null;
         room.m_prefab.Load();

@@ -100,7 +100,7 @@ namespace CyriBex.Dungeons {
       if (Cache.TryGetValue(pin, out var e) && now < e.ExpiresAt && e.Entrance is { } got) {
         if (now >= e.RefreshAt) Want(pin);
         // Game time in days, e.g. 4500 s with 1800 s days gives day 2.5.
-        (DungeonCountdown State, int Seconds) next = DungeonResetRules.Countdown(got.Record, net.GetTimeSeconds() / (double)env.m_dayLengthSec);
+        (DungeonCountdown State, int Seconds) next = DungeonResetRules.Countdown(got.Record, net.GetTimeSeconds() / env.m_dayLengthSec);
         // Rebuilding the text only when the state or the seconds change avoids making a new string
         // on every call.
         var old = e.Shown; if (old.State != next.State || old.Seconds != next.Seconds) { e.Shown = next; e.Line = DungeonResetRules.MapLine(next.State, next.Seconds); }

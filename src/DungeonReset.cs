@@ -581,7 +581,7 @@ internal static class DungeonReset
         // Only surface-contents sites pass their own position; interior sites are judged by zone
         // alone.
         return DungeonGuard.OccupiedForReset(ZoneSystem.GetZone(proxy.GetPosition()),
-            Targets(proxy).Renewal == DungeonRenewal.SurfaceContents ? proxy.GetPosition() : (Vector3?)null);
+            Targets(proxy).Renewal == DungeonRenewal.SurfaceContents ? proxy.GetPosition() : null);
     }
 
     /// <summary>

@@ -165,7 +165,7 @@ namespace CyriBex.Dungeons
         {
             // The sum is taken in long and capped at int.MaxValue, so a start near the top of the
             // int range cannot wrap into a negative due day.
-            int due = (int)Math.Min((long)int.MaxValue, today + (long)RefillRules.ClampDays(days));
+            int due = (int)Math.Min(int.MaxValue, today + (long)RefillRules.ClampDays(days));
             return new DungeonRecord(today, due, DungeonHold.None, layout);
         }
         public static DungeonRecord MarkDue(DungeonRecord record, int today, bool growthOnly = false)

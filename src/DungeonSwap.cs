@@ -1234,16 +1234,16 @@ namespace CyriBex.Dungeons {
                     return;
                 }
                 DungeonRecord current;
-                ZDO current_proxy;
-                ZDO current_generator;
+                ZDO currentProxy;
+                ZDO currentGenerator;
                 // Stage 2 swaps only when the site is still eligible with the same generator and
                 // the native layout's contents raise no hold.
-                if (Eligible(job.Proxy, out current_proxy, out current_generator, out changedContents, out current, out changedToday, false) && current_generator == old) {
+                if (Eligible(job.Proxy, out currentProxy, out currentGenerator, out changedContents, out current, out changedToday, false) && currentGenerator == old) {
                     DungeonContents.Plan before = DungeonContents.InspectLayout(old);
-                    DungeonHold hold = DungeonReset.EvaluateHold(current_proxy, before);
-                    if (hold == DungeonHold.None) Attempt(current_proxy, old, before, current, changedToday, job, frame);
-                    else if (before == null) Retry(current_proxy, changedToday, "native layout contents could not be read");
-                    else DungeonReset.UpdateHold(current_proxy, current, hold);
+                    DungeonHold hold = DungeonReset.EvaluateHold(currentProxy, before);
+                    if (hold == DungeonHold.None) Attempt(currentProxy, old, before, current, changedToday, job, frame);
+                    else if (before == null) Retry(currentProxy, changedToday, "native layout contents could not be read");
+                    else DungeonReset.UpdateHold(currentProxy, current, hold);
                 }
             } catch (Exception exception) {
                 // Any exception defers the site to the next day with the accumulated timings; the
@@ -1267,8 +1267,7 @@ namespace CyriBex.Dungeons {
         private static void NextCandidate(ResetJob job, ZDO old, Generation build, int goal) {
             job.Tried++;
             if (job.Tried == 1 && job.GrowthOnly) {
-                string fault;
-                List<DungeonLayout.Placement> current = DungeonLayout.Rooms(old, out fault);
+                List<DungeonLayout.Placement> current = DungeonLayout.Rooms(old, out _);
                 if (current != null) job.GrowthFloor = DungeonLayout.Playable(current);
             }
             job.Timings += " replacement" + job.Tried + "=" + build.Rooms + "r" + build.Timing();
@@ -1302,8 +1301,8 @@ namespace CyriBex.Dungeons {
                 if (savedRooms != job.Replacement.SavedFrostRooms) { Retry(proxy, today, prefabFault ?? "saved frost cave room count changed while staging"); return; }
             }
             List<ZDO> retired = new List<ZDO>(original.Retire) { old };
-            ZDO unsafe_object = retired.FirstOrDefault(delegate(ZDO zdo) { return zdo.OutsideZones || !Indexed(manager, zdo); });
-            if (unsafe_object != null) { Retry(proxy, today, "retired object outside the world indexes: " + PrefabName(unsafe_object) + " at " + unsafe_object.GetPosition()); return; }
+            ZDO unsafeObject = retired.FirstOrDefault(delegate(ZDO zdo) { return zdo.OutsideZones || !Indexed(manager, zdo); });
+            if (unsafeObject != null) { Retry(proxy, today, "retired object outside the world indexes: " + PrefabName(unsafeObject) + " at " + unsafeObject.GetPosition()); return; }
             Stopwatch stats = Stopwatch.StartNew();
             int skipped = 0;
             // For non-frost builds the old playable count is recomputed, and skipped counts
@@ -1350,7 +1349,7 @@ namespace CyriBex.Dungeons {
                     delegate {
                         // The recheck reads the old layout again, with the staged objects allowed,
                         // so they do not count as changed contents.
-                        HashSet<ZDOID> allowed = new HashSet<ZDOID>((IEnumerable<ZDOID>)job.Replacement.Objects.Select(delegate(ZDO zdo) { return zdo.m_uid; }));
+                        HashSet<ZDOID> allowed = new HashSet<ZDOID>(job.Replacement.Objects.Select(delegate(ZDO zdo) { return zdo.m_uid; }));
                         DungeonContents.Plan now = DungeonContents.InspectLayout(old, allowed);
                         DungeonHold hold = DungeonReset.EvaluateHold(proxy, now);
                         DungeonRecord current;

@@ -93,7 +93,7 @@ namespace CyriBex.Dungeons
 
         static bool CanRequest()
         {
-            return (UnityEngine.Object)Player.m_localPlayer != (UnityEngine.Object)null && DungeonReset.Enabled
+            return Player.m_localPlayer != null && DungeonReset.Enabled
                 && CyriBex.Core.Settings.CanRunAdminAction;
         }
 
