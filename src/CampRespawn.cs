@@ -274,10 +274,10 @@ public static class CampRespawn
 
     bool baseNear = BaseNear(p);
 
-    bool free = !playerNear && !baseNear && DungeonGuard.Blocked(s.m_nview, () => { if (s != null) s.UpdateSpawner(); });
+    bool occupied = !playerNear && !baseNear && DungeonGuard.Blocked(s.m_nview, () => { if (s != null) s.UpdateSpawner(); });
 
     // Second pass with the real proximity inputs; only a Release result goes on.
-    step = RespawnRules.Step(enabled: true, isOwner: true, candidate: true, alive, Stamp(s), today, days, playerNear, baseNear, dungeonOccupied: free);
+    step = RespawnRules.Step(enabled: true, isOwner: true, candidate: true, alive, Stamp(s), today, days, playerNear, baseNear, dungeonOccupied: occupied);
 
     if (step != RespawnAct.Release) return state;
 

@@ -104,30 +104,30 @@ namespace CyriBex.Dungeons {
             }
 
             // Pick's result indexes _free, so it must lie below the count.
-            MixPort port2 = _free[Pick(_free.Count)];
+            MixPort doorway = _free[Pick(_free.Count)];
             _order.Clear();
             // Only pieces allowed at this doorway's depth that have at least one door of its type
             // are kept, then shuffled by weight so that choices within one rank come out in
             // weighted random order.
             foreach (MixPiece piece in Pieces)
-                if (Offered(piece, port2.Order, required) && HasDoor(piece, port2.Type))
+                if (Offered(piece, doorway.Order, required) && HasDoor(piece, doorway.Type))
                     _order.Add(piece);
             DungeonSwapRules.Shuffle(_order, piece => piece.Weight, Range);
 
-            bool required1 = DungeonSwapRules.RequiredFirst(required, Rooms, Goal, _free.Count);
+            bool requiredFirst = DungeonSwapRules.RequiredFirst(required, Rooms, Goal, _free.Count);
             // Stairs are favoured on a step only when the bias is positive and Value() falls below
             // it; required-first mode suppresses this.
-            bool stair = !required1 && StairBias > 0 && Value() < StairBias;
+            bool stair = !requiredFirst && StairBias > 0 && Value() < StairBias;
             bool last = _free.Count == 1;
             // Under the loose pass the run is treated as zero, so Offer never caps hallways.
-            int run = _loose ? 0 : port2.Run;
+            int run = _loose ? 0 : doorway.Run;
             List<Choice> choices = new List<Choice>();
             foreach (MixPiece piece in _order) {
                 foreach (MixDoor door in piece.Doors) {
-                    if (!Same(door.Type, port2.Type)) continue;
+                    if (!Same(door.Type, doorway.Type)) continue;
                     DungeonMixRules.Attach(
-                        port2.Pos, port2.Rot, door.Pos, door.Rot, out MixVec pos, out MixQuat rot);
-                    bool loop = Loops(open, port2, piece, door, pos, rot);
+                        doorway.Pos, doorway.Rot, door.Pos, door.Rot, out MixVec pos, out MixQuat rot);
+                    bool loop = Loops(open, doorway, piece, door, pos, rot);
                     choices.Add(new Choice {
                         Piece = piece,
                         Door = door,
@@ -135,7 +135,7 @@ namespace CyriBex.Dungeons {
                         Rot = rot,
                         Loop = loop,
                         Rank = DungeonMixRules.Offer(
-                            Required(piece), piece.Stair, piece.Hall, loop, required1, stair, run)
+                            Required(piece), piece.Stair, piece.Hall, loop, requiredFirst, stair, run)
                     });
                 }
             }
@@ -144,7 +144,7 @@ namespace CyriBex.Dungeons {
             // each piece's door order. int.MaxValue entries stay at the tail, which is why the
             // loop can stop at the first one.
             DungeonMixRules.OrderOffers(choices, choice => choice.Rank);
-            Choice last0 = null;
+            Choice heldBack = null;
             foreach (Choice choice in choices) {
                 if (choice.Rank == int.MaxValue) break;
                 if (!Fits(choice.Piece, choice.Pos, choice.Rot)) continue;
@@ -154,21 +154,21 @@ namespace CyriBex.Dungeons {
                 if ((choice.Piece.Doors.Length < 2 && last) ||
                     (choice.Rank != 0 && !choice.Loop &&
                     !DungeonMixRules.Terminal(choice.Piece.Name, Required(choice.Piece)) &&
-                    !Continues(port2, choice, required))) {
+                    !Continues(doorway, choice, required))) {
                     // Only the first held-back choice is kept, which is also the best-ranked one
                     // among them.
-                    if (last0 == null) last0 = choice;
+                    if (heldBack == null) heldBack = choice;
                     continue;
                 }
-                if (Place(port2, choice.Piece, choice.Door, choice.Pos, choice.Rot)) return true;
+                if (Place(doorway, choice.Piece, choice.Door, choice.Pos, choice.Rot)) return true;
             }
             // Fall back to the kept choice when this was the last free doorway
             // or the pass has been loosened.
-            if (last0 != null && (last || _loose) &&
-                Place(port2, last0.Piece, last0.Door, last0.Pos, last0.Rot)) return true;
+            if (heldBack != null && (last || _loose) &&
+                Place(doorway, heldBack.Piece, heldBack.Door, heldBack.Pos, heldBack.Rot)) return true;
             // Blocking drops this doorway from _free on later steps until a loose pass unblocks
             // it.
-            port2.Blocked = true;
+            doorway.Blocked = true;
             return false;
         }
 

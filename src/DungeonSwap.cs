@@ -235,7 +235,7 @@ namespace CyriBex.Dungeons {
                 // For example, a hall piece placed from a port with Run 2 is recorded with 3 in
                 // Place, so the ports on its connections get Run 3; a non-hall piece resets the
                 // chain to 0.
-                port = new MixPort { Type = connection.m_type, Order = connection.m_placeOrder, Tag = connection, Pos = V(connection.transform.position), Rot = Q(connection.transform.rotation), Run = owner != null && _runs.TryGetValue(owner, out run) ? run : 0 };
+                port = new MixPort { Type = connection.m_type, Order = connection.m_placeOrder, Tag = connection, Pos = ToMix(connection.transform.position), Rot = ToMix(connection.transform.rotation), Run = owner != null && _runs.TryGetValue(owner, out run) ? run : 0 };
                 _ports.Add(connection, port);
                 return port;
             }
@@ -257,7 +257,7 @@ namespace CyriBex.Dungeons {
                     float lowest = float.PositiveInfinity, highest = float.NegativeInfinity;
                     for (int i = 0; i < doors.Length; i++) {
                         Transform transform = connections[i].transform;
-                        doors[i] = new MixDoor { Type = connections[i].m_type, Pos = V(transform.localPosition), Rot = Q(transform.localRotation), Tag = connections[i] };
+                        doors[i] = new MixDoor { Type = connections[i].m_type, Pos = ToMix(transform.localPosition), Rot = ToMix(transform.localRotation), Tag = connections[i] };
                         float lift = piece.transform.InverseTransformPoint(transform.position).y;
                         lowest = Mathf.Min(lowest, lift);
                         highest = Mathf.Max(highest, lift);
@@ -287,7 +287,7 @@ namespace CyriBex.Dungeons {
             /// <summary>
             /// A piece with zero X or Z size skips the collision test and always fits.
             /// </summary>
-            protected override bool Fits(MixPiece piece, MixVec pos, MixQuat rot) { return piece.X == 0 || piece.Z == 0 || !_steer.Native.TestCollision(((DungeonDB.RoomData)piece.Tag).RoomInPrefab, U(pos), U(rot)); }
+            protected override bool Fits(MixPiece piece, MixVec pos, MixQuat rot) { return piece.X == 0 || piece.Z == 0 || !_steer.Native.TestCollision(((DungeonDB.RoomData)piece.Tag).RoomInPrefab, ToUnity(pos), ToUnity(rot)); }
 
             /// <summary>
             /// After a successful PlaceRoom, the used connection becomes a door when it allows one.
@@ -297,7 +297,7 @@ namespace CyriBex.Dungeons {
             /// </summary>
             protected override bool Place(MixPort port, MixPiece piece, MixDoor door, MixVec pos, MixQuat rot) {
                 RoomConnection connection = (RoomConnection)port.Tag;
-                Room placed = _steer.Native.PlaceRoom((DungeonDB.RoomData)piece.Tag, U(pos), U(rot), connection, _mode);
+                Room placed = _steer.Native.PlaceRoom((DungeonDB.RoomData)piece.Tag, ToUnity(pos), ToUnity(rot), connection, _mode);
                 if (placed == null) return false;
                 if (connection.m_allowDoor && (!connection.m_doorOnlyIfOtherAlsoAllowsDoor || ((RoomConnection)door.Tag).m_allowDoor)) DungeonGenerator.m_doorConnections.Add(connection);
                 DungeonGenerator.m_openConnections.Remove(connection);
@@ -306,8 +306,8 @@ namespace CyriBex.Dungeons {
                 return true;
             }
 
-            private static Vector3 U(MixVec v) { return new Vector3(v.X, v.Y, v.Z); }
-            private static Quaternion U(MixQuat q) { return new Quaternion(q.X, q.Y, q.Z, q.W); }
+            private static Vector3 ToUnity(MixVec v) { return new Vector3(v.X, v.Y, v.Z); }
+            private static Quaternion ToUnity(MixQuat q) { return new Quaternion(q.X, q.Y, q.Z, q.W); }
         }
 
         /// <summary>
@@ -602,8 +602,8 @@ namespace CyriBex.Dungeons {
             return count >= native.m_minRequiredRooms;
         }
 
-        private static MixVec V(Vector3 v) { return new MixVec(v.x, v.y, v.z); }
-        private static MixQuat Q(Quaternion q) { return new MixQuat(q.x, q.y, q.z, q.w); }
+        private static MixVec ToMix(Vector3 v) { return new MixVec(v.x, v.y, v.z); }
+        private static MixQuat ToMix(Quaternion q) { return new MixQuat(q.x, q.y, q.z, q.w); }
 
         internal static bool Busy { get { return SaveFence.Busy; } }
         /// <summary>

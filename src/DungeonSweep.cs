@@ -273,11 +273,11 @@ namespace CyriBex.Dungeons
                 return;
             }
             var id = sweep.Dungeons[sweep.Done];
-            DungeonRecord record2;
-            if (DungeonReset.TryRead(ZDOMan.instance.GetZDO(id), out record2) && DungeonSwap.TryStart(id))
+            DungeonRecord nextRecord;
+            if (DungeonReset.TryRead(ZDOMan.instance.GetZDO(id), out nextRecord) && DungeonSwap.TryStart(id))
             {
                 sweep.Current = id;
-                sweep.Layout = record2.Layout;
+                sweep.Layout = nextRecord.Layout;
             }
             else
             {
