@@ -54,13 +54,16 @@ public static class CampRespawn
       _camps = page.Toggle("respawn_camps", "Respawn camps",
           value: true, policy: SettingPolicy.ServerAdmin);
       _campDays = page.Slider("respawn_camp_days", "Camp respawn days",
-          value: 10f, min: 1f, max: 30f, step: 1f, policy: SettingPolicy.ServerAdmin);
+          value: RefillRules.DefaultDays, min: RefillRules.MinDays, max: RefillRules.MaxDays, step: 1f,
+          policy: SettingPolicy.ServerAdmin);
       _dungeons = page.Toggle("respawn_dungeons", "Respawn dungeons",
           value: true, policy: SettingPolicy.ServerAdmin);
       _dungeonDays = page.Slider("respawn_dungeon_days", "Dungeon respawn days",
-          value: 10f, min: 1f, max: 30f, step: 1f, policy: SettingPolicy.ServerAdmin);
+          value: RefillRules.DefaultDays, min: RefillRules.MinDays, max: RefillRules.MaxDays, step: 1f,
+          policy: SettingPolicy.ServerAdmin);
       _guard = page.Slider("respawn_guard", "Keep clear of bases (m)",
-          value: 40f, min: 10f, max: 100f, step: 5f, policy: SettingPolicy.ServerAdmin, isClient: true);
+          value: 40f, min: RespawnRules.MinGuard, max: RespawnRules.MaxGuard, step: RespawnRules.GuardStep,
+          policy: SettingPolicy.ServerAdmin, isClient: true);
     });
 
     _harmony = new Harmony("miteren.cyribex.dungeons.camprespawn");

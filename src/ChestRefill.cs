@@ -48,7 +48,8 @@ public static class ChestRefill
     _on = page.Toggle("chest_refill", "Refill loot chests",
         value: true, policy: SettingPolicy.ServerAdmin);
     _days = page.Slider("chest_days", "Refill after days",
-        value: 10f, min: 1f, max: 30f, step: 1f, policy: SettingPolicy.ServerAdmin);
+        value: RefillRules.DefaultDays, min: RefillRules.MinDays, max: RefillRules.MaxDays, step: 1f,
+        policy: SettingPolicy.ServerAdmin);
 
     _harmony = new Harmony("miteren.cyribex.dungeons.chestrefill");
 

@@ -16,7 +16,7 @@ public static class DungeonLayoutRules
     const int MaximumRooms = 512;
 
     public static int PlacedRooms(int placed, int capsAndDividers) =>
-        placed <= 512 && placed - capsAndDividers >= 2 ? placed - capsAndDividers : 0;
+        placed <= MaximumRooms && placed - capsAndDividers >= 2 ? placed - capsAndDividers : 0;
     /// <summary>
     /// The comparison is exact, so any nonzero size, however small, is still treated as a box.
     /// </summary>

@@ -101,7 +101,8 @@ internal static class DungeonReset
     internal static void Init(SettingsPage page)
     {
         _on = page.Toggle("reset_layouts", "Reset dungeon layouts", true, SettingPolicy.Synchronized);
-        _days = page.Slider("reset_days", "Dungeon reset days", 10, 1, 30, 1, SettingPolicy.Synchronized);
+        _days = page.Slider("reset_days", "Dungeon reset days", RefillRules.DefaultDays, RefillRules.MinDays,
+            RefillRules.MaxDays, 1, SettingPolicy.Synchronized);
         DungeonSweep.Init(page, _on);
         _on.Changed += ResetSettingChanged;
         _days.Changed += DungeonOccupancy.RecheckClock;

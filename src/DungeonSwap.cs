@@ -1716,7 +1716,7 @@ namespace CyriBex.Dungeons {
         /// mismatched one. An unclosed doorway faults the candidate and sends it to Cleanup.
         /// </summary>
         private static void PlaceFrostCap(Generation build) {
-            if (build.Cap >= 512) { build.TraversalFault = "end cap step limit"; build.Phase = BuildPhase.Cleanup; return; }
+            if (build.Cap >= FrostCaveRules.CapStepLimit) { build.TraversalFault = "end cap step limit"; build.Phase = BuildPhase.Cleanup; return; }
             RoomConnection port = build.Open[build.Cap];
             RoomConnection other = build.Open.FirstOrDefault(delegate(RoomConnection candidate) { return candidate != port && port.TestContact(candidate); });
             int placed = build.Placed.Count;
