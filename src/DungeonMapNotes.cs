@@ -49,7 +49,7 @@ namespace CyriBex.Dungeons {
     /// the ask that is awaiting a reply, in the same order as the reply's records.
     /// </summary>
     static readonly HashSet<(float X, float Z)> Wanted = new();
-    static readonly List<(float X, float Z)> Candidates = new(), Pending = new(40);
+    static readonly List<(float X, float Z)> Candidates = new(), Pending = new(DungeonMapRules.MaxPins);
     static readonly Dictionary<(float X, float Z), Entry> Cache = new();
     /// <summary>
     /// Entrance proxy ids per zone, kept across Forget and cleared only on a router or world
@@ -165,7 +165,7 @@ namespace CyriBex.Dungeons {
       // 2 s slot.
       if (!_budgets.GetOrCreateValue(peer).Spend(Time.unscaledTime, bytes)
           || !DungeonMapRules.CanAsk(net.IsServer(), sender, peer.IsReady(), ModuleSetParity.ClientProtocol(peer.m_rpc, "dungeons", Capability) == "1")
-          || !DungeonMapRules.ReadFrame(packet.m_reader, bytes, 8, out long world, out int request, out int count)
+          || !DungeonMapRules.ReadFrame(packet.m_reader, bytes, DungeonMapRules.CoordinateBytes, out long world, out int request, out int count)
           || world != net.GetWorldUID()) return;
       var pins = new List<(float, float)>(count);
       // Any out-of-range or duplicated pin rejects the whole ask.
@@ -182,7 +182,7 @@ namespace CyriBex.Dungeons {
       float now = Time.unscaledTime;
       // Checks the 17-byte frame and that the record count equals the pending batch. The world,
       // request number and reply window must also still match.
-      if (!DungeonMapRules.ReadFrame(packet.m_reader, packet.Size() - packet.GetPos(), 17, out long world, out int request, out int count)
+      if (!DungeonMapRules.ReadFrame(packet.m_reader, packet.Size() - packet.GetPos(), DungeonMapRules.RecordBytes, out long world, out int request, out int count)
           || count != Pending.Count || !DungeonMapRules.AcceptReply(net.IsServer(), sender, _rpc.GetServerPeerID(), net.GetWorldUID(), _pendingWorld, world, _request, request, now, _until)) return;
       // Records pair with Pending by index.
       for (int i = 0; i < count; ++i) Store(Pending[i], DungeonMapRules.ReadRecord(packet.m_reader), now);

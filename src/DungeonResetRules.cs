@@ -15,7 +15,7 @@ namespace CyriBex.Dungeons
 {
     public readonly struct DungeonRoomTargets
     {
-        public DungeonRoomTargets(int minimum, int attempts, bool enabled = true, float levels = .35f,
+        public DungeonRoomTargets(int minimum, int attempts, bool enabled = true, float levels = DungeonSwapRules.LevelBias,
             bool oneEncounter = false, bool strictFrostCave = false, DungeonRenewal renewal = DungeonRenewal.Layout)
         {
             StrictFrostCave = strictFrostCave;
@@ -71,10 +71,10 @@ namespace CyriBex.Dungeons
         private const bool InfestedMines = true;
         private const bool HildirDungeons = true;
         private static readonly DungeonRoomTargets Fixed = new DungeonRoomTargets(
-            0, 0, enabled: true, levels: .35f, strictFrostCave: false,
+            0, 0, enabled: true, levels: DungeonSwapRules.LevelBias, strictFrostCave: false,
             renewal: DungeonRenewal.FixedContents);
         private static readonly DungeonRoomTargets Rooms = new DungeonRoomTargets(
-            0, 0, enabled: true, levels: .35f, strictFrostCave: false,
+            0, 0, enabled: true, levels: DungeonSwapRules.LevelBias, strictFrostCave: false,
             renewal: DungeonRenewal.RoomContents);
 
         /// <summary>
@@ -127,7 +127,7 @@ namespace CyriBex.Dungeons
             record = new DungeonRecord(lastDay, dueDay, (DungeonHold)hold, layout, manual, growthOnly);
             return true;
         }
-        internal static bool ValidHold(int hold) { return hold >= 0 && hold <= 10; }
+        internal static bool ValidHold(int hold) { return hold >= 0 && hold <= (int)DungeonHold.SharedChest; }
 
         /// <summary>
         /// Hold codes 7 to 10 are stored as legacy 1 with the real code in detail, other codes as
@@ -145,7 +145,7 @@ namespace CyriBex.Dungeons
         }
         private static bool SpecificHold(int hold)
         {
-            return hold >= 7 && hold <= 10;
+            return hold >= (int)DungeonHold.Grave && hold <= (int)DungeonHold.SharedChest;
         }
         public static DungeonRecord ForDisplay(DungeonRecord record, bool surface)
         {
