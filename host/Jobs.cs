@@ -629,7 +629,7 @@ static class ContentsJobs
     /// <summary>A site whose generator zone only fits a few rooms: its first layout stays below the goal.</summary>
     public static void Small()
     {
-        var generator = ((GameObject)Site.Crypt().m_prefab.Asset).GetComponentInChildren<DungeonGenerator>();
+        var generator = Site.Crypt().m_prefab.Asset.GetComponentInChildren<DungeonGenerator>();
         var size = generator.m_zoneSize;
         generator.m_zoneSize = new Vector3(34, 64, 34);
         var site = Site.Place(new Vector2s(8, -5), 77);

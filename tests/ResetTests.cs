@@ -207,7 +207,7 @@ public class ResetTests
     public void FirstLayoutTooSmallForItsGoalIsRerolledThenMarkedDueToGrow()
     {
         Jobs.SetDay(1300);
-        var generator = ((GameObject)Site.Crypt().m_prefab.Asset).GetComponentInChildren<DungeonGenerator>();
+        var generator = Site.Crypt().m_prefab.Asset.GetComponentInChildren<DungeonGenerator>();
         var size = generator.m_zoneSize;
         generator.m_zoneSize = new Vector3(34, 64, 34);
         LocationProxy site;
