@@ -127,8 +127,7 @@ namespace CyriBex.Dungeons
             {
                 return;
             }
-            HashSet<ZDOID> members;
-            if (!Generations.TryGetValue(generation, out members))
+            if (!Generations.TryGetValue(generation, out HashSet<ZDOID> members))
             {
                 Generations.Add(generation, members = new HashSet<ZDOID>());
             }

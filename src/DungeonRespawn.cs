@@ -65,8 +65,7 @@ namespace CyriBex.Dungeons
                 // Day keys seed from respawn_days, the rest from respawn; a key already stored is
                 // never overwritten.
                 var old = key.EndsWith("_days", System.StringComparison.Ordinal) ? "respawn_days" : "respawn";
-                string value;
-                if (!stored.ContainsKey(key) && stored.TryGetValue(old, out value)) seed[key] = value;
+                if (!stored.ContainsKey(key) && stored.TryGetValue(old, out string value)) seed[key] = value;
             }
             return seed;
         }

@@ -228,8 +228,7 @@ namespace CyriBex.Dungeons {
             /// unknown.
             /// </summary>
             private MixPort PortOf(RoomConnection connection) {
-                MixPort port;
-                if (_ports.TryGetValue(connection, out port)) return port;
+                if (_ports.TryGetValue(connection, out MixPort port)) return port;
                 Room owner = connection.GetComponentInParent<Room>(true);
                 int run;
                 // For example, a hall piece placed from a port with Run 2 is recorded with 3 in
@@ -361,8 +360,7 @@ namespace CyriBex.Dungeons {
             /// with rooms present.
             /// </summary>
             internal static void RoomsReady(ZDOID id) {
-                Hold hold;
-                if (!Holds.TryGetValue(id, out hold)) return;
+                if (!Holds.TryGetValue(id, out Hold hold)) return;
                 hold.Rooms = true;
                 if (DungeonSwapRules.SupportWearHeld(true, true, true, 0, Time.realtimeSinceStartup - hold.Started)) return;
                 Holds.Remove(id);
@@ -631,7 +629,6 @@ namespace CyriBex.Dungeons {
             Due.Clear();
             Queued.Clear();
             if (_job != null) End(_job);
-            bool _;
             SaveFence.Finish(out _);
             LayoutSettle.Reset();
         }
@@ -682,12 +679,7 @@ namespace CyriBex.Dungeons {
         /// has no DungeonGenerator.
         /// </summary>
         internal static bool TryStart(ZDOID id) {
-            ZDO proxy;
-            ZDO generator;
-            DungeonContents.Plan contents;
-            DungeonRecord record;
-            int today;
-            if (!Eligible(id, out proxy, out generator, out contents, out record, out today, true)) return false;
+            if (!Eligible(id, out ZDO proxy, out ZDO generator, out DungeonContents.Plan contents, out DungeonRecord record, out int today, true)) return false;
             if (!DungeonReset.Targets(proxy).Layout) return RenewContents(proxy, generator, contents, record, today);
             Begin(proxy, generator, record);
             return _job != null;
@@ -767,8 +759,7 @@ namespace CyriBex.Dungeons {
                         old = FindSiteFixture(existing[fixture.PrefabHash], matched, fixture, surface, true);
                         if (old != null) moved = matched.Add(old);
                     }
-                    ZDO creature;
-                    if (MayReplaceFixture(fixture.Prefab, old, origin, zone, surface, moved, out creature)) {
+                    if (MayReplaceFixture(fixture.Prefab, old, origin, zone, surface, moved, out ZDO creature)) {
                         moves.Add(fixture);
                         if (old != null) candidates.Add(old);
                         if (creature != null) candidates.Add(creature);
@@ -1206,8 +1197,7 @@ namespace CyriBex.Dungeons {
                             // A strict frost cave skips the vanilla baseline. It counts the saved
                             // rooms and goes straight to stage 1 with a replacement sized to them.
                             if (job.StrictFrostCave) {
-                                string prefabFault;
-                                int savedRooms = SavedFrostRooms(old, out prefabFault);
+                                int savedRooms = SavedFrostRooms(old, out string prefabFault);
                                 if (savedRooms == 0) { Retry(proxy, today, "invalid saved frost cave: " + prefabFault); return; }
                                 job.Replacement = new Generation(false, savedRooms);
                                 job.Stage++;
@@ -1291,13 +1281,11 @@ namespace CyriBex.Dungeons {
         /// </summary>
         private static void Attempt(ZDO proxy, ZDO old, DungeonContents.Plan original, DungeonRecord record, int today, ResetJob job, Stopwatch frame) {
             ZDOMan manager = ZDOMan.instance;
-            string oldLayoutFault;
-            List<DungeonLayout.Placement> oldLayout = DungeonLayout.Read(old, out oldLayoutFault);
+            List<DungeonLayout.Placement> oldLayout = DungeonLayout.Read(old, out string oldLayoutFault);
             if (oldLayout == null) { Retry(proxy, today, "invalid old layout: " + oldLayoutFault); return; }
             int savedRooms = 0;
             if (job.Replacement.StrictFrostCave) {
-                string prefabFault;
-                savedRooms = SavedFrostRooms(oldLayout, out prefabFault);
+                savedRooms = SavedFrostRooms(oldLayout, out string prefabFault);
                 if (savedRooms != job.Replacement.SavedFrostRooms) { Retry(proxy, today, prefabFault ?? "saved frost cave room count changed while staging"); return; }
             }
             List<ZDO> retired = new List<ZDO>(original.Retire) { old };
@@ -1336,8 +1324,7 @@ namespace CyriBex.Dungeons {
                             return false;
                         }
                         if (job.Replacement.Rooms <= job.GrowthFloor) { failure = "replacement room count " + job.Replacement.Rooms + " did not exceed the " + job.GrowthFloor + " in place"; return false; }
-                        string layoutFault;
-                        List<DungeonLayout.Placement> read = DungeonLayout.Read(job.Replacement.Generator, out layoutFault);
+                        List<DungeonLayout.Placement> read = DungeonLayout.Read(job.Replacement.Generator, out string layoutFault);
                         if (read == null) { failure = "replacement layout unreadable: " + layoutFault; return false; }
                         // A replacement identical to the old layout is rejected.
                         if (DungeonLayout.Same(oldLayout, read)) { failure = "replacement layout repeats the old one"; return false; }
@@ -1449,8 +1436,7 @@ namespace CyriBex.Dungeons {
         /// </summary>
         private static List<ZDO> SpatialIndex(ZDOMan manager, ZoneSystem.SectorIndex sector, bool portal) {
             if (!portal) return manager.m_objectsBySector[(int) sector.Sector];
-            List<ZDO> list;
-            return manager.m_portalObjects.TryGetValue(sector, out list) ? list : null;
+            return manager.m_portalObjects.TryGetValue(sector, out List<ZDO> list) ? list : null;
         }
 
         /// <summary>
@@ -1549,8 +1535,7 @@ namespace CyriBex.Dungeons {
         /// dirty in either case.
         /// </summary>
         private static void RemovePortalIndex(ZDOMan manager, ZoneSystem.SectorIndex sector, ZDO zdo) {
-            List<ZDO> list;
-            if (manager.m_portalObjects.TryGetValue(sector, out list) && list.Remove(zdo) && list.Count == 0) manager.m_portalObjects.Remove(sector);
+            if (manager.m_portalObjects.TryGetValue(sector, out List<ZDO> list) && list.Remove(zdo) && list.Count == 0) manager.m_portalObjects.Remove(sector);
             manager.SetDirtyPortals();
         }
 
@@ -1737,8 +1722,7 @@ namespace CyriBex.Dungeons {
             if (build.TraversalFault != null) return;
             if (!FrostCaveRules.MeetsSize(build.SavedFrostRooms, build.Rooms)) { build.TraversalFault = "room count " + build.Rooms + " below " + FrostCaveRules.Need(build.SavedFrostRooms); return; }
             build.Native.Save();
-            string layoutFault;
-            List<DungeonLayout.Placement> layout = DungeonLayout.Read(build.Generator, out layoutFault);
+            List<DungeonLayout.Placement> layout = DungeonLayout.Read(build.Generator, out string layoutFault);
             if (layout == null || layout.Count != build.Placed.Count) { build.TraversalFault = "candidate layout unreadable: " + (layoutFault ?? "room count changed on save"); return; }
             string fault = StagedObjectsFault(build, old.GetPosition());
             if (fault != null) build.TraversalFault = "invalid staged object: " + fault;

@@ -219,8 +219,7 @@ namespace CyriBex.Dungeons
             // readable, not manual, not paused and shows a new layout.
             if (!sweep.Current.IsNone())
             {
-                DungeonRecord record;
-                if (DungeonReset.TryRead(ZDOMan.instance?.GetZDO(sweep.Current), out record) && !record.Manual
+                if (DungeonReset.TryRead(ZDOMan.instance?.GetZDO(sweep.Current), out DungeonRecord record) && !record.Manual
                     && record.Layout != sweep.Layout && record.Hold != DungeonHold.Paused)
                     sweep.Reset++;
                 sweep.Current = ZDOID.None;
@@ -251,8 +250,7 @@ namespace CyriBex.Dungeons
                 do
                 {
                     var proxy = DungeonReset.FindProxy(ZoneSystem.GetZonePos(sweep.Locations.Dequeue()));
-                    DungeonRecord existing;
-                    if (DungeonReset.Enroll(proxy) && DungeonReset.TryRead(proxy, out existing))
+                    if (DungeonReset.Enroll(proxy) && DungeonReset.TryRead(proxy, out DungeonRecord existing))
                     {
                         DungeonReset.Write(proxy, DungeonResetRules.MarkDue(existing, today, false));
                         sweep.Dungeons.Add(proxy.m_uid);
@@ -273,8 +271,7 @@ namespace CyriBex.Dungeons
                 return;
             }
             var id = sweep.Dungeons[sweep.Done];
-            DungeonRecord nextRecord;
-            if (DungeonReset.TryRead(ZDOMan.instance.GetZDO(id), out nextRecord) && DungeonSwap.TryStart(id))
+            if (DungeonReset.TryRead(ZDOMan.instance.GetZDO(id), out DungeonRecord nextRecord) && DungeonSwap.TryStart(id))
             {
                 sweep.Current = id;
                 sweep.Layout = nextRecord.Layout;
